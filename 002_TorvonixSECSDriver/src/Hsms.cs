@@ -615,7 +615,7 @@ namespace Torvonix.SECS.Driver
                 DateTime startOpenPort = DateTime.Now;
                 // Any command queued during the T5 wait, such as a Disconnect, takes priority over
                 // the automatic reconnect.
-                while (queuedCommand == false && (DateTime.Now - startOpenPort).Seconds < driver.T5)
+                while (queuedCommand == false && (DateTime.Now - startOpenPort).TotalSeconds < driver.T5)
                 {
                     Thread.Sleep(1);
                     lock (this._ConnectDisconnectThreadQueue)

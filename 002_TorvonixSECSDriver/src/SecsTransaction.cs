@@ -27,6 +27,11 @@ namespace Torvonix.SECS.Driver
 			SecondaryOut,
 			Init,
 		}
+		public enum DirectionType
+		{
+			RecieveMessage=0,
+			SendMessage=1,
+		}
 		private SecsDriver driver;
 		public SecsDriver Driver
 		{
