@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Torvonix.EquipmentIntegration.ReplyLog;
 using Xunit;
 
@@ -28,6 +30,36 @@ namespace Torvonix.Tests
             {
                 Assert.Equal(new[] { "S1F1 H->E S1F2", "S6F11 E->H S6F12" }, player.SecsGemMessages.Select(m => m.ToString()));
             }
+        }
+
+        [Fact]
+        public void KeepsBodiesNotClosedByALoneBracketAndRejectsAMissingFile()
+        {
+            IList<ReplayEntry> entries = new LogParser(TestSupport.DataPath("Unclosed.log")).Parse();
+
+            // The first body is closed by the next header, the second by the end of the file.
+            Assert.Equal(new[] { "S2F41 W", "S2F42" }, entries.Select(e => e.Name));
+            Assert.Equal(string.Join(Environment.NewLine, "<L [2]", "  <A 'START'>", "  <L [0]>"), entries[0].Content);
+            Assert.Equal(string.Join(Environment.NewLine, "<L [2]", "  <B 0x00>", "  <L [0]>"), entries[1].Content);
+            Assert.Equal(MessageDirection.EquipmentToHost, entries[1].Direction);
+
+            Assert.Throws<FileNotFoundException>(() => new LogParser(TestSupport.DataPath("Missing.log")));
+        }
+
+        [Fact]
+        public void WritesAnEntryAsTextAndJson()
+        {
+            ReplayEntry reply = new LogParser(TestSupport.DataPath("Sample.log")).Parse()[1];
+            string nl = Environment.NewLine;
+
+            Assert.Equal("S1F2_P: S1F2 * On Line Data " + nl + " <L [2]" + nl + "  <A 'MDLN'>" + nl + "  <A '1.0'>" + nl + ">", reply.GetCompleteMessage());
+            Assert.Equal(reply.Date + " <-- S1F2 [Status: Waiting]", reply.ToString());
+
+            JObject json = JObject.Parse(reply.ToJson());
+            Assert.Equal("S1F2", (string)json["Name"]);
+            Assert.Equal(reply.Content, (string)json["Content"]);
+            Assert.Equal(reply.Date, (DateTime)json["Date"]);
+            Assert.Equal((int)MessageDirection.EquipmentToHost, (int)json["Direction"]);
         }
     }
 }

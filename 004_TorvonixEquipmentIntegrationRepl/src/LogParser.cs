@@ -88,8 +88,8 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
 
         /// <summary>
         /// Reads the file line by line as a state machine: a header line opens an entry, later
-        /// lines feed its content, and the entry closes on a lone "&gt;", on the next header or on
-        /// a line starting with a tag. Entries are returned in file order.
+        /// lines feed its content, and the entry closes on a lone "&gt;", on the next header, on
+        /// a line starting with a tag or at the end of the file. Entries are returned in file order.
         /// </summary>
         public IList<ReplayEntry> Parse()
         {
@@ -139,6 +139,7 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
                     {
                         if (IsValidMessage(entry))
                         {
+                            entry.Content = string.Join(Environment.NewLine, contentBuilder.ToString().Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries));
                             entries.Add(entry);
                         }
 
@@ -228,6 +229,13 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
 
                         buildMessage = true;
                     }
+                }
+
+                //The file may end while a message is still open: keep it with its content.
+                if (buildMessage && IsValidMessage(entry))
+                {
+                    entry.Content = string.Join(Environment.NewLine, contentBuilder.ToString().Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries));
+                    entries.Add(entry);
                 }
 
                 reader.Close();
