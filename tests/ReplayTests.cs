@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Torvonix.EquipmentIntegration.ReplyLog;
 using Xunit;
@@ -44,6 +46,24 @@ namespace Torvonix.Tests
             Assert.Equal(MessageDirection.EquipmentToHost, entries[1].Direction);
 
             Assert.Throws<FileNotFoundException>(() => new LogParser(TestSupport.DataPath("Missing.log")));
+        }
+
+        [Fact]
+        public void PlaysEntriesInTheBackground()
+        {
+            Player player = new Player(TestSupport.DataPath("Unclosed.log"));
+            player.Pause();
+            Task start = Task.Run(() => player.Start());
+            bool returned = start.Wait(2000);
+            Thread.Sleep(100);
+            bool held = player.Entries.All(e => e.Status == MessageStatus.Waiting);
+            player.Resume();
+
+            Assert.True(returned, "Start did not return while paused");
+            Assert.True(held, "Pause did not hold the player");
+            TestSupport.WaitFor(() => player.Entries.All(e => e.Status == MessageStatus.Sucess), 3000);
+            player.Stop();
+            player.Dispose();
         }
 
         [Fact]

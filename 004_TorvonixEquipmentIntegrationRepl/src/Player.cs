@@ -167,9 +167,10 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
             if (playerWorker == null)
             {
                 playerWorker = new BackgroundWorker();
-                // Play() is evaluated here, on the calling thread, before the worker starts. The
-                // worker only receives its bool result, and no DoWork handler is attached.
-                playerWorker.RunWorkerAsync(Play());
+                playerWorker.WorkerSupportsCancellation = true;
+                // Play runs on the worker's thread, so Start returns at once.
+                playerWorker.DoWork += (sender, e) => e.Result = Play();
+                playerWorker.RunWorkerAsync();
             }
         }
 
