@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Torvonix.EquipmentIntegration.ReplyLog;
 using Xunit;
@@ -53,8 +52,9 @@ namespace Torvonix.Tests
         {
             Player player = new Player(TestSupport.DataPath("Unclosed.log"));
             player.Pause();
-            Task start = Task.Run(() => player.Start());
-            bool returned = start.Wait(2000);
+            Thread start = new Thread(player.Start);
+            start.Start();
+            bool returned = start.Join(2000);
             Thread.Sleep(100);
             bool held = player.Entries.All(e => e.Status == MessageStatus.Waiting);
             player.Resume();
