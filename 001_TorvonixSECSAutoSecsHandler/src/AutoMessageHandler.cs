@@ -8,7 +8,6 @@ using System.Xml;
 using Torvonix.SECS.AutoSecsHandler.PropertyGrid;
 using Torvonix.SECS.Driver;
 using Torvonix.Utilities;
-using Torvonix.Windows;
 
 namespace Torvonix.SECS.AutoSecsHandler
 {

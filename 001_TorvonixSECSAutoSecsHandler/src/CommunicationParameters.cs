@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Xml;
 using Torvonix.SECS.Driver;
 using Torvonix.Utilities;
-using Torvonix.SECS.Driver.XmlParsers;
 using SecsDriverModes = Torvonix.SECS.Driver.SecsDriver;
 using System.ComponentModel;
 
@@ -437,7 +436,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             _Driver.AllowInterleave = true;
             _Driver.AllowMultipleOpen = true;
             _Driver.AllowtDuplicatedBlocks = false;
-            _Driver.ConnectionMode = SecsDriverModes.HSMSConnectionMode.HSMSPassive;
+            _Driver.ConnectionMode = SecsDriverModes.HSMSConnectionMode.PASSIVE;
             _Driver.DeviceID = 0;
             _Driver.LinkTestInterval = 60;
             _Driver.Protocol = SecsDriverModes.SecsProtocolType.HSMS;

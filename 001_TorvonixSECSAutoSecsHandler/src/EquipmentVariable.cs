@@ -143,7 +143,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             get
             {
                 // Falls back to format A when no ValueFormat is stored.
-                return GetPropertyValue<SecsItem.ItemType>("ValueFormat", SecsItem.ItemType.A);
+                return GetPropertyValue<SecsItem.ItemType>("ValueFormat", SecsItem.ItemType.Ascii);
             }
             set
             {

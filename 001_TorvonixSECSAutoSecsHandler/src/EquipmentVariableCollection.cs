@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Xml;
 using Torvonix.Utilities;
-using Torvonix.Utilities.CustomerDataExchange;
 
 namespace Torvonix.SECS.AutoSecsHandler
 {

@@ -60,7 +60,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         /// Splits on top-level commas only. "a, f(b, c), d" gives three entries, because the comma
         /// inside f(...) sits at depth 1.
         /// </summary>
-        public static List<String> GetParameters(this string str, int? expectedCount)
+        public static List<String> GetParameters(this string str, int? expectedCount = null)
         {
             List<String> parameters = new List<string>();
             int parenthesisCount = 0;

@@ -5,9 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.XPath;
-using Microsoft.Practices.EnterpriseLibrary.Logging;
 using System.Collections;
-using Torvonix.Utilities.CustomerDataExchange;
 using Torvonix.Utilities;
 
 namespace Torvonix.SECS.AutoSecsHandler

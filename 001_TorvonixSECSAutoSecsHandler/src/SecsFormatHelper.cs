@@ -36,7 +36,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             {
                 switch (referenceSECsItem.Type)
                 {
-                    case SecsItem.ItemType.ASCII:
+                    case SecsItem.ItemType.Ascii:
                         {
                             xmlNodeToSet.InnerText = referenceSECsItem.ASCII;
                             break;
@@ -292,7 +292,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                             }
                             break;
                         }
-                    case SecsItem.ItemType.Unknown:
+                    case SecsItem.ItemType.Variant:
                         {
                             object value = referenceSECsItem.GetValue();
                             if (value != null)
@@ -359,7 +359,7 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 switch (SecsItemToCheck.Type)
                 {
-                    case SecsItem.ItemType.ASCII:
+                    case SecsItem.ItemType.Ascii:
                         break;
                     case SecsItem.ItemType.Binary:
                         byte[] bytes = ((SecsItem)SecsItemToCheck).Binary;
@@ -728,7 +728,7 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 foreach (object objNode in objNodes)
                 {
-                    if (item.Type == SecsItem.ItemType.Unknown)
+                    if (item.Type == SecsItem.ItemType.Variant)
                     {
                         string tStr = string.Empty;
 
@@ -1173,10 +1173,10 @@ namespace Torvonix.SECS.AutoSecsHandler
         {
             switch (itemType)
             {
-                case SecsItem.ItemType.Unknown:
+                case SecsItem.ItemType.Variant:
                     valueType = null;
                     return secsItem.ASCII;
-                case SecsItem.ItemType.ASCII:
+                case SecsItem.ItemType.Ascii:
                     valueType = null;
                     secsItem.ASCII = value;
                     return secsItem.ASCII;
@@ -1260,7 +1260,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             {
                 case "A":
                 case "STRING":
-                    thisType = SecsItem.ItemType.ASCII;
+                    thisType = SecsItem.ItemType.Ascii;
                     break;
                 case "BI":
                 case "BYTE[]":
@@ -1374,7 +1374,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         {
             switch (itemType)
             {
-                case SecsItem.ItemType.ASCII:
+                case SecsItem.ItemType.Ascii:
                     return typeof(string);
                 case SecsItem.ItemType.Binary:
                     return typeof(byte);

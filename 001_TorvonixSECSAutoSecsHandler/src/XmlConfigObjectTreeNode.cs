@@ -137,7 +137,7 @@ namespace Torvonix.SECS.AutoSecsHandler
     /// and refresh events from the collection.
     /// </summary>
     [Browsable(false)]
-    internal class XmlConfigObjectCollectionTreeNodeContext<T> : IDisposable, IBrowsableTreeNodeContext where T : XmlConfigObject
+    internal class XmlConfigObjectCollectionTreeNodeContext<T> : IDisposable, IBrowsableTreeNodeContext where T : XmlConfigObject, new()
     {
         /// <summary>
         /// Underlying Collection

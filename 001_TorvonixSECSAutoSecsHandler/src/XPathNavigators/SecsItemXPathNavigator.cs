@@ -27,7 +27,7 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
         {
             // Only a non-list, non-array item with no sub-items and a non-null value has text.
             // Lists and arrays expose their contents as children instead.
-            get { return !_IsOnAttribute && Item != null && Item.Count == 0 && !SecsFormatHelper.IsArray(Item) && Item.Type != SecsItem.ItemType.L && Item.GetValue() != null; }
+            get { return !_IsOnAttribute && Item != null && Item.Count == 0 && !SecsFormatHelper.IsArray(Item) && Item.Type != SecsItem.ItemType.List && Item.GetValue() != null; }
         }
 
         public override XPathNodeType NodeType
@@ -183,7 +183,7 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
 
             // For a list, each sub-item is named "Array", "L" or "Item" according to its shape, so
             // XPath can select by kind.
-            if (Item.Type == SecsItem.ItemType.L)
+            if (Item.Type == SecsItem.ItemType.List)
             {
                 if (index < 0 || index >= Item.Count)
                 {
@@ -194,7 +194,7 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
                 // always equals child index.
                 while (index >= _Children.Count)
                 {
-                    _Children.Add(CreateWrapper(Item[_Children.Count], SecsFormatHelper.IsArray(Item[_Children.Count]) ? "Array" : Item[_Children.Count].Type == SecsItem.ItemType.L ? "L" : "Item", this,
+                    _Children.Add(CreateWrapper(Item[_Children.Count], SecsFormatHelper.IsArray(Item[_Children.Count]) ? "Array" : Item[_Children.Count].Type == SecsItem.ItemType.List ? "L" : "Item", this,
                                                 _Children.Count));
                 }
 
