@@ -62,7 +62,9 @@ namespace Torvonix.Utilities
         {
             if (node is DynamicXmlNodesElementBase)
             {
-                writer.WriteRaw(node.OuterXml);
+                XmlDocument copy = new XmlDocument();
+                copy.LoadXml(node.OuterXml);
+                copy.DocumentElement.WriteTo(writer);
             }
             else if (node is XmlDocument || node is XmlElement)
             {

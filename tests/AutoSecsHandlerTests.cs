@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using Torvonix.SECS.AutoSecsHandler;
+using Torvonix.SECS.Driver;
+using Xunit;
+
+namespace Torvonix.Tests
+{
+    /// <summary>
+    /// The rule engine as the simulator joins it: drivers built from the configuration's
+    /// communication parameters, registered in the handler collection, answered by its handlers.
+    /// </summary>
+    public class AutoSecsHandlerTests : IDisposable
+    {
+        private readonly XmlDocument config = new XmlDocument();
+        private readonly CommunicationParametersCollection commParams;
+        private readonly AutoMessageHandlerCollection handlers;
+        private readonly SecsDriver equipment;
+        private readonly SecsDriver host;
+        private readonly List<SecsTransaction> hostPrimaryIn = new List<SecsTransaction>();
+
+        public AutoSecsHandlerTests()
+        {
+            config.Load(TestSupport.DataPath("Handlers.config.xml"));
+            int port = TestSupport.FreePort();
+            config.SelectSingleNode("//Drivers/Item/NetworkPortLocal").InnerText = port.ToString();
+
+            commParams = new CommunicationParametersCollection(config.DocumentElement["CommunicationParams"]);
+            commParams.ReadFromXml();
+            equipment = commParams[0].Driver;
+            equipment.Library = new SecsLibrary(equipment);
+            equipment.Library.ParseXSCFile(TestSupport.DataPath("Test.xsc"));
+
+            handlers = new AutoMessageHandlerCollection(config.DocumentElement["HandlerList"]);
+            handlers.Drivers.Add(commParams[0].Name, equipment);
+            handlers.Running = true;
+            handlers.ReadFromXml();
+
+            host = TestSupport.NewHsmsDriver(true, port);
+            host.PrimaryIn += delegate (SecsTransaction trans) { lock (hostPrimaryIn) hostPrimaryIn.Add(trans); };
+            TestSupport.Connect(equipment, host);
+        }
+
+        public void Dispose()
+        {
+            TestSupport.Close(host, equipment);
+        }
+
+        private SecsTransaction HostSendAndWait(int stream, int function, string lot = null)
+        {
+            SecsTransaction trans = host.NewTransaction(stream, function);
+            if (lot != null)
+                trans.Primary.Item[0].ASCII = lot;
+            trans.SendAndWait();
+            return trans;
+        }
+
+        [Fact]
+        public void AnswersWithTheHandlersReplyFilledFromAnEquipmentVariable()
+        {
+            string internalXml = null;
+            handlers.OnMessageLog += delegate (string message) { internalXml = message; };
+
+            SecsTransaction trans = HostSendAndWait(1, 1);
+
+            Assert.Equal(2, trans.Secondary.Function);
+            Assert.Equal("MODEL-7", trans.Secondary.Item[0].ASCII);
+            Assert.Equal("1.0", trans.Secondary.Item[1].ASCII);
+            TestSupport.WaitFor(() => internalXml != null);
+            Assert.Contains("<Driver Value=\"EQ\">", internalXml);
+            Assert.Contains("\n  <EquipmentVariables>\n    <Item Id=\"1\" Name=\"ModelName\" IsReadOnly=\"True\" type=\"Ascii\">MODEL-7</Item>", internalXml.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void SendsTheHandlersFollowUpMessageAfterItFires()
+        {
+            HostSendAndWait(1, 1);
+
+            TestSupport.WaitFor(() => { lock (hostPrimaryIn) return hostPrimaryIn.Count == 1; });
+            SecsTransaction report = hostPrimaryIn[0];
+            Assert.Equal(6, report.Primary.Stream);
+            Assert.Equal(11, report.Primary.Function);
+            Assert.Equal(7u, report.Primary.Item[0].U4[0]);
+        }
+
+        [Fact]
+        public void PicksAParameterFromTheMessageAndItsConditionSelectsTheHandler()
+        {
+            SecsTransaction first = HostSendAndWait(1, 3, "LOT-A");
+            Assert.Equal(new[] { "A", "LOT-A" }, first.Secondary.Item.GetChildList().Select(i => i.ASCII));
+            Assert.Equal("LOT-A", handlers.GlobalParameters.Single(p => p.Name == "LotID").Value);
+
+            SecsTransaction second = HostSendAndWait(1, 3, "LOT-B");
+            Assert.Equal(new[] { "OTHER" }, second.Secondary.Item.GetChildList().Select(i => i.ASCII));
+            Assert.Equal("LOT-B", handlers.GlobalParameters.Single(p => p.Name == "LotID").Value);
+        }
+        [Fact]
+        public void ExpressionFunctionsReadAndWriteParametersAndVariables()
+        {
+            XmlDocument message = new XmlDocument();
+            message.LoadXml("<Message><Primary/></Message>");
+            ExpressionAnalyzerParser parser = new ExpressionAnalyzerParser();
+            parser.InputNode = message;
+            parser.InternalParameters = handlers.GlobalParameters;
+            parser.InternalVariables = handlers.EquipmentVariables;
+
+            Assert.Equal("A,B", parser.Process("\"A\\,B\""));
+            Assert.Equal("MODEL-7", parser.Process("Return(GetVarValue(ModelName), CreateParam(Slot, 2, \"W-9\"))"));
+            Assert.Equal("W-9", parser.Process("GetParamValue(Slot, 2)"));
+            Assert.Equal("W-9", message.SelectSingleNode("/Message/Parameters/Item[Name='Slot' and Index='2']/Value").InnerText);
+            Assert.Null(parser.Process("GetParamValue(Slot, 3)"));
+            Assert.Equal("Unknown(1, 2)", parser.Process("Unknown(1, 2)"));
+        }
+
+        [Fact]
+        public void CommunicationParametersBuildTheDriverFromTheConfiguration()
+        {
+            Assert.Equal("EQ", commParams[0].Name);
+            Assert.Equal(SecsDriver.HSMSConnectionMode.PASSIVE, equipment.ConnectionMode);
+            Assert.Equal(SecsDriver.SecsProtocolType.HSMS, equipment.Protocol);
+            Assert.Equal(7, equipment.T3);
+            Assert.Equal(3, equipment.DeviceID);
+            Assert.Equal(45, equipment.T4);
+            Assert.Equal("45", config.SelectSingleNode("//Drivers/Item/T4").InnerText);
+        }
+
+        [Fact]
+        public void FormatHelperTurnsAMessageIntoXml()
+        {
+            SecsTransaction trans = equipment.NewTransaction(1, 1);
+            trans.Primary.Item = SecsItemHelper.FromSmlToSecsItem("<L <A 'LOT'> <U2 1 2> <L <BOOLEAN True>> >");
+
+            XmlDocument xml = SecsFormatHelper.MessageToXml(trans);
+
+            Assert.Equal("<Message><Driver Value=\"EQ\"></Driver><Stream>1</Stream><Function>1</Function>"
+                + "<Primary><Item>LOT</Item><Array><Item>1</Item><Item>2</Item></Array><L><Item>True</Item></L></Primary>"
+                + "<Secondary><Item>MDLN</Item><Item>1.0</Item></Secondary></Message>",
+                Torvonix.Utilities.Utilities.GetFormatedXml(xml, false, ""));
+        }
+    }
+}
