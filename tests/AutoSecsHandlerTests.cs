@@ -39,7 +39,11 @@ namespace Torvonix.Tests
             handlers.ReadFromXml();
 
             host = TestSupport.NewHsmsDriver(true, port);
-            host.PrimaryIn += delegate (SecsTransaction trans) { lock (hostPrimaryIn) hostPrimaryIn.Add(trans); };
+            host.PrimaryIn += delegate (SecsTransaction trans)
+            {
+                lock (hostPrimaryIn) hostPrimaryIn.Add(trans);
+                if (trans.NeedReply) trans.Reply();
+            };
             TestSupport.Connect(equipment, host);
         }
 
@@ -74,15 +78,17 @@ namespace Torvonix.Tests
         }
 
         [Fact]
-        public void SendsTheHandlersFollowUpMessageAfterItFires()
+        public void SendsTheHandlersFollowUpMessagesInOrderAfterItFires()
         {
             HostSendAndWait(1, 1);
 
-            TestSupport.WaitFor(() => { lock (hostPrimaryIn) return hostPrimaryIn.Count == 1; });
-            SecsTransaction report = hostPrimaryIn[0];
-            Assert.Equal(6, report.Primary.Stream);
-            Assert.Equal(11, report.Primary.Function);
-            Assert.Equal(7u, report.Primary.Item[0].U4[0]);
+            // One S6F11 W per equipment variable, each answered before the next, then the one
+            // that $Run:Second sends.
+            TestSupport.WaitFor(() => { lock (hostPrimaryIn) return hostPrimaryIn.Count == 3; });
+            Assert.All(hostPrimaryIn, t => Assert.Equal("S6F11", "S" + t.Primary.Stream + "F" + t.Primary.Function));
+            Assert.Equal(new uint[] { 7, 7 }, hostPrimaryIn.Take(2).Select(t => t.Primary.Item[0].U4[0]));
+            Assert.Equal(new[] { "ModelName", "Version", "SECOND" }, new[] { hostPrimaryIn[0].Primary.Item[1].ASCII, hostPrimaryIn[1].Primary.Item[1].ASCII, hostPrimaryIn[2].Primary.Item[0].ASCII });
+            Assert.Equal(new[] { true, true, true }, hostPrimaryIn.Select(t => t.NeedReply));
         }
 
         [Fact]
