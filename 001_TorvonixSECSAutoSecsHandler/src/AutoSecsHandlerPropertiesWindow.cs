@@ -119,6 +119,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                     (_EquipmentVariablesRootNode.Tag as XmlConfigObjectCollectionTreeNodeContext<EquipmentVariable>).Dispose();
                     _EquipmentVariablesRootNode = null;
                 }
+                // The old root nodes go too, and a null collection leaves the tree empty.
+                tvNavigationTree.Nodes.Clear();
+                if (_HandlerList == null) return;
 
                 _HandlersRootNode = tvNavigationTree.Nodes.Add("Message Handlers");
                 _HandlersRootNode.Tag = new XmlConfigObjectCollectionTreeNodeContext<AutoMessageHandler>(_HandlerList, _HandlersRootNode, true);
