@@ -244,7 +244,7 @@ namespace Torvonix.SECS.Driver
 		#region used for reading thread when receiving secs messages
 		internal bool isSecsIExpectedBlock(int stream,int function,int deviceID,byte[] systembyte,int blocknum)
 		{
-			if(stream!=this.activeMessage.Stream || function!=this.activeMessage.Function)
+			if(stream!=this.Primary.Stream || function!=this.Primary.Function)
 			{
 				return false;
 			}
