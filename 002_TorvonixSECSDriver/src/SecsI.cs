@@ -478,7 +478,7 @@ namespace Torvonix.SECS.Driver
                         driver.addSecsError(x);
                         return false;
                     }
-                    SecsTransaction trans = createNewTransaction(header);
+                    SecsTransaction trans = header.IsPrimary ? createNewTransaction(header) : driver.TransactionManager.getOpenSecondaryTransactionForBlock(header);
                     logger.Debug("MRA:NonInterleave set lastblockheader and lasttransaction to:" + header);
                     lastBlockHeader = header;
                     lastTransaction = trans;
