@@ -368,6 +368,12 @@ namespace Torvonix.SECS.Driver
 			if (timer != null)
 				this.timer.resetTimer();
 			this.state = TransactionState.Time_Out;
+			if (this.active == ActiveType.PrimaryOut)
+			{
+				driver.addSecsError(new SecsError("T3 reply timeout:"+BitConverter.ToString(systemByte), (int)SecsDriver.errorCode.secsIT3Timeout));
+				if (isSendAndWait)
+					SendAndWaitAchieve();
+			}
 		}
 		#endregion
 

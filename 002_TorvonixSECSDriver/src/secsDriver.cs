@@ -707,6 +707,7 @@ namespace Torvonix.SECS.Driver
         {
             if (trans.isSendAndWait)
             {
+                trans.hasReplyTimer();
                 trans.SendAndWaitAchieve();
             }
             else
