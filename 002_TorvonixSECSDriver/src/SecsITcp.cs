@@ -100,7 +100,7 @@ namespace Torvonix.SECS.Driver
             logger.Debug("Start SecsITcp Connect Thread");
             while (!stopReconnectThread)
             {
-                while (!isOpen)
+                while (!isOpen && !stopReconnectThread)
                 {
                     try
                     {
@@ -135,7 +135,7 @@ namespace Torvonix.SECS.Driver
             }
         }
         /// <summary>
-        /// Starts the reconnect thread only on the first call; later calls just wake it and always
+        /// Starts the reconnect thread when none is running; later calls just wake it and always
         /// return true, even before the socket is connected.
         /// </summary>
         internal override bool OpenPort()
@@ -144,6 +144,7 @@ namespace Torvonix.SECS.Driver
             {
                 reconnectThread = new Thread(Connect);
                 isOpen = false;
+                stopReconnectThread = false;
                 reconnectThread.Start();
             }
             waitConnect.Set();
