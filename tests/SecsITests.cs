@@ -1,0 +1,174 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using Torvonix.SECS.Driver;
+using Xunit;
+
+namespace Torvonix.Tests
+{
+    /// <summary>
+    /// SECS-I over TCP and RS-232. socat stands in for the terminal server (two joined TCP
+    /// listeners) and for the cable (a pty pair).
+    /// </summary>
+    public class SecsITests
+    {
+        private static readonly string LongModel = new string('M', 300);
+
+        private static SecsDriver NewSecsIDriver(bool host, int tcpPort, string serialPort = null)
+        {
+            SecsDriver driver = new SecsDriver();
+            driver.Protocol = serialPort == null ? SecsDriver.SecsProtocolType.SECSI_TCP : SecsDriver.SecsProtocolType.SECSI_RS232;
+            driver.IsSecsHost = host;
+            driver.NetworkAddressRemote = "127.0.0.1";
+            driver.NetworkPortRemote = tcpPort;
+            driver.SerialPortName = serialPort;
+            driver.BaudRate = 9600;
+            driver.T1 = 1; driver.T2 = 2; driver.T3 = 5; driver.T4 = 5;
+            driver.Library = new SecsLibrary(driver);
+            Assert.Equal("", driver.Library.ParseXSCFile(TestSupport.DataPath("Test.xsc")));
+            return driver;
+        }
+
+        private static Process Socat(string first, string second)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("socat", first + " " + second);
+            info.UseShellExecute = false;
+            return Process.Start(info);
+        }
+
+        private static void Stop(Process socat)
+        {
+            try { socat.Kill(); } catch (InvalidOperationException) { }
+            socat.WaitForExit();
+        }
+
+        private static string TcpListener(int port)
+        {
+            return "TCP-LISTEN:" + port + ",bind=127.0.0.1,reuseaddr";
+        }
+
+        /// <summary>
+        /// Opens the equipment, then the host; the host's S1F1 W gets an S1F2 of more than one block.
+        /// </summary>
+        private static void AskAndGetLongReply(SecsDriver equipment, SecsDriver host)
+        {
+            equipment.PrimaryIn += delegate (SecsTransaction trans)
+            {
+                trans.Secondary.Item[0].ASCII = LongModel;
+                trans.Reply();
+            };
+            bool replySent = false;
+            equipment.SecondaryOut += delegate { replySent = true; };
+            equipment.OpenPort();
+            host.OpenPort();
+            TestSupport.WaitFor(() => equipment.IsConnected && host.IsConnected);
+
+            SecsTransaction asked = host.NewTransaction(1, 1);
+            Assert.True(Task.Run(() => asked.SendAndWait()).Wait(10000), "SendAndWait did not return");
+            Assert.Equal(LongModel, asked.Secondary.Item[0].ASCII);
+            Assert.Equal("1.0", asked.Secondary.Item[1].ASCII);
+            // The host acknowledges the last block after SendAndWait returns; closing before that
+            // would leave the equipment retrying.
+            TestSupport.WaitFor(() => replySent);
+        }
+
+        [Fact]
+        public void TcpHostGetsLongReplyWhole()
+        {
+            int equipmentPort = TestSupport.FreePort(), hostPort = TestSupport.FreePort();
+            Process socat = Socat(TcpListener(equipmentPort), TcpListener(hostPort));
+            SecsDriver equipment = NewSecsIDriver(false, equipmentPort);
+            SecsDriver host = NewSecsIDriver(true, hostPort);
+            try
+            {
+                AskAndGetLongReply(equipment, host);
+            }
+            finally
+            {
+                TestSupport.Close(host, equipment);
+                Stop(socat);
+            }
+        }
+
+        [Fact]
+        public void TcpPortThatNeverConnectedClosesAndReopens()
+        {
+            int equipmentPort = TestSupport.FreePort(), hostPort = TestSupport.FreePort();
+            SecsDriver equipment = NewSecsIDriver(false, equipmentPort);
+            SecsDriver host = NewSecsIDriver(true, hostPort);
+            Process socat = null;
+            try
+            {
+                host.OpenPort();
+                Assert.True(Task.Run(() => host.ClosePort()).Wait(5000), "ClosePort did not return");
+
+                socat = Socat(TcpListener(equipmentPort), TcpListener(hostPort));
+                AskAndGetLongReply(equipment, host);
+            }
+            finally
+            {
+                TestSupport.Close(host, equipment);
+                if (socat != null)
+                    Stop(socat);
+            }
+        }
+
+        [Fact]
+        public void ReplyTimeoutRaisesErrorAndEndsSendAndWait()
+        {
+            int equipmentPort = TestSupport.FreePort(), hostPort = TestSupport.FreePort();
+            Process socat = Socat(TcpListener(equipmentPort), TcpListener(hostPort));
+            SecsDriver equipment = NewSecsIDriver(false, equipmentPort);
+            SecsDriver host = NewSecsIDriver(true, hostPort);
+            host.T3 = 1;
+            SecsError error = null;
+            host.SecsError += delegate (SecsError e) { error = e; };
+            try
+            {
+                equipment.OpenPort();
+                host.OpenPort();
+                TestSupport.WaitFor(() => equipment.IsConnected && host.IsConnected);
+
+                SecsTransaction asked = host.NewTransaction(1, 1);
+                Assert.True(Task.Run(() => asked.SendAndWait()).Wait(10000), "SendAndWait did not return");
+                Assert.Equal(SecsTransaction.TransactionState.Time_Out, asked.State);
+                TestSupport.WaitFor(() => error != null);
+                Assert.Equal((int)SecsDriver.errorCode.secsIT3Timeout, error.ErrorCode);
+            }
+            finally
+            {
+                TestSupport.Close(host, equipment);
+                Stop(socat);
+            }
+        }
+
+        /// <summary>
+        /// Runs only with stubs/ptymodem.so preloaded (see README). The host reads without
+        /// interleaving, so its reply goes through the one-message-at-a-time path.
+        /// </summary>
+        [Fact]
+        [Trait("Link", "pty")]
+        public void SerialHostGetsLongReplyWhole()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            string equipmentTty = Path.Combine(dir, "equipment"), hostTty = Path.Combine(dir, "host");
+            Process socat = Socat("pty,raw,echo=0,link=" + equipmentTty, "pty,raw,echo=0,link=" + hostTty);
+            SecsDriver equipment = NewSecsIDriver(false, 0, equipmentTty);
+            SecsDriver host = NewSecsIDriver(true, 0, hostTty);
+            host.AllowInterleave = false;
+            try
+            {
+                TestSupport.WaitFor(() => File.Exists(equipmentTty) && File.Exists(hostTty));
+                AskAndGetLongReply(equipment, host);
+            }
+            finally
+            {
+                TestSupport.Close(host, equipment);
+                Stop(socat);
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}

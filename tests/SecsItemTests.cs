@@ -1,0 +1,32 @@
+using Torvonix.SECS.Driver;
+using Xunit;
+
+namespace Torvonix.Tests
+{
+    public class SecsItemTests
+    {
+        [Fact]
+        public void ItemsSurviveEncodeAndDecodeAndPrintAsSml()
+        {
+            SecsItem body = new SecsItem();
+            body.Add(new SecsItem { ASCII = "MDLN" });
+            body.Add(new SecsItem { U4 = new uint[] { 7, 300000 } });
+            body.Add(new SecsItem { I2 = new short[] { -5 } });
+            string sml = "<  L \r\n\t<A 'MDLN'>\r\n\t<U4 7 300000>\r\n\t<I2 -5>\r\n>";
+            Assert.Equal(sml, body.ToSml());
+
+            SecsItem decoded = SecsItemHelper.FromByteToSecsItem(SecsItemHelper.FromSecsItemToByte(body));
+            Assert.Equal(sml, decoded.ToSml());
+        }
+
+        [Fact]
+        public void MalformedXscReportsItsErrorAndKeepsTheRest()
+        {
+            SecsLibrary library = new SecsLibrary(null);
+            string error = library.ParseXSCFile(TestSupport.DataPath("Bad.xsc"));
+            Assert.StartsWith("Transaction Name:S1F3:", error);
+            Assert.Null(library.GetTransaction("S1F3"));
+            Assert.NotNull(library.GetTransaction("S1F13"));
+        }
+    }
+}
