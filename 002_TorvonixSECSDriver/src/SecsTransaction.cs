@@ -244,7 +244,7 @@ namespace Torvonix.SECS.Driver
 		#region used for reading thread when receiving secs messages
 		internal bool isSecsIExpectedBlock(int stream,int function,int deviceID,byte[] systembyte,int blocknum)
 		{
-			if(stream!=this.activeMessage.Stream || function!=this.activeMessage.Function)
+			if(stream!=this.Primary.Stream || function!=this.Primary.Function)
 			{
 				return false;
 			}
@@ -368,6 +368,12 @@ namespace Torvonix.SECS.Driver
 			if (timer != null)
 				this.timer.resetTimer();
 			this.state = TransactionState.Time_Out;
+			if (this.active == ActiveType.PrimaryOut)
+			{
+				driver.addSecsError(new SecsError("T3 reply timeout:"+BitConverter.ToString(systemByte), (int)SecsDriver.errorCode.secsIT3Timeout));
+				if (isSendAndWait)
+					SendAndWaitAchieve();
+			}
 		}
 		#endregion
 
