@@ -23,8 +23,15 @@ namespace Torvonix.Tests
                 host.SecondaryIn += delegate (SecsTransaction trans) { seenInSecondaryIn = trans.Secondary.Item[0].ASCII; };
                 int disconnects = 0;
                 host.Disconnect += delegate { Interlocked.Increment(ref disconnects); };
+                System.Collections.Generic.List<string> traffic = new System.Collections.Generic.List<string>();
+                host.Monitor += delegate (string data) { lock (traffic) traffic.Add(data); };
+                string warning = null;
+                host.SecsWarning += delegate (SecsWarning w) { warning = w.ErrorText; };
 
                 TestSupport.Connect(equipment, host);
+                // Switched on once the port is open, so the monitor thread is the one that
+                // ClosePort stops.
+                host.MonitorEnabled = true;
 
                 SecsTransaction waited = host.NewTransaction(1, 1);
                 waited.SendAndWait();
@@ -33,6 +40,10 @@ namespace Torvonix.Tests
                 host.NewTransaction(1, 1).Send();
                 TestSupport.WaitFor(() => seenInSecondaryIn != null);
                 Assert.Equal("EQUIPMENT-7", seenInSecondaryIn);
+
+                TestSupport.WaitFor(() => { lock (traffic) return traffic.Exists(t => t.StartsWith("Receive SECS2 message data:")); });
+                Assert.Contains(traffic, t => t.StartsWith("Send SECS2 message data:"));
+                Assert.Equal("TCP Connection established.", warning);
 
                 equipment.ClosePort();
                 TestSupport.WaitFor(() => disconnects == 1 && host.PortState == SecsPortState.PortClose);
