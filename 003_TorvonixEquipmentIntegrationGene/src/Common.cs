@@ -25,4 +25,13 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         Input,
         Output
     }
+
+    /// <summary>
+    /// The replay side the user toggles on the Replay tab.
+    /// </summary>
+    public enum MessageDirection
+    {
+        Primary,
+        Secondary
+    }
 }

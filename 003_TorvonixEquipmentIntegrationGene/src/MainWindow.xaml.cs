@@ -537,7 +537,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                         // The port is closed only while at least one driver is still open; drivers
                         // that are null are skipped here.
                         if (Configuration.CommunicationParams.FirstOrDefault(
-                            c => c.Driver != null && c.Driver.PortState != SecsPortState.PortClosed) != null)
+                            c => c.Driver != null && c.Driver.PortState != SecsPortState.PortClose) != null)
                         {
                             this.ConnectDisConnect("Close Port");
                         }
@@ -585,7 +585,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 bool isPortOpen = false;
                 foreach (CommunicationParameters param in Configuration.CommunicationParams.ToList<CommunicationParameters>())
                 {
-                    if (param.Driver.PortState == SecsPortState.PortClosed)
+                    if (param.Driver.PortState == SecsPortState.PortClose)
                     {
                         //remove in case there in - this way do not get multiple transactions subscription
                         param.Driver.PrimaryIn -= new SecsDriver.PrimaryInHandler(secs_PrimaryIn);
@@ -611,10 +611,10 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                         {
                             param.Driver.OpenPort();
 
-                            // When OpenPort returns without reaching PortCommunicating, a Close
+                            // When OpenPort returns without reaching PortOpen, a Close
                             // Port pass is queued on the pool rather than run inline, so this loop
                             // goes on to the remaining drivers.
-                            if (param.Driver.PortState != SecsPortState.PortCommunicating)
+                            if (param.Driver.PortState != SecsPortState.PortOpen)
                             {
                                 System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ConnectDisConnect), "Close Port");
                                 isPortOpen = false;
@@ -653,7 +653,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     param.Driver.Monitor -= new SecsDriver.MonitorHandler(secs_Monitor);
                     param.Driver.SecsWarning -= new SecsDriver.SecsWarningHandler(secs_SecsWarning);
                     param.Driver.SecsError -= new SecsDriver.SecsErrorHandler(secs_SecsError);
-                    if (param.Driver.PortState != SecsPortState.PortClosed)
+                    if (param.Driver.PortState != SecsPortState.PortClose)
                     {
                         try
                         {
@@ -684,7 +684,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 // closed.
                 if (context.ToString() == "Reset Port")
                 {
-                    if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver.PortState == SecsPortState.PortClosed) != null)
+                    if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver.PortState == SecsPortState.PortClose) != null)
                         System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ConnectDisConnect), "Open Port");
                 }
             }
@@ -702,7 +702,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 {
                     if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver != null) != null)
                     {
-                        if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver.PortState != SecsPortState.PortClosed) != null)
+                        if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver.PortState != SecsPortState.PortClose) != null)
                         {
                             XmlDocument document = new XmlDocument();
                             // The XML is copied because Stop disposes the Configuration that owns
@@ -1065,7 +1065,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 
             // Reaching here with any port still open sends a Reset Port pass, which closes every
             // port and then queues a reopen, so a lost link is retried on its own.
-            if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver.PortState != SecsPortState.PortClosed) != null)
+            if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver.PortState != SecsPortState.PortClose) != null)
             {
                 ConnectDisConnect("Reset Port");
             }

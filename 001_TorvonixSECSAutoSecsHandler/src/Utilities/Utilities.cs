@@ -141,5 +141,22 @@ namespace Torvonix.Utilities
                 doc.DocumentElement.AppendChild(newNode);
             }
         }
+
+        /// <summary>
+        /// True for the integer and floating-point number types; false for null.
+        /// </summary>
+        public static bool IsNumber(this Type type)
+        {
+            return type.IsIntegerNumber() || type == typeof(float) || type == typeof(double) || type == typeof(decimal);
+        }
+
+        /// <summary>
+        /// True for the signed and unsigned integer types; false for null.
+        /// </summary>
+        public static bool IsIntegerNumber(this Type type)
+        {
+            return type == typeof(sbyte) || type == typeof(byte) || type == typeof(short) || type == typeof(ushort)
+                || type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong);
+        }
     }
 }

@@ -59,7 +59,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator.PropertyGrid
         /// <summary>
         /// Copies field by field into the held variable instead of replacing it, so the collection
         /// keeps the same instance. A value that is not an EquipmentVariable (including null)
-        /// clears every field and sets the format to UNDEFINED.
+        /// clears every field and sets the format to Variant.
         /// </summary>
         public override void SetValue(object o, object value)
         {
@@ -85,7 +85,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator.PropertyGrid
                 _EqpVariableObj.IsReadOnly = false;
                 _EqpVariableObj.DefaultValue = null;
                 _EqpVariableObj.SetValue(null);
-                _EqpVariableObj.ValueFormat = Torvonix.SECS.Driver.SecsItem.ItemType.UNDEFINED;
+                _EqpVariableObj.ValueFormat = Torvonix.SECS.Driver.SecsItem.ItemType.Variant;
             }
         }
 
