@@ -283,7 +283,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 {
                     foreach (CommunicationParameters param in CommunicationParams)
                     {
-                        if (param.Driver != null && param.Driver.IsPortOpen)
+                        if (param.Driver != null && param.Driver.PortState != SecsPortState.PortClose)
                         {
                             try
                             {

@@ -355,7 +355,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     // configuration's folder; the next line then makes the configuration's own
                     // folder current, so relative paths inside the file resolve there.
                     Environment.CurrentDirectory = _OriginalWorkingDirectory;
-                    Environment.CurrentDirectory = Path.GetFullPath(Path.GetDirectoryName(ConfigurationFileName));
+                    Environment.CurrentDirectory = Path.GetDirectoryName(Path.GetFullPath(ConfigurationFileName));
 
                     //load it
                     Configuration = new Configuration(doc);
@@ -843,7 +843,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     // the startup directory, the same base used to load it.
                     Environment.CurrentDirectory = _OriginalWorkingDirectory;
                     Configuration.ConfigDoc.Save(ConfigurationFileName);
-                    Environment.CurrentDirectory = Path.GetFullPath(Path.GetDirectoryName(ConfigurationFileName));
+                    Environment.CurrentDirectory = Path.GetDirectoryName(Path.GetFullPath(ConfigurationFileName));
                     wasSaved = true;
                 }
             }
