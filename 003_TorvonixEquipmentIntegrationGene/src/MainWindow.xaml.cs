@@ -1340,6 +1340,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 
         private void btStopReplay_Click(object sender, RoutedEventArgs e)
         {
+            if (Player != null) Player.Stop();
             //close any floating form
             XmlDocument doc = null;
             if (_Configuration != null)
@@ -1357,6 +1358,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         private void btStartReplay_Click(object sender, RoutedEventArgs e)
         {
             Start();
+            if (Player != null) Player.Start();
         }
 
 
