@@ -20,6 +20,7 @@ namespace Torvonix.Tests
         private readonly SecsDriver equipment;
         private readonly SecsDriver host;
         private readonly List<SecsTransaction> hostPrimaryIn = new List<SecsTransaction>();
+        private readonly List<Exception> errors = new List<Exception>();
 
         public AutoSecsHandlerTests()
         {
@@ -37,6 +38,8 @@ namespace Torvonix.Tests
             handlers.Drivers.Add(commParams[0].Name, equipment);
             handlers.Running = true;
             handlers.ReadFromXml();
+            // As the simulator does: without a subscriber, a failed send shows a message box.
+            handlers.OnException += delegate (Exception ex, bool allowMsgBox) { lock (errors) errors.Add(ex); };
 
             host = TestSupport.NewHsmsDriver(true, port);
             host.PrimaryIn += delegate (SecsTransaction trans)
@@ -89,6 +92,7 @@ namespace Torvonix.Tests
             Assert.Equal(new uint[] { 7, 7 }, hostPrimaryIn.Take(2).Select(t => t.Primary.Item[0].U4[0]));
             Assert.Equal(new[] { "ModelName", "Version", "SECOND" }, new[] { hostPrimaryIn[0].Primary.Item[1].ASCII, hostPrimaryIn[1].Primary.Item[1].ASCII, hostPrimaryIn[2].Primary.Item[0].ASCII });
             Assert.Equal(new[] { true, true, true }, hostPrimaryIn.Select(t => t.NeedReply));
+            Assert.Empty(errors);
         }
 
         [Fact]
