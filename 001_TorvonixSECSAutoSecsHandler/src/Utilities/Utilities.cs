@@ -113,16 +113,7 @@ namespace Torvonix.Utilities
             {
                 return;
             }
-            XmlNode copy = doc.ImportNode(parameters.Node, true);
-            XmlNode old = doc.DocumentElement[copy.Name];
-            if (old != null)
-            {
-                doc.DocumentElement.ReplaceChild(copy, old);
-            }
-            else
-            {
-                doc.DocumentElement.AppendChild(copy);
-            }
+            SetRootChild(doc, doc.ImportNode(parameters.Node, true));
         }
 
         /// <summary>
@@ -132,15 +123,22 @@ namespace Torvonix.Utilities
         public static void AddDynamicStringNode(this XmlNode node, string name, string value)
         {
             XmlDocument doc = node.GetOwnerDocument();
-            XmlNode newNode = new DynamicStringXmlElement(value, name, doc);
-            XmlNode old = doc.DocumentElement[name];
+            SetRootChild(doc, new DynamicStringXmlElement(value, name, doc));
+        }
+
+        /// <summary>
+        /// Puts the child under the document's root element in place of the one with its name.
+        /// </summary>
+        private static void SetRootChild(XmlDocument doc, XmlNode child)
+        {
+            XmlNode old = doc.DocumentElement[child.Name];
             if (old != null)
             {
-                doc.DocumentElement.ReplaceChild(newNode, old);
+                doc.DocumentElement.ReplaceChild(child, old);
             }
             else
             {
-                doc.DocumentElement.AppendChild(newNode);
+                doc.DocumentElement.AppendChild(child);
             }
         }
 
