@@ -176,6 +176,23 @@ namespace Torvonix.Tests
         }
 
         [Fact]
+        public void StartupUriNamesACompiledPage()
+        {
+            XmlDocument app = new XmlDocument();
+            app.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "003_TorvonixEquipmentIntegrationGene", "src", "App.xaml"));
+            string startupUri = app.DocumentElement.GetAttribute("StartupUri");
+            System.Reflection.Assembly simulator = typeof(Configuration).Assembly;
+            using (Stream stream = simulator.GetManifestResourceStream(simulator.GetName().Name + ".g.resources"))
+            using (System.Resources.ResourceReader reader = new System.Resources.ResourceReader(stream))
+            {
+                List<string> names = new List<string>();
+                foreach (System.Collections.DictionaryEntry entry in reader)
+                    names.Add((string)entry.Key);
+                Assert.Contains(Path.ChangeExtension(startupUri, ".baml").ToLowerInvariant(), names);
+            }
+        }
+
+        [Fact]
         public void SavedWindowSizeLoadsAgain()
         {
             string file = Path.GetTempFileName();
