@@ -67,6 +67,25 @@ namespace Torvonix.Tests
         }
 
         [Fact]
+        public void StopEndsPlayingAndStartPlaysAgain()
+        {
+            using (Player player = new Player(TestSupport.DataPath("Unclosed.log")))
+            {
+                // Stopped while paused: resuming plays nothing.
+                player.Pause();
+                player.Start();
+                Thread.Sleep(100);
+                player.Stop();
+                player.Resume();
+                Thread.Sleep(1000);
+                Assert.All(player.Entries, e => Assert.Equal(MessageStatus.Waiting, e.Status));
+
+                player.Start();
+                TestSupport.WaitFor(() => player.Entries.All(e => e.Status == MessageStatus.Sucess), 3000);
+            }
+        }
+
+        [Fact]
         public void WritesAnEntryAsTextAndJson()
         {
             ReplayEntry reply = new LogParser(TestSupport.DataPath("Sample.log")).Parse()[1];

@@ -104,14 +104,14 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
         }
 
         /// <summary>
-        /// Plays the entries.
+        /// Plays the entries until the worker is cancelled.
         /// </summary>
-        private bool Play()
+        private bool Play(BackgroundWorker worker)
         {
             foreach (ReplayEntry entry in Entries)
             {
-                // Polls every 500 ms until IsPaused is cleared, which blocks the thread running
-                // Play.
+                // Polls every 500 ms until IsPaused is cleared or Stop cancels, which blocks the
+                // thread running Play.
                 if (IsPaused)
                 {
                     do
@@ -120,8 +120,11 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
 
                         System.Threading.Thread.Sleep(500);
 
-                    } while (IsPaused);
+                    } while (IsPaused && !worker.CancellationPending);
                 }
+
+                if (worker.CancellationPending)
+                    return false;
 
                 if (TimeConstrained)
                 {
@@ -169,7 +172,7 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
                 playerWorker = new BackgroundWorker();
                 playerWorker.WorkerSupportsCancellation = true;
                 // Play runs on the worker's thread, so Start returns at once.
-                playerWorker.DoWork += (sender, e) => e.Result = Play();
+                playerWorker.DoWork += (sender, e) => e.Result = Play((BackgroundWorker)sender);
                 playerWorker.RunWorkerAsync();
             }
         }
@@ -184,6 +187,7 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
 
             playerWorker.CancelAsync();
             playerWorker.Dispose();
+            playerWorker = null;
         }
 
         /// <summary>
