@@ -96,6 +96,36 @@ namespace Torvonix.Tests
         }
 
         [Fact]
+        public void AnswersOnceWhenNoHandlerIsEnabled()
+        {
+            foreach (AutoMessageHandler handler in handlers)
+                handler.IsEnabled = false;
+            int replies = 0;
+            List<SecsError> hostErrors = new List<SecsError>();
+            equipment.SecondaryOut += delegate { System.Threading.Interlocked.Increment(ref replies); };
+            host.SecsError += delegate (SecsError error) { lock (hostErrors) hostErrors.Add(error); };
+
+            HostSendAndWait(1, 1);
+            System.Threading.Thread.Sleep(500);
+
+            Assert.Equal(1, replies);
+            Assert.Empty(hostErrors);
+        }
+
+        [Fact]
+        public void DirectiveItemsAfterExpressionItemsKeepTheTemplatesOrder()
+        {
+            handlers.Single(h => h.Name == "AreYouThere").ReplyMessageString =
+                "<L <U4 0> * Return(Sum(3, 4)) <A ''> * GetVarValue(ModelName) <A ''> * $Driver <A 'END'> >";
+
+            SecsTransaction trans = HostSendAndWait(1, 1);
+
+            SecsItem[] items = trans.Secondary.Item.GetChildList();
+            Assert.Equal(7u, items[0].U4[0]);
+            Assert.Equal(new[] { "MODEL-7", "EQ", "END" }, items.Skip(1).Select(i => i.ASCII));
+        }
+
+        [Fact]
         public void PicksAParameterFromTheMessageAndItsConditionSelectsTheHandler()
         {
             SecsTransaction first = HostSendAndWait(1, 3, "LOT-A");
@@ -134,6 +164,20 @@ namespace Torvonix.Tests
             Assert.Equal(3, equipment.DeviceID);
             Assert.Equal(45, equipment.T4);
             Assert.Equal("45", config.SelectSingleNode("//Drivers/Item/T4").InnerText);
+
+            commParams[0].AllowtDuplicatedBlocks = true;
+            XmlDocument saved = new XmlDocument();
+            saved.LoadXml(config.OuterXml);
+            CommunicationParametersCollection loaded = new CommunicationParametersCollection(saved.DocumentElement["CommunicationParams"]);
+            loaded.ReadFromXml();
+            try
+            {
+                Assert.True(loaded[0].Driver.AllowtDuplicatedBlocks);
+            }
+            finally
+            {
+                loaded[0].Driver.Dispose();
+            }
         }
 
         [Fact]

@@ -115,14 +115,14 @@ namespace Torvonix.SECS.AutoSecsHandler
                 inMessage.ChildNodes[0].AppendChild(new DynamicParametersRootXmlElement(EquipmentVariables, "EquipmentVariables", inMessage));
                 List<AutoMessageHandler> matchingHandlers = Items.Where(i => i.IsEnabled).ToList();
                 
-                // A reply is sent at once when no rule is enabled. The loop below then does
-                // nothing, and the final reply attempt runs too.
+                bool replied = false;
+
+                // A reply is sent at once when no rule is enabled, and it counts as the reply.
                 if (matchingHandlers.Count == 0)
                 {
                     trans.Reply();
+                    replied = true;
                 }
-
-                bool replied = false;
 
                 Utilities.Utilities.AddEquipmentParameters(inMessage, GlobalParameters);
 

@@ -161,10 +161,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             }
             set
             {
-                // This attribute name differs from the property name AllowtDuplicatedBlocks.
-                // Create looks values up by property name, so this entry is stored under a
-                // different name from the one it is read back under.
-                SetPropertyValue("AllowDuplicatedBlocks", value);
+                SetPropertyValue("AllowtDuplicatedBlocks", value);
                 _Driver.AllowtDuplicatedBlocks = value;
             }
         }

@@ -471,7 +471,8 @@ namespace Torvonix.SECS.AutoSecsHandler
             // xmlNode. The child list is snapshotted first, because handlers insert and remove
             // children of secsItem while the loop runs. The index i tracks the position in the
             // live parent that corresponds to the current snapshot child. Handlers advance it past
-            // whatever they insert, and it is incremented here only for children left untouched.
+            // whatever they insert, and it is incremented here for children left untouched and
+            // for expression items set in place.
             SecsItem[] childs = secsItem.GetChildList();
             int childsCount = childs.Length;
 
@@ -522,6 +523,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                     else
                     {
                         SetSECsItemValue(child, child.Type.ToString(), result);
+                        i++;
                     }
 
                     handled = true;
