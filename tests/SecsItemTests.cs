@@ -20,6 +20,30 @@ namespace Torvonix.Tests
         }
 
         [Fact]
+        public void LibraryReadBackFromItsBinaryFileFindsItsTransactions()
+        {
+            string file = System.IO.Path.GetTempFileName();
+            try
+            {
+                SecsLibrary library = new SecsLibrary(null);
+                Assert.Equal("", library.ParseXSCFile(TestSupport.DataPath("Test.xsc")));
+                library.GenerateBinaryfile(file);
+
+                SecsLibrary read = new SecsLibrary(null);
+                read.ReadBinaryFile(file);
+                SecsTransaction trans = read.GetTransaction("S1F3");
+                Assert.Equal("S1F4", trans.Secondary.Name);
+                Assert.Equal("LOT-A", trans.Primary.Item[0].ASCII);
+                Assert.Equal("Selected Equipment Status", trans.Description);
+                Assert.NotNull(read.GetTransaction("S10F1"));
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void MalformedXscReportsItsErrorAndKeepsTheRest()
         {
             SecsLibrary library = new SecsLibrary(null);

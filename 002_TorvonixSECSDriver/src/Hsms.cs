@@ -580,6 +580,18 @@ namespace Torvonix.SECS.Driver
             }
             else if (driver.ConnectionMode == SecsDriver.HSMSConnectionMode.PASSIVE)
             {
+                // The link test stops with the link, so that it cannot time out and abort the
+                // next listener. The timer object stays for the next select, which starts it.
+                if (testlinkTestTimer != null)
+                    testlinkTestTimer.resetTimer();
+                lock (syncLinkTestTimer)
+                {
+                    if (this.linkTestTimer != null)
+                    {
+                        this.linkTestTimer.Stop();
+                        this.linkTestTimer = null;
+                    }
+                }
                 this.LogDebug("HSMS stopping Listener Thread. " + DateTime.Now);
                 this.stopListenerThread = true;
                 this.ListenerThreadHandler.Set();
@@ -1684,6 +1696,7 @@ namespace Torvonix.SECS.Driver
             if (!IsConnected)
             {
                 this.LogDebug("HSMS Send: Not Connected!");
+                trans.sendFail();
             }
             else
             {

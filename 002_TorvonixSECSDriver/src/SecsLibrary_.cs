@@ -339,7 +339,7 @@ namespace Torvonix.SECS.Driver
 					messageMap.Add(deserialize.messageList[i].Name,deserialize.messageList[i]);
 				}
 
-				string[] block=deserialize.transactionBlock.Split('\n');
+				string[] block=deserialize.transactionBlock.Split(new string[] {".\n"}, StringSplitOptions.None);
 				for(int i=0;i<block.Length;i++)
 				{
 					parseSecsTransactionBlock(block[i]);

@@ -365,6 +365,9 @@ namespace Torvonix.SECS.Driver
 		internal void TimeOut()
 		{
 			logger.Info("Timeout:"+BitConverter.ToString(systemByte)+","+this.activeMessage);
+			// A primary that wants no reply has nothing to time out.
+			if (this.active == ActiveType.PrimaryOut && !this.needReply)
+				return;
 			if (timer != null)
 				this.timer.resetTimer();
 			this.state = TransactionState.Time_Out;
@@ -460,6 +463,8 @@ namespace Torvonix.SECS.Driver
 		internal void sendFail()
 		{
 			this.state=TransactionState.Fail;
+			if (isSendAndWait)
+				SendAndWaitAchieve();
 		}
 
 		#region send and wait logic

@@ -452,7 +452,9 @@ namespace Torvonix.SECS.Driver
 
                         secsWarningThread = new Thread(new ThreadStart(processSecsWarning));
                         secsErrorThread = new Thread(new ThreadStart(processSecsError));
-                        monitorThread = new Thread(new ThreadStart(processMonitor));
+                        // A monitor thread that MonitorEnabled started stays the only one.
+                        if (monitorThread == null || !monitorThread.IsAlive)
+                            monitorThread = new Thread(new ThreadStart(processMonitor));
 
                         primaryInThread.IsBackground = true;
                         primaryOutThread.IsBackground = true;
@@ -482,8 +484,11 @@ namespace Torvonix.SECS.Driver
                         connectThread.Start();
                         notifyDisconnect.Reset();
                         disconnectThread.Start();
-                        notifyMonitorDataInOut.Reset();
-                        monitorThread.Start();
+                        if (!monitorThread.IsAlive)
+                        {
+                            notifyMonitorDataInOut.Reset();
+                            monitorThread.Start();
+                        }
 
                         _ThreadsStarted = true;
                     }
