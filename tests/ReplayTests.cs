@@ -38,7 +38,8 @@ namespace Torvonix.Tests
         {
             IList<ReplayEntry> entries = new LogParser(TestSupport.DataPath("Unclosed.log")).Parse();
 
-            // The first body is closed by the next header, the second by the end of the file.
+            // The log starts mid-message: its lone ">" closes no entry. The first body is closed by
+            // the next header, the second by the end of the file.
             Assert.Equal(new[] { "S2F41 W", "S2F42" }, entries.Select(e => e.Name));
             Assert.Equal(string.Join(Environment.NewLine, "<L [2]", "  <A 'START'>", "  <L [0]>"), entries[0].Content);
             Assert.Equal(string.Join(Environment.NewLine, "<L [2]", "  <B 0x00>", "  <L [0]>"), entries[1].Content);

@@ -111,9 +111,8 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
 
                 while ((line = reader.ReadLine()) != null)
                 {
-                    // A lone ">" ends the body. Until a header has been seen, contentBuilder and
-                    // entry are null, so a ">" before the first header throws.
-                    if (line == ">")
+                    // A lone ">" ends the body of an open entry; one while no entry is open is skipped.
+                    if (line == ">" && buildMessage)
                     {
                         contentBuilder.AppendFormat("{0}{1}", Environment.NewLine, line);
 

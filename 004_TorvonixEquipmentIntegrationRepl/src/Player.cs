@@ -143,7 +143,7 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
                 else
                 {
                     //NEXT MESSAGE
-                    ReplayEntry waitingMessage = Entries.FirstOrDefault(m => m.Status == MessageStatus.WaitingReply);
+                    ReplayEntry waitingMessage = Entries.FirstOrDefault(m => m.Status == MessageStatus.WaitingReply && m.Id == entry.Id);
 
                     if (waitingMessage != null)
                         waitingMessage.Status = MessageStatus.ReceivedReply;
