@@ -104,7 +104,15 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 
         public bool IsConfigStarted
         {
-            get { return (bool)GetValue(IsConfigStartedProperty); }
+            get
+            {
+                // Passes of ConnectDisConnect queued on the pool read it too, through the UI thread.
+                if (Dispatcher.Thread != System.Threading.Thread.CurrentThread)
+                {
+                    return (bool)Dispatcher.Invoke((Func<object>)(() => GetValue(IsConfigStartedProperty)));
+                }
+                return (bool)GetValue(IsConfigStartedProperty);
+            }
             set
             {
                 // Driver and handler callbacks arrive on worker threads, so writes are marshalled
@@ -580,6 +588,11 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         }
         private void ConnectDisConnect(object context)
         {
+            // A pass queued on the pool before Stop (the retry after a failed open, or the close
+            // after an open that did not reach PortOpen) does nothing once the configuration is
+            // stopped, so it neither reads the released configuration nor opens an unstarted one.
+            if (!IsConfigStarted)
+                return;
             if (context.ToString() == "Open Port")
             {
                 bool isPortOpen = false;
@@ -944,7 +957,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                                 // child element.
                                 EquipmentState = (changingItem.CurrentValue as XmlNode)["Item"].InnerText;
                             }
-                            else if (changingItem != null)
+                            else if (changingItem.CurrentValue != null)
                             {
                                 EquipmentState = changingItem.CurrentValue.ToString();
                             }
@@ -1215,15 +1228,15 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 
         private void btPortState_Click(object sender, RoutedEventArgs e)
         {
-            // This runs on the UI thread, so an Open Port here blocks the window while drivers
-            // connect, including any 5-second retry wait.
+            // Open Port goes to the pool through OpenPort, so drivers that connect slowly or the
+            // 5-second retry wait do not block the window.
             if (IsPortOpen)
             {
                 this.ConnectDisConnect("Close Port");
             }
             else
             {
-                this.ConnectDisConnect("Open Port");
+                this.OpenPort();
             }
             tabControl.Focus();
         }
@@ -1233,7 +1246,11 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             if (Configuration != null && !string.IsNullOrEmpty(ConfigurationFileName) && Configuration.ConfigDoc != null)
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(ConfigurationFileName);
+                // A relative name is read against the startup directory, where Save writes it; a
+                // file not saved yet stays an empty document, so it counts as unsaved changes.
+                string savedFileName = Path.Combine(_OriginalWorkingDirectory, ConfigurationFileName);
+                if (File.Exists(savedFileName))
+                    doc.Load(savedFileName);
                 // Both sides lose their WindowSize element before comparing, because Save writes
                 // the current window geometry into it; a window that was only moved or resized is
                 // not counted as an unsaved change.
