@@ -401,9 +401,22 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 		/// <param name="e">The <see cref="System.IO.ErrorEventArgs"/> instance containing the event data.</param>
 		void _Watcher_Error(object sender, ErrorEventArgs e)
         {
-            // A watcher error writes the error message into the shared file, which other instances
-            // then read as the new value.
-            WriteVariableToFile(e.GetException().Message);
+            // A watcher error, e.g. a buffer overflow, may have lost changes, so the file is read
+            // again on the UI thread, as a change is; the error itself is not a shared value.
+            try
+            {
+                Dispatcher.Invoke(new Action(delegate()
+                {
+                    try
+                    {
+                        LoadVariableFromFile();
+                    }
+                    catch
+                    { }
+                }));
+            }
+            catch
+            { }
             _Watcher.EnableRaisingEvents = true;
         }
 
@@ -448,6 +461,11 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         {
             try
             {
+                if (_Watcher != null)
+                {
+                    _Watcher.Dispose();
+                    _Watcher = null;
+                }
                 DataContext = null;
                 LayoutRoot.DataContext = null;
             }
