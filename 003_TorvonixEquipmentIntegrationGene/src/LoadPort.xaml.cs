@@ -298,7 +298,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         public static DependencyProperty CarrierPlacedCommandProperty = DependencyProperty.Register(
             "CarrierPlacedCommand",
             typeof(string),
-            typeof(TriggerHandler),
+            typeof(LoadPort),
             null);
         public string CarrierPlacedCommand
         {
@@ -319,7 +319,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         public static DependencyProperty CarrierPlacedNoIdCommandProperty = DependencyProperty.Register(
             "CarrierPlacedNoIdCommand",
             typeof(string),
-            typeof(TriggerHandler),
+            typeof(LoadPort),
             null);
         public string CarrierPlacedNoIdCommand
         {
@@ -340,7 +340,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         public static DependencyProperty CarrierRemovedCommandProperty = DependencyProperty.Register(
             "CarrierRemovedCommand",
             typeof(string),
-            typeof(TriggerHandler),
+            typeof(LoadPort),
             null);
         public string CarrierRemovedCommand
         {
@@ -651,12 +651,17 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         }
 
         /// <summary>
-        /// Only the data contexts are released here; the watcher is left as it is.
+        /// The watcher of a shared input port is disposed and the data contexts are released.
         /// </summary>
         public void Dispose()
         {
             try
             {
+                if (_Watcher != null)
+                {
+                    _Watcher.Dispose();
+                    _Watcher = null;
+                }
                 this.DataContext = null;
                 LayoutRoot.DataContext = null;
             }
