@@ -167,7 +167,9 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     {
                         return;
                     }
-                    if (newState == State)
+                    // A running changer whose interval has dropped to zero or less goes on below,
+                    // so it is stopped instead of re-arming with that due time after each tick.
+                    if (newState == State && (!State || ValueChangeInterval > 0))
                     {
                         return;
                     }
@@ -184,6 +186,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                         }
                         else
                         {
+                            _Timer.Change(-1, -1);
                             State = false;
                         }
                     }
@@ -279,8 +282,8 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 
         /// <summary>
         /// Changing the interval goes back through UpdateState with the current IsActive. If the
-        /// changer is already running, State already matches and the new interval only takes effect
-        /// at the next re-arm after a tick.
+        /// changer is already running, a positive interval only takes effect at the next re-arm
+        /// after a tick, and an interval of zero or less stops it.
         /// </summary>
         public static DependencyProperty ValueChangeIntervalProperty = DependencyProperty.Register(
             "ValueChangeInterval",
@@ -478,9 +481,15 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     else
                     {
                         // An unknown variable name stops the changer for good, until IsActive is
-                        // toggled again.
+                        // toggled again or the name or data context is set again.
                         UpdateState(false);
                     }
+                }
+                else
+                {
+                    // No context or name yet: the changer stops here and SetVarValueBinding starts
+                    // it again once both are there.
+                    UpdateState(false);
                 }
             }
             catch
@@ -521,6 +530,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     Source = Context
                 });
                 txtNameSeparator.Text = ":";
+                UpdateState(IsActive);
             }
             else
             {
@@ -534,8 +544,8 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
         #region IDisposable Members
 
         /// <summary>
-        /// The timer is stopped and dropped under the same lock that ticks use when re-arming, so
-        /// no tick can start it again afterwards.
+        /// The timer is stopped, disposed and dropped under the same lock that ticks use when
+        /// re-arming, so no tick can start it again afterwards.
         /// </summary>
         public void Dispose()
         {
@@ -546,6 +556,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     if (_Timer != null)
                     {
                         _Timer.Change(-1, -1);
+                        _Timer.Dispose();
                     }
                     _Timer = null;
 
