@@ -35,13 +35,14 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             }
             set
             {
-                // IsEmpty derives from DisplayValue, so both are raised here. Borders and BinColor
-                // are not.
+                // IsEmpty and BinColor derive from DisplayValue, so they are raised here too.
+                // Borders is not.
                 if (_DisplayValue != value) //We dont want to recalculate if it is the same
                 {
                     _DisplayValue = value;
                     RaisePropertyChanged("DisplayValue");
                     RaisePropertyChanged("IsEmpty");
+                    RaisePropertyChanged("BinColor");
                 }
             }
         }
