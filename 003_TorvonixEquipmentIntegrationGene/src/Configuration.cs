@@ -94,8 +94,8 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             {
                 if (ConfigDoc == null) return null;
 
-                // Cached after the first read. Later edits to the XML are not seen here, and the
-                // setter writes the XML without updating the cache.
+                // Cached after the first read. Later edits to the XML are not seen here; the setter
+                // writes the XML and the cache together.
                 if (_windowSize != null) return _windowSize;
 
                 XmlNode windowSizenode = WindowSizeNode;
@@ -116,6 +116,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 Utilities.Utilities.GetXmlNodeByName(windowSizenode, "Height").InnerText = value.Height.ToString();
                 Utilities.Utilities.GetXmlNodeByName(windowSizenode, "Top").InnerText = value.Top.ToString();
                 Utilities.Utilities.GetXmlNodeByName(windowSizenode, "Left").InnerText = value.Left.ToString();
+                _windowSize = value;
 
                 RaisePropertyChanged("WindowSize");
             }

@@ -62,9 +62,11 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     ((control as ContentControl).Content as IDisposable).Dispose();
                 }
             }
-            if (control is Panel)
+            // A decorator's child and an items container's elements are walked like a panel's
+            // children, so controls nested in a Border or an items container are disposed too.
+            if (control is Panel || control is Decorator || control is ItemsControl)
             {
-                foreach (UIElement children in (control as Panel).Children)
+                foreach (UIElement children in LogicalTreeHelper.GetChildren(control).OfType<UIElement>())
                 {
                     if (children is FrameworkElement)
                     {

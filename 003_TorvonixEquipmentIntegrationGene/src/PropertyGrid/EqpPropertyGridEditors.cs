@@ -169,8 +169,8 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator.PropertyGrid
         }
 
         /// <summary>
-        /// Reports conversion to EquipmentParameterCollection as supported but ConvertTo has no
-        /// branch for it, so such a request goes to the base converter.
+        /// Reports conversion to EquipmentParameterCollection as supported; ConvertTo gives the
+        /// wrapper's parameter collection.
         /// </summary>
         public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
         {
@@ -188,6 +188,10 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator.PropertyGrid
             if ((destinationType == typeof(string)) && (value is EquipmentParameterCollection))
             {
                 return "(Collection)";
+            }
+            if ((destinationType == typeof(EquipmentParameterCollection)) && (value is EquipmentParametersWrapper))
+            {
+                return (value as EquipmentParametersWrapper).EquipmentParameters;
             }
             return base.ConvertTo(context, culture, value, destinationType);
         }
@@ -314,6 +318,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator.PropertyGrid
             {
                 value = dialog.FileName;
             }
+            dialog.Dispose();
 
             return value;
         }
