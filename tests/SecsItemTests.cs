@@ -20,6 +20,30 @@ namespace Torvonix.Tests
         }
 
         [Fact]
+        public void SmlWithWindowsLineEndsReadsBack()
+        {
+            string sml = "<  L \r\n\t<A 'MDLN'>\r\n\t<  L \r\n\t\t<U4 7>\r\n\t>\r\n>";
+            Assert.Equal(sml, SecsItemHelper.FromSmlToSecsItem(sml).ToSml());
+        }
+
+        [Fact]
+        public void FloatsPrintedAsSmlUnderACommaLocaleReadBack()
+        {
+            byte[] f4 = SecsItemHelper.FromSmlToByte("<F4 1.5>"), f8 = SecsItemHelper.FromSmlToByte("<F8 -2.25 3>");
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(f4, SecsItemHelper.FromSmlToByte(SecsItemHelper.FromByteToSml(f4)));
+                Assert.Equal(f8, SecsItemHelper.FromSmlToByte(SecsItemHelper.FromByteToSml(f8)));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void LibraryReadBackFromItsBinaryFileFindsItsTransactions()
         {
             string file = System.IO.Path.GetTempFileName();

@@ -1390,7 +1390,7 @@ namespace Torvonix.SECS.Driver
 
             while (i < ss.Length)
             {
-                ss[i] = ss[i].TrimStart(" \t\n".ToCharArray());
+                ss[i] = ss[i].TrimStart(" \t\r\n".ToCharArray());
 
                 // After TrimStart, an empty fragment marks a closing bracket: the innermost open
                 // item is popped, and parsing continues in its parent. If this pops the root, Peek
@@ -1406,7 +1406,7 @@ namespace Torvonix.SECS.Driver
                     continue;
                 }
 
-                ss[i] = ss[i].TrimEnd(" \t\n".ToCharArray());
+                ss[i] = ss[i].TrimEnd(" \t\r\n".ToCharArray());
 
                 // Only an uppercase 'L' starts a list. Every other fragment is parsed as a scalar
                 // by processTokenSmlToSecsItem3.
@@ -1447,7 +1447,7 @@ namespace Torvonix.SECS.Driver
 
                     if (i + 1 < ss.Length)
                     {
-                        string str2 = ss[i + 1].Trim(" \t\n".ToCharArray());
+                        string str2 = ss[i + 1].Trim(" \t\r\n".ToCharArray());
                         // A fragment starting with "* " that follows a leaf is that leaf's
                         // comment. It is blanked so the next pass treats it as the close of the
                         // leaf, which takes the place of the whitespace fragment that would
@@ -1996,7 +1996,7 @@ namespace Torvonix.SECS.Driver
                     returnStr = returnStr + "F4 ";
                     for (int i = 0; i < len / 4; i++)
                     {
-                        returnStr = returnStr + readFloat(byteArrayStream) + " ";
+                        returnStr = returnStr + readFloat(byteArrayStream).ToString(CultureInfo.InvariantCulture) + " ";
                     }
                     break;
                 case SecsItem.ItemType.F8:
@@ -2004,7 +2004,7 @@ namespace Torvonix.SECS.Driver
                     returnStr = returnStr + "F8 ";
                     for (int i = 0; i < len / 8; i++)
                     {
-                        returnStr = returnStr + readFloat8(byteArrayStream) + " ";
+                        returnStr = returnStr + readFloat8(byteArrayStream).ToString(CultureInfo.InvariantCulture) + " ";
                     }
                     break;
                 case SecsItem.ItemType.U1:
