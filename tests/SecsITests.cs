@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Torvonix.SECS.Driver;
 using Xunit;
@@ -140,6 +142,116 @@ namespace Torvonix.Tests
             {
                 TestSupport.Close(host, equipment);
                 Stop(socat);
+            }
+        }
+
+        /// <summary>
+        /// The far end of an equipment's SECS-I TCP link, played by the test one block at a time.
+        /// </summary>
+        private sealed class BlockPeer : IDisposable
+        {
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            private Socket socket;
+            public readonly SecsDriver Equipment;
+
+            public BlockPeer(bool interleave, bool duplicates)
+            {
+                listener.Start();
+                Equipment = NewSecsIDriver(false, ((IPEndPoint)listener.LocalEndpoint).Port);
+                Equipment.AllowInterleave = interleave;
+                Equipment.AllowtDuplicatedBlocks = duplicates;
+                Equipment.OpenPort();
+                socket = listener.AcceptSocket();
+                socket.ReceiveTimeout = 10000;
+            }
+
+            public static byte[] Block(int stream, int function, int number, bool last, byte[] data)
+            {
+                SecsHeader header = new SecsHeader();
+                header.setHeader(0, stream, function, number, 0, function % 2 == 1, last, new byte[] { 0, 0, 0, 9 });
+                byte[] block = new byte[10 + data.Length];
+                Buffer.BlockCopy(header.ByteValue, 0, block, 0, 10);
+                Buffer.BlockCopy(data, 0, block, 10, data.Length);
+                return block;
+            }
+
+            private byte Read()
+            {
+                byte[] one = new byte[1];
+                Assert.Equal(1, socket.Receive(one));
+                return one[0];
+            }
+
+            /// <summary>Sends a block after ENQ and EOT; returns the driver's ACK or NAK.</summary>
+            public byte Send(byte[] block)
+            {
+                socket.Send(new byte[] { 0x05 });
+                Assert.Equal(0x04, Read());
+                int sum = 0;
+                foreach (byte b in block)
+                    sum += b;
+                socket.Send(new byte[] { (byte)block.Length });
+                socket.Send(block);
+                socket.Send(new byte[] { (byte)(sum >> 8), (byte)sum });
+                return Read();
+            }
+
+            /// <summary>Takes a block from the driver and acknowledges it; returns it without its checksum.</summary>
+            public byte[] Receive()
+            {
+                Assert.Equal(0x05, Read());
+                socket.Send(new byte[] { 0x04 });
+                byte[] block = new byte[Read() + 2];
+                for (int got = 0; got < block.Length;)
+                    got += socket.Receive(block, got, block.Length - got, SocketFlags.None);
+                socket.Send(new byte[] { 0x06 });
+                Array.Resize(ref block, block.Length - 2);
+                return block;
+            }
+
+            public void Dispose()
+            {
+                TestSupport.Close(Equipment);
+                socket.Close();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ReplyOfExactlyOneFullBlockGoesAsOneLastBlock()
+        {
+            using (BlockPeer peer = new BlockPeer(true, false))
+            {
+                // 2 + (2 + 235) + (2 + 3) = 244 bytes of body, the most one block holds.
+                peer.Equipment.PrimaryIn += delegate (SecsTransaction trans)
+                {
+                    trans.Secondary.Item[0].ASCII = new string('M', 235);
+                    trans.Reply();
+                };
+                Assert.Equal(0x06, peer.Send(BlockPeer.Block(1, 1, 1, true, new byte[0])));
+                byte[] reply = peer.Receive();
+                Assert.Equal(254, reply.Length);
+                // Block 1, with the last-block bit.
+                Assert.Equal(new byte[] { 0x80, 1 }, new byte[] { reply[4], reply[5] });
+            }
+        }
+
+        private static readonly byte[] LotA = { 0x01, 0x01, 0x41, 0x05, 0x4C, 0x4F, 0x54, 0x2D, 0x41 };
+
+        [Fact]
+        public void WithoutInterleaveAResentBlockIsAcknowledgedAndDropped()
+        {
+            using (BlockPeer peer = new BlockPeer(false, true))
+            {
+                string lot = null;
+                peer.Equipment.PrimaryIn += delegate (SecsTransaction trans) { lot = trans.Primary.Item[0].ASCII; };
+                byte[] first = BlockPeer.Block(1, 3, 1, false, new byte[] { 0x01, 0x01, 0x41, 0x05 });
+                Assert.Equal(0x06, peer.Send(first));
+                // The ACK was lost, as the peer sees it.
+                Assert.Equal(0x06, peer.Send(first));
+                Assert.Equal(0x06, peer.Send(BlockPeer.Block(1, 3, 2, true, new byte[] { 0x4C, 0x4F, 0x54, 0x2D, 0x41 })));
+                TestSupport.WaitFor(() => lot != null);
+                Assert.Equal("LOT-A", lot);
             }
         }
 

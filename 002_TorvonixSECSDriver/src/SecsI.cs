@@ -337,6 +337,8 @@ namespace Torvonix.SECS.Driver
                 if (driver.AllowtDuplicatedBlocks)
                 {
                     logger.Debug("MRA: driver setup allow duplicated block, receive ducplicated block");
+                    // The first copy was already taken, so the resent one is acknowledged and dropped.
+                    return true;
                 }
                 else
                 {

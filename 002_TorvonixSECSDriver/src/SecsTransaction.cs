@@ -413,7 +413,7 @@ namespace Torvonix.SECS.Driver
 				}
 				else 
 				{
-					blockSeq=bodyArray.Length/244;
+					blockSeq=(bodyArray.Length-1)/244;
 				}
 				int count=0;
 				for(int i=0;i<blockSeq+1;i++)
@@ -422,7 +422,7 @@ namespace Torvonix.SECS.Driver
 					if(i==blockSeq)
 					{
 						header.IsLastBlock=true;
-						writeLen=bodyArray.Length%244;
+						writeLen=bodyArray.Length-count;
 					}
 					int checksum=0;
 					logger.Debug("writeCount:"+count +",writeLen:"+writeLen);
