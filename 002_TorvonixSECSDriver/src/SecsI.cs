@@ -699,8 +699,8 @@ namespace Torvonix.SECS.Driver
                                 else
                                 {
                                     request.State = SecsTransaction.TransactionState.Sending;
+                                    request.currentBlockNum++;
                                 }
-                                request.currentBlockNum++;
                                 return;
                             }
                             else
