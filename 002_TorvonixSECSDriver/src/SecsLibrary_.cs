@@ -230,11 +230,6 @@ namespace Torvonix.SECS.Driver
 				secsMessage.NeedReply=needReply;
 				secsMessage.Description=descStr;
 
-				lock(this.messageMap)
-				{
-					this.messageMap.Add(secsMessage.Name,secsMessage);
-				}
-
 				if(!string.IsNullOrEmpty(valueStr2))
 				{
 					SecsItem valueItem=SecsItemHelper.FromSmlToSecsItem(valueStr2);
@@ -243,6 +238,11 @@ namespace Torvonix.SECS.Driver
 				else
 				{
 					secsMessage.Item=new SecsItem();
+				}
+
+				lock(this.messageMap)
+				{
+					this.messageMap.Add(secsMessage.Name,secsMessage);
 				}
 			}
 			catch(Exception e)
