@@ -105,6 +105,9 @@ namespace Torvonix.SECS.Driver
                     try
                     {
                         logger.Debug("reconnect start !");
+                        // The socket of a failed attempt or of a broken link is closed before the next one.
+                        if (socket != null)
+                            socket.Close();
                         socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
                         // IPAddress.Parse needs a literal address, not a host name; a bad value
                         // throws every pass, so the loop keeps retrying.
