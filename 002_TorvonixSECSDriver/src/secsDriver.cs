@@ -426,8 +426,9 @@ namespace Torvonix.SECS.Driver
 
 
                 // Worker threads start before the port opens, so events raised while opening
-                // already have a consumer. The workers clear their queues when they start, so
-                // anything queued before this point is dropped.
+                // already have a consumer. The workers clear their queues when they start (the
+                // connect queue is cleared just before its worker starts, so a connect raised
+                // while opening is kept), so anything queued before this point is dropped.
                 lock (syncThreads)
                 {
                     if (!_ThreadsStarted)
@@ -481,6 +482,10 @@ namespace Torvonix.SECS.Driver
                         notifySecsWarning.Reset();
                         secsWarningThread.Start();
                         notifyConnect.Reset();
+                        lock (queueConnect)
+                        {
+                            queueConnect.Clear();
+                        }
                         connectThread.Start();
                         notifyDisconnect.Reset();
                         disconnectThread.Start();
@@ -661,14 +666,13 @@ namespace Torvonix.SECS.Driver
         }
 
         /// <summary>
-        /// Increments without a lock, so concurrent callers can get the same value. The 4 bytes
+        /// Increments atomically, so concurrent callers each get their own value. The 4 bytes
         /// come in machine byte order (little-endian on x86): 1 becomes 01-00-00-00. After
         /// int.MaxValue the counter wraps to negative values, because overflow is unchecked.
         /// </summary>
         public byte[] getNextSystemByte()
         {
-            systemByte++;
-            return BitConverter.GetBytes(systemByte);            
+            return BitConverter.GetBytes(Interlocked.Increment(ref systemByte));            
         }
 
         internal void Send(SecsTransaction trans)
@@ -833,10 +837,6 @@ namespace Torvonix.SECS.Driver
 
         private void processConnect()
         {
-            lock (queueConnect)
-            {
-                queueConnect.Clear();
-            }
             while (!stopConnectionThread)
             {
                 try
