@@ -1,3 +1,6 @@
+using System;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Torvonix.SECS.Driver;
 using Xunit;
 
@@ -51,6 +54,65 @@ namespace Torvonix.Tests
             Assert.StartsWith("Transaction Name:S1F3:", error);
             Assert.Null(library.GetTransaction("S1F3"));
             Assert.NotNull(library.GetTransaction("S1F13"));
+        }
+
+        [Fact]
+        public void SmlSiblingsWrittenWithoutSpaceStaySiblings()
+        {
+            SecsItem list = SecsItemHelper.FromSmlToSecsItem("<L <L <A 'x'><A 'y'>><U1 3>>");
+            Assert.Equal("<  L \r\n\t<  L \r\n\t\t<A 'x'>\r\n\t\t<A 'y'>\r\n\t>\r\n\t<U1 3>\r\n>", list.ToSml());
+        }
+
+        [Fact]
+        public void LibraryReadFromItsBinaryFileSavesItsTransactionsAgain()
+        {
+            string file = System.IO.Path.GetTempFileName();
+            try
+            {
+                SecsLibrary library = new SecsLibrary(null);
+                Assert.Equal("", library.ParseXSCFile(TestSupport.DataPath("Test.xsc")));
+                library.GenerateBinaryfile(file);
+                SecsLibrary read = new SecsLibrary(null);
+                read.ReadBinaryFile(file);
+                read.GenerateBinaryfile(file);
+
+                SecsLibrary again = new SecsLibrary(null);
+                again.ReadBinaryFile(file);
+                Assert.Equal("S1F4", again.GetTransaction("S1F3").Secondary.Name);
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
+
+        [Serializable]
+        public class NotALibrary
+        {
+            public static bool Built;
+
+            [OnDeserialized]
+            private void Deserialized(StreamingContext context)
+            {
+                Built = true;
+            }
+        }
+
+        [Fact]
+        public void BinaryFileHoldingAnotherTypeBuildsNothing()
+        {
+            string file = System.IO.Path.GetTempFileName();
+            try
+            {
+                using (System.IO.FileStream stream = System.IO.File.Create(file))
+                    new BinaryFormatter().Serialize(stream, new NotALibrary());
+                new SecsLibrary(null).ReadBinaryFile(file);
+                Assert.False(NotALibrary.Built);
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
         }
     }
 }

@@ -95,10 +95,10 @@ namespace Torvonix.SECS.Driver
 
             // Splitting on '<' and '>' leaves one fragment per item and drops the brackets. A
             // fragment that holds only whitespace, such as the " " in "> >", later becomes empty
-            // after trimming and tells the parser to close the current item. Because
-            // RemoveEmptyEntries is set, brackets with nothing between them ("><" or ">>") produce
-            // no fragment at all.
-            string[] sitems = s.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
+            // after trimming and tells the parser to close the current item. A '>' directly
+            // followed by a bracket ("><" or ">>") first gets a space after it, so that it too
+            // closes its item; RemoveEmptyEntries then drops only the empty ends.
+            string[] sitems = Regex.Replace(s, ">(?=[<>])", "> ").Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
             List<string> sItemsProcessed = new List<string>();
 
             foreach (string split in sitems)
@@ -292,8 +292,7 @@ namespace Torvonix.SECS.Driver
 
                 case SecsItem.ItemType.List:
 
-                    // An empty list still gets one null child added. Code that walks GetChildList
-                    // must be able to handle a null entry.
+                    // An empty list gets no child: Add(null) only makes the item a list.
                     if (len == 0)
                     {
                         sitem.Add(null);

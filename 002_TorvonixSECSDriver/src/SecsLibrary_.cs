@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Collections.Generic;
 using System.Linq;
@@ -328,11 +329,13 @@ namespace Torvonix.SECS.Driver
 				ms.Write(br.ReadBytes(count),0,count);
 
 				BinaryFormatter formatter=new BinaryFormatter();
+				formatter.Binder=new SerializeLibraryBinder();
 				ms.Position=0;
 				SerializeLibrary deserialize=(SerializeLibrary)formatter.Deserialize(ms);
 
 				transactionMap.Clear();
 				messageMap.Clear();
+				transblock=deserialize.transactionBlock;
 				
 				for(int i=0;i<deserialize.messageList.Length;i++)
 				{
@@ -474,6 +477,25 @@ namespace Torvonix.SECS.Driver
 	{
 		internal string transactionBlock="";
 		internal SecsMessage[] messageList=new SecsMessage[0];
+	}
+
+	/// <summary>
+	/// Lets ReadBinaryFile build only the types that GenerateBinaryfile writes.
+	/// </summary>
+	internal class SerializeLibraryBinder : SerializationBinder
+	{
+		private static readonly Type[] allowed={typeof(SerializeLibrary),typeof(SecsMessage),typeof(SecsMessage[]),
+			typeof(SecsItem),typeof(SecsItem[]),typeof(SecsItem.ItemType),typeof(List<SecsItem>)};
+
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			foreach(Type type in allowed)
+			{
+				if(type.FullName==typeName)
+					return type;
+			}
+			throw new SerializationException("Type not allowed in a library file: "+typeName);
+		}
 	}
 
 	/// <summary>
