@@ -170,5 +170,33 @@ namespace Torvonix.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void TcpSenderAsksForTheLineAgainWhenUnanswered()
+        {
+            System.Net.Sockets.TcpListener peer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            peer.Start();
+            SecsDriver host = NewSecsIDriver(true, ((System.Net.IPEndPoint)peer.LocalEndpoint).Port);
+            host.T2 = 1;
+            try
+            {
+                host.OpenPort();
+                using (System.Net.Sockets.TcpClient client = peer.AcceptTcpClient())
+                {
+                    client.ReceiveTimeout = 5000;
+                    System.Net.Sockets.NetworkStream stream = client.GetStream();
+                    TestSupport.WaitFor(() => host.IsConnected);
+                    host.NewTransaction(1, 1).Send();
+                    Assert.Equal(0x05, stream.ReadByte());
+                    // No EOT: the host asks again.
+                    Assert.Equal(0x05, stream.ReadByte());
+                }
+            }
+            finally
+            {
+                TestSupport.Close(host);
+                peer.Stop();
+            }
+        }
     }
 }

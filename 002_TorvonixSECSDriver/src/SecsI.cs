@@ -597,8 +597,6 @@ namespace Torvonix.SECS.Driver
         {
             try
             {
-                carrier.Send(ENQ);
-                driver.addDataMonitorIn(false, 0x01, new byte[] { ENQ });
                 int tryTime = 0;
                 bool success = false;
                 byte[] receiveByte = new byte[1];
@@ -608,6 +606,9 @@ namespace Torvonix.SECS.Driver
                 while (tryTime < retry)
                 {
                     tryTime++;
+                    // Each try, also after a T2 timeout or a block without ACK, asks for the line.
+                    carrier.Send(ENQ);
+                    driver.addDataMonitorIn(false, 0x01, new byte[] { ENQ });
                     success = readByteWithTimeOut(receiveByte, driver.T2, 100);
                     // Contention: the host gives way and receives, while the equipment keeps
                     // waiting for EOT.

@@ -162,24 +162,27 @@ namespace Torvonix.SECS.Driver
 
         internal SecsTransaction getRequest()
         {
-            if (this.transactionList.Count > 0)
+            lock (transactionList)
             {
-                foreach (SecsTransaction t in transactionList)
+                if (this.transactionList.Count > 0)
                 {
-                    if (t.Active == SecsTransaction.ActiveType.SecondaryOut || t.Active == SecsTransaction.ActiveType.PrimaryOut)
+                    foreach (SecsTransaction t in transactionList)
                     {
-                        if (t.State == SecsTransaction.TransactionState.Wait_For_Send ||
-                            t.State == SecsTransaction.TransactionState.Sending)
+                        if (t.Active == SecsTransaction.ActiveType.SecondaryOut || t.Active == SecsTransaction.ActiveType.PrimaryOut)
                         {
-                            return t;
+                            if (t.State == SecsTransaction.TransactionState.Wait_For_Send ||
+                                t.State == SecsTransaction.TransactionState.Sending)
+                            {
+                                return t;
+                            }
                         }
                     }
+                    return null;
                 }
-                return null;
-            }
-            else
-            {
-                return null;
+                else
+                {
+                    return null;
+                }
             }
         }
 
