@@ -128,5 +128,51 @@ namespace Torvonix.Tests
                 TestSupport.Close(host, equipment);
             }
         }
+
+        [Fact]
+        public void ActiveHostWithoutDisconnectSubscriberClosesWhenTheLinkDrops()
+        {
+            int port = TestSupport.FreePort();
+            SecsDriver equipment = TestSupport.NewHsmsDriver(false, port);
+            SecsDriver host = TestSupport.NewHsmsDriver(true, port);
+            try
+            {
+                TestSupport.Connect(equipment, host);
+                equipment.ClosePort();
+                TestSupport.WaitFor(() => host.PortState == SecsPortState.PortClose);
+            }
+            finally
+            {
+                TestSupport.Close(host, equipment);
+            }
+        }
+
+        [Fact]
+        public void TransactionSentAgainAfterItsReplyTimesOut()
+        {
+            int port = TestSupport.FreePort();
+            SecsDriver equipment = TestSupport.NewHsmsDriver(false, port);
+            SecsDriver host = TestSupport.NewHsmsDriver(true, port);
+            host.T3 = 1;
+            int asked = 0;
+            equipment.PrimaryIn += delegate (SecsTransaction trans)
+            {
+                if (Interlocked.Increment(ref asked) == 1)
+                    trans.Reply();
+            };
+            try
+            {
+                TestSupport.Connect(equipment, host);
+                SecsTransaction trans = host.NewTransaction(1, 1);
+                trans.SendAndWait();
+                Assert.Equal(SecsTransaction.TransactionState.Completed, trans.State);
+                Assert.True(Task.Run(() => trans.SendAndWait()).Wait(5000), "SendAndWait did not return");
+                Assert.Equal(SecsTransaction.TransactionState.Time_Out, trans.State);
+            }
+            finally
+            {
+                TestSupport.Close(host, equipment);
+            }
+        }
     }
 }

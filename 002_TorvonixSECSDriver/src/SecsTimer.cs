@@ -22,31 +22,47 @@ namespace Torvonix.SECS.Driver
 		private bool hasReply = false;
 		private TimerState state=TimerState.Init;
 		private String name="";
+		/// <summary>
+		/// Counts the starts, so that a run that resetTimer aborted and a later start replaced
+		/// ends at its next wake without touching the new run.
+		/// </summary>
+		private int run = 0;
 
 		internal void startTimer(String name, int time,int resolution)
 		{
-			if(this.state==TimerState.Started)
+			if(this.state==TimerState.Started && !this.abort)
 			{
 				return;
+			}
+			// The aborted run and its reply belong to the run being replaced.
+			if(this.state==TimerState.Started)
+			{
+				this.abort = false;
+				this.hasReply = false;
 			}
 			this.count = 0;
 			this.time = time;
 			this.resolution = resolution;
 			this.name = name;
-			ThreadStart work = new ThreadStart(doTimer);
+			int thisRun = ++this.run;
+			ThreadStart work = delegate { doTimer(thisRun); };
 			this.state=TimerState.Started;
 			Thread t = new Thread(work);  
 			t.IsBackground = true;
 			t.Start();
 		}
 
-		private void doTimer()
+		private void doTimer(int thisRun)
 		{
 			try
 			{
 				while (this.count < this.time)
 				{
 					Thread.Sleep(resolution);
+					if (thisRun != this.run)
+					{
+						return;
+					}
 					count+=resolution;
 					if (this.abort)
 					{

@@ -554,7 +554,7 @@ namespace Torvonix.SECS.Driver
         /// Joins each worker after setting its stop flag and its wait handle. Set first wakes a
         /// thread blocked in WaitOne so that it can see the flag and return. Without the Set, Join
         /// would block forever. Everything runs under syncThreads so it cannot interleave with
-        /// thread start-up in OpenPort.
+        /// thread start-up in OpenPort; only the wait for the disconnect thread lets it go.
         /// </summary>
         private void SetClosePortState(bool fromDisconnect)
         {
@@ -601,13 +601,15 @@ namespace Torvonix.SECS.Driver
                     }
 
                     // When called from processDisconnect, the disconnect thread is the caller, and
-                    // joining it would never return.
+                    // joining it would never return. Otherwise the disconnect thread may be waiting
+                    // for syncThreads to stop the workers itself, so the lock is let go while it ends.
                     if (!fromDisconnect)
                     {
                         if (disconnectThread != null && disconnectThread.IsAlive)
                         {
                             notifyDisconnect.Set();
-                            disconnectThread.Join();
+                            while (disconnectThread.IsAlive)
+                                System.Threading.Monitor.Wait(syncThreads, 20);
                             disconnectThread = null;
                         }
                     }
@@ -901,22 +903,21 @@ namespace Torvonix.SECS.Driver
                         {
                             queueDisconnect.Dequeue();
                         }
+                        // Only a passive HSMS link stays up after a disconnect and waits for
+                        // the peer to reconnect. Every other mode tears down all worker
+                        // threads here, with or without Disconnect subscribers. It passes
+                        // fromDisconnect = true so that SetClosePortState does not Join the
+                        // thread it is running on, which would deadlock.
+                        if (!(ConnectionMode == HSMSConnectionMode.PASSIVE && Protocol == SecsProtocolType.HSMS))
+                        {
+                            // Setting stop ends this loop after the current batch, and the
+                            // WaitOne below is skipped. This thread then exits by itself,
+                            // because SetClosePortState left it running.
+                            stop = true;
+                            SetClosePortState(true);
+                        }
                         if (Disconnect != null)
                         {
-                            // Only a passive HSMS link stays up after a disconnect and waits for
-                            // the peer to reconnect. Every other mode tears down all worker
-                            // threads here. It passes fromDisconnect = true so that
-                            // SetClosePortState does not Join the thread it is running on, which
-                            // would deadlock.
-                            if (!(ConnectionMode == HSMSConnectionMode.PASSIVE && Protocol == SecsProtocolType.HSMS))
-                            {
-                                // Setting stop ends this loop after the current batch, and the
-                                // WaitOne below is skipped. This thread then exits by itself,
-                                // because SetClosePortState left it running.
-                                stop = true;
-                                SetClosePortState(true);
-                            }
-
                             Delegate[] ds = Disconnect.GetInvocationList();
                             for (int i = 0; i < ds.Length; i++)
                             {
