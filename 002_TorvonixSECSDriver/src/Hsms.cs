@@ -699,7 +699,8 @@ namespace Torvonix.SECS.Driver
                         this.linkTestTimer = null;
                     }
                 }
-                // Pending transactions are cleared on every periodic link test.
+                // Finished transactions (completed, failed, timed out) are cleared on every
+                // periodic link test; those still waiting for a reply stay.
                 driver.TransactionManager.clearTransactionList();
 
                 byte[] sysByte = new byte[4];
@@ -1223,8 +1224,8 @@ namespace Torvonix.SECS.Driver
                                         newSecondary1.State = SecsTransaction.TransactionState.Completed;
                                         driver.addSecondaryIn(newSecondary1);
                                         driver.TransactionManager.Remove(newSecondary1);
-                                        // After a matched reply, the whole transaction list is
-                                        // cleared, not only the matched entry.
+                                        // After a matched reply, every finished transaction is
+                                        // cleared too; those still waiting for a reply stay.
                                         driver.TransactionManager.clearTransactionList();
                                         driver.addDataMonitorIn(true, 7, incomingData);
                                     }
