@@ -230,12 +230,18 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
             {
                 CustomXPathNavigator _OtherNav = other as CustomXPathNavigator;
                 // Two navigators both on the document root of the same graph are at the same
-                // position. Otherwise the comparison is passed on to the current wrappers.
+                // position, and the root is never at the position of an element. Otherwise the
+                // comparison is passed on to the current wrappers.
                 if (this.NodeType == XPathNodeType.Root && other.NodeType == XPathNodeType.Root &&
                     this._Root == _OtherNav._Root && this._RootWrapper == _OtherNav._RootWrapper &&
                     _RootName == _OtherNav._RootName)
                 {
                     return true;
+                }
+
+                if (this._IsOnRoot != _OtherNav._IsOnRoot)
+                {
+                    return false;
                 }
 
                 return _Wrapper.IsSamePosition((other as CustomXPathNavigator)._Wrapper);
@@ -250,8 +256,9 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
             {
                 CustomXPathNavigator _OtherNav = (CustomXPathNavigator)nav;
                 // A descendant must lie deeper than this node, and both navigators must come from
-                // the same root object.
-                if (!(this._Wrapper.Depth < _OtherNav._Wrapper.Depth))
+                // the same root object. The document root lies above the top element, although
+                // both use the root wrapper.
+                if (NodeType != XPathNodeType.Root && !(this._Wrapper.Depth < _OtherNav._Wrapper.Depth))
                 {
                     return false;
                 }

@@ -132,8 +132,8 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
         }
 
         /// <summary>
-        /// Parent and index are compared by reference and value, so wrappers cloned from separate
-        /// parent chains can still differ here. The base graph check runs last.
+        /// Parents are compared by position and the index by value, so a wrapper and its clone,
+        /// whose parent chain is cloned too, match. The base graph check runs last.
         /// </summary>
         public override bool IsSamePosition(SecsXPathNavigatorObjectWrapperBase other)
         {
@@ -148,7 +148,7 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
                 {
                     return false;
                 }
-                else if (this.Parent != _OtherNav.Parent)
+                else if (this.Parent != _OtherNav.Parent && (this.Parent == null || !this.Parent.IsSamePosition(_OtherNav.Parent)))
                 {
                     return false;
                 }
@@ -255,10 +255,10 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
                 else if (UnderlyingObject is IConvertible)
                 {
                     // Converts to the current runtime type, for example "12" on an int stays an
-                    // int 12. Text that does not parse lets Convert's exception propagate, and the
-                    // old value is kept. A value that is not IConvertible is left unchanged
-                    // without any error.
-                    UnderlyingObject = Convert.ChangeType(newValue, UnderlyingObject.GetType());
+                    // int 12, and an enum takes a member name. Text that does not parse lets the
+                    // exception propagate, and the old value is kept. A value that is not
+                    // IConvertible is left unchanged without any error.
+                    UnderlyingObject = UnderlyingObject is Enum ? Enum.Parse(UnderlyingObject.GetType(), newValue) : Convert.ChangeType(newValue, UnderlyingObject.GetType());
                 }
 
                 return;

@@ -127,8 +127,8 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
         }
 
         /// <summary>
-        /// Two navigators match only when they agree on node type, parent, index, attribute flag
-        /// and wrapped object, and when the base graph check also passes.
+        /// Two navigators match only when they agree on node type, parent position, index,
+        /// attribute flag and wrapped object, and when the base graph check also passes.
         /// </summary>
         public override bool IsSamePosition(SecsXPathNavigatorObjectWrapperBase other)
         {
@@ -143,7 +143,7 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
                 {
                     return false;
                 }
-                else if (this.Parent != _OtherNav.Parent)
+                else if (this.Parent != _OtherNav.Parent && (this.Parent == null || !this.Parent.IsSamePosition(_OtherNav.Parent)))
                 {
                     return false;
                 }

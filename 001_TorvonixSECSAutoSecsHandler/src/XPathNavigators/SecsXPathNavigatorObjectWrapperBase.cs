@@ -295,8 +295,17 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
             lock (_RegisteredWrappers)
             {
                 // GetTypes throws ReflectionTypeLoadException when an assembly has types that
-                // cannot load, and that exception propagates out of the scan or the load event.
-                foreach (Type t in assy.GetTypes())
+                // cannot load; the types that did load are scanned all the same.
+                Type[] types;
+                try
+                {
+                    types = assy.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    types = e.Types.Where(t => t != null).ToArray();
+                }
+                foreach (Type t in types)
                 {
                     object[] attributes = t.GetCustomAttributes(typeof(XPathWrapperAttribute), true);
                     // Each attribute maps its SourceType to its WrapperType. When two attributes
@@ -464,20 +473,25 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
                 lock (_RegisteredWrappers)
                     SearchAssemblies();
 
-            // we might not have any - two cases, there is a type mapped to that type (or a base type of it), otherwise throw exception
-            if (_RegisteredWrappers.ContainsKey(underlyingObject.GetType()))
-                return (SecsXPathNavigatorObjectWrapperBase)Activator.CreateInstance(_RegisteredWrappers[underlyingObject.GetType()], underlyingObject, nodeName, parent, index);
+            // The lookups take the lock too, since an assembly load on another thread may be
+            // registering wrappers meanwhile.
+            lock (_RegisteredWrappers)
+            {
+                // we might not have any - two cases, there is a type mapped to that type (or a base type of it), otherwise throw exception
+                if (_RegisteredWrappers.ContainsKey(underlyingObject.GetType()))
+                    return (SecsXPathNavigatorObjectWrapperBase)Activator.CreateInstance(_RegisteredWrappers[underlyingObject.GetType()], underlyingObject, nodeName, parent, index);
 
-            // if the underlying type is an enumeration, and there is an entry for enumerations, use that
-            if (underlyingObject.GetType().IsEnum)
-            {
-                if (_RegisteredWrappers.ContainsKey(typeof(Enum)))
-                    return (SecsXPathNavigatorObjectWrapperBase)Activator.CreateInstance(_RegisteredWrappers[typeof(Enum)], underlyingObject, nodeName, parent, index);
-            }
-            if (underlyingObject.GetType().IsArray)
-            {
-                if (_RegisteredWrappers.ContainsKey(typeof(Array)))
-                    return (SecsXPathNavigatorObjectWrapperBase)Activator.CreateInstance(_RegisteredWrappers[typeof(Array)], underlyingObject, nodeName, parent, index);
+                // if the underlying type is an enumeration, and there is an entry for enumerations, use that
+                if (underlyingObject.GetType().IsEnum)
+                {
+                    if (_RegisteredWrappers.ContainsKey(typeof(Enum)))
+                        return (SecsXPathNavigatorObjectWrapperBase)Activator.CreateInstance(_RegisteredWrappers[typeof(Enum)], underlyingObject, nodeName, parent, index);
+                }
+                if (underlyingObject.GetType().IsArray)
+                {
+                    if (_RegisteredWrappers.ContainsKey(typeof(Array)))
+                        return (SecsXPathNavigatorObjectWrapperBase)Activator.CreateInstance(_RegisteredWrappers[typeof(Array)], underlyingObject, nodeName, parent, index);
+                }
             }
             // The exception is thrown when no exact, Enum or Array entry exists. Callers get an
             // ArgumentException instead of a null wrapper.
