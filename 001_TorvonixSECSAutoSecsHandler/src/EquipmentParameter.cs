@@ -38,11 +38,11 @@ namespace Torvonix.SECS.AutoSecsHandler
             get { return GetPropertyValue<String>("Value", ""); }
             set
             {
-                // A non-empty value is parsed as XML inside a fresh Item element. Existing Item
+                // A non-empty value is parsed as XML inside a fresh Item element. Existing
                 // content is cleared first so only one Item remains.
                 if (!String.IsNullOrEmpty(value))
                 {
-                    if (XmlValue["Item"] != null)
+                    if (XmlValue.HasChildNodes)
                     {
                         XmlValue.InnerXml = "";
                     }

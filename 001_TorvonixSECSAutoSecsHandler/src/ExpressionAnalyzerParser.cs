@@ -904,14 +904,14 @@ namespace Torvonix.SECS.AutoSecsHandler
                     object item01 =  Navigator.Evaluate( String.Format(new XPathFormatProvider(), parameters[0], InputNode));
 
                     // Exactly one node yields that node's string value; an empty or multi-node
-                    // result falls through to ToString.
+                    // result gives null.
                     if (item01 is XPathNodeIterator && (item01 as XPathNodeIterator).Count == 1)
                     {
                         (item01 as XPathNodeIterator).MoveNext();
                         XPathNavigator result = ((XPathNodeIterator)item01).Current;
                         return result.Value;
                     }
-                    else if (item01 != null && !String.IsNullOrEmpty(item01.ToString()))
+                    else if (item01 != null && !(item01 is XPathNodeIterator) && !String.IsNullOrEmpty(item01.ToString()))
                     {
                         // Numbers, booleans and strings from XPath come back as their ToString
                         // text.

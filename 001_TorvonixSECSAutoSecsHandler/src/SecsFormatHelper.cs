@@ -863,7 +863,6 @@ namespace Torvonix.SECS.AutoSecsHandler
                     // The value to insert is the literal text after the prefix, not an XPath.
                     newItem.SetValue(item.Type, item.Comment.Substring(type.Length));
                     newItem.Name = "";
-                    index++;
                     parentItem.Insert(index, newItem);
                     index++;
                 }
@@ -930,14 +929,14 @@ namespace Torvonix.SECS.AutoSecsHandler
                         newItem.Name = objNode == null ? "" : objNode.ToString();
                     }
 
-                    index++;
                     parentItem.Insert(index, newItem);
                     index++;
                 }
             }
 
+            // The copy, if any, went in before the template, so removing the template leaves
+            // index on the next item.
             parentItem.Remove(item);
-            index--;
 
             return true;
         }

@@ -460,7 +460,7 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                     // The lines are joined with spaces. An empty XPath falls back to ".", which
                     // selects inputNode alone, so exactly one message is sent.
-                    rexp = RepetitionsXPath.Aggregate((string res, string curr) => res + ' ' + curr);
+                    rexp = string.Join(" ", RepetitionsXPath);
                     if (string.IsNullOrEmpty(rexp))
                     {
                         rexp = ".";

@@ -342,6 +342,15 @@ namespace Torvonix.SECS.AutoSecsHandler
             {
                 Node.ReplaceChild(item.ConfigNode, Node.ChildNodes[index]);
             }
+            else if (item.ConfigNode != null && item.ConfigNode != Node.ChildNodes[index])
+            {
+                // An item already in this list (a reorder) swaps nodes with the replaced one, so
+                // Node keeps one child per slot.
+                XmlNode replaced = Node.ChildNodes[index];
+                XmlNode mark = Node.InsertBefore(Torvonix.Utilities.Utilities.GetOwnerDocument(Node).CreateComment(""), item.ConfigNode);
+                Node.ReplaceChild(item.ConfigNode, replaced);
+                Node.ReplaceChild(replaced, mark);
+            }
 
             base.SetItem(index, item);
 
