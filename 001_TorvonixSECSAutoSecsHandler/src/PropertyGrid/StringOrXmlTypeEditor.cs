@@ -48,11 +48,17 @@ namespace Torvonix.SECS.AutoSecsHandler.PropertyGrid
                 if (!isXml)
                 {
                     XmlDocument xmlDoc = new XmlDocument();
-                    // When the user chose XML, LoadXml throws XmlException on malformed text, and
-                    // the exception escapes EditValue. An empty string also throws.
-                    xmlDoc.LoadXml(text);
-
-                    value = xmlDoc.DocumentElement;
+                    // When the user chose XML, LoadXml throws XmlException on malformed or empty
+                    // text; the text is then kept as the plain string it is.
+                    try
+                    {
+                        xmlDoc.LoadXml(text);
+                        value = xmlDoc.DocumentElement;
+                    }
+                    catch (XmlException)
+                    {
+                        value = text;
+                    }
                 }
                 else
                     value = text;
