@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using System.Xml.XPath;
 using Torvonix.SECS.AutoSecsHandler;
+using Torvonix.SECS.AutoSecsHandler.XPathNavigators;
 using Torvonix.SECS.Driver;
 using Xunit;
 
@@ -123,6 +125,63 @@ namespace Torvonix.Tests
             SecsItem[] items = trans.Secondary.Item.GetChildList();
             Assert.Equal(7u, items[0].U4[0]);
             Assert.Equal(new[] { "MODEL-7", "EQ", "END" }, items.Skip(1).Select(i => i.ASCII));
+
+            // A false $If inserts nothing; "a" is already there, so $IfEmpty inserts nothing either.
+            handlers.Single(h => h.Name == "AreYouThere").ReplyMessageString =
+                "<L <A 'a'> <A ''> * $If:false() <A ''> * $IfEmpty:E <A ''> * $Driver >";
+            Assert.Equal(new[] { "a", "EQ" }, HostSendAndWait(1, 1).Secondary.Item.GetChildList().Select(i => i.ASCII));
+        }
+
+        [Fact]
+        public void FollowUpWithoutRepetitionLinesIsSentOnce()
+        {
+            handlers.Single(h => h.Name == "AreYouThere").SendMessageList[0].RepetitionsXPath.Clear();
+
+            HostSendAndWait(1, 1);
+
+            TestSupport.WaitFor(() => { lock (hostPrimaryIn) return hostPrimaryIn.Count == 2; });
+            Assert.Equal(7u, hostPrimaryIn[0].Primary.Item[0].U4[0]);
+            Assert.Equal("SECOND", hostPrimaryIn[1].Primary.Item[0].ASCII);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void ConfigObjectsKeepTheirXmlInStep()
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<Item><Name>Lot</Name><Index/><Value>OLD</Value></Item>");
+            EquipmentParameter parameter = new EquipmentParameter(doc.DocumentElement);
+            parameter.Value = "NEW";
+            Assert.Equal("NEW", parameter.Value);
+
+            // Swapping two items through the indexer swaps their nodes.
+            SecsMessagePropertiesCollection list = handlers.Single(h => h.Name == "AreYouThere").SendMessageList;
+            SecsMessageProperties first = list[0];
+            list[0] = list[1];
+            list[1] = first;
+            Assert.Equal(new[] { "RunSecond", "Report" }, list.Node.SelectNodes("Item/Name").Cast<XmlNode>().Select(n => n.InnerText));
+        }
+
+        [Fact]
+        public void NavigatorOverATransactionComparesPositionsAndEditsValues()
+        {
+            CustomXPathNavigator root = new CustomXPathNavigator(equipment.NewTransaction(1, 1), "Transaction");
+            XPathNavigator top = root.Clone();
+            top.MoveToFirstChild();
+            Assert.False(root.IsSamePosition(top));
+            Assert.True(root.IsDescendant(top));
+
+            XPathNavigator stream = top.Clone();
+            stream.MoveToFirstChild();
+            Assert.Equal("Stream", stream.Name);
+            Assert.True(stream.IsSamePosition(stream.Clone()));
+            SecsTransactionXPathNavigator child = new SecsTransactionXPathNavigator(equipment.NewTransaction(1, 1), "T", new ScalarXPathNavigator(1, "P", null, 0), 0);
+            Assert.True(child.IsSamePosition(child.Clone()));
+
+            XPathNavigator type = new CustomXPathNavigator(SecsItem.ItemType.Ascii, "Type");
+            type.MoveToFirstChild();
+            type.SetValue("Binary");
+            Assert.Equal("Binary", type.Value);
         }
 
         [Fact]
@@ -151,6 +210,7 @@ namespace Torvonix.Tests
             Assert.Equal("W-9", parser.Process("GetParamValue(Slot, 2)"));
             Assert.Equal("W-9", message.SelectSingleNode("/Message/Parameters/Item[Name='Slot' and Index='2']/Value").InnerText);
             Assert.Null(parser.Process("GetParamValue(Slot, 3)"));
+            Assert.Null(parser.Process("XPath(/Message/None)"));
             Assert.Equal("Unknown(1, 2)", parser.Process("Unknown(1, 2)"));
         }
 

@@ -162,6 +162,24 @@ namespace Torvonix.Tests
             Assert.Equal("<L <A \"X\">>", message.MessageString);
         }
 
+        [Fact]
+        public void StringOrXmlEditorKeepsTextThatIsNoXmlAsText()
+        {
+            EquipmentVariable variable = LoadHandlers().EquipmentVariables[0];
+            object value = null;
+            OnUiThread(() =>
+            {
+                WhenShown<XmlEditorWindow>(editor =>
+                {
+                    ((CheckBox)editor.Controls.Find("cbIsXml", true)[0]).Checked = true;
+                    editor.Controls.Find("xmlLayoutEditor", true)[0].Text = "<a>";
+                    ((Button)editor.Controls.Find("bOK", true)[0]).PerformClick();
+                });
+                value = new StringOrXmlTypeEditor().EditValue(new PropertyContext(variable, "DefaultValue"), null, "old");
+            });
+            Assert.Equal("<a>", value);
+        }
+
         private static AutoMessageHandlerCollection LoadHandlers()
         {
             XmlDocument doc = new XmlDocument();
