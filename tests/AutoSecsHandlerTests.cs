@@ -160,6 +160,9 @@ namespace Torvonix.Tests
             list[0] = list[1];
             list[1] = first;
             Assert.Equal(new[] { "RunSecond", "Report" }, list.Node.SelectNodes("Item/Name").Cast<XmlNode>().Select(n => n.InnerText));
+            HostSendAndWait(1, 1);
+            TestSupport.WaitFor(() => { lock (hostPrimaryIn) return hostPrimaryIn.Count == 3; });
+            Assert.Empty(errors);
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace Torvonix.SECS.AutoSecsHandler
 
         /// <summary>
         /// The replaced item is unlinked only after the base call, and only when the index held a
-        /// valid item.
+        /// valid item that is no longer in the list (a reorder keeps it elsewhere).
         /// </summary>
         protected override void SetItem(int index, SecsMessageProperties item)
         {
@@ -56,7 +56,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                 oldItem = this[index];
             }
             base.SetItem(index, item);
-            if (oldItem != null)
+            if (oldItem != null && !Contains(oldItem))
             {
                 oldItem.EquipmentVariables = null;
                 oldItem.HandlerCollection = null;
