@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using System.Xml;
 using Torvonix.SECS.AutoSecsHandler;
 using Torvonix.SECS.Driver;
@@ -192,6 +195,73 @@ namespace Torvonix.Tests
                 + "<Primary><Item>LOT</Item><Array><Item>1</Item><Item>2</Item></Array><L><Item>True</Item></L></Primary>"
                 + "<Secondary><Item>MDLN</Item><Item>1.0</Item></Secondary></Message>",
                 Torvonix.Utilities.Utilities.GetFormatedXml(xml, false, ""));
+        }
+
+        [Fact]
+        public void StringFormatKeepsEachValueInItsPlaceWhenAnXPathSelectsNothing()
+        {
+            handlers.Single(h => h.Name == "AreYouThere").ReplyMessageString =
+                "<L <A ''> * $StringFormat:\"{0}-{1}\",\"/Message/Missing\",\"/Message/Stream\" >";
+
+            SecsTransaction trans = HostSendAndWait(1, 1);
+
+            Assert.Equal("-1", trans.Secondary.Item[0].ASCII);
+        }
+
+        [Fact]
+        public void AValueThatDoesNotConvertToTheItemsTypeIsReportedNotSentAsZero()
+        {
+            AutoMessageHandler handler = handlers.Single(h => h.Name == "AreYouThere");
+            int replies = 0;
+            equipment.SecondaryOut += delegate { Interlocked.Increment(ref replies); };
+
+            handler.ReplyMessageString = "<L <U4 0> * $XPathFirst:/Message/Driver/@Value >";
+            host.NewTransaction(1, 1).Send();
+            TestSupport.WaitFor(() => { lock (errors) return errors.Count == 1; });
+            handler.ReplyMessageString = "<L <U4 0> * GetVarValue(ModelName) >";
+            host.NewTransaction(1, 1).Send();
+            TestSupport.WaitFor(() => { lock (errors) return errors.Count == 2; });
+
+            Assert.All(errors, e => Assert.IsType<FormatException>(e));
+            Assert.Equal(0, replies);
+        }
+
+        [Fact]
+        public void AnUntypedTemplateTakesTheSelectedNodesTypeAsJis8TextOrAsAList()
+        {
+            const string lot = "\u30ED\u30C3\u30C8";
+            handlers.Single(h => h.Name == "Second").SendMessageList[0].MessageString =
+                "<L <V> * $XPath:/Message/Lot <V> * $XPath:/Message/Slots >";
+            XmlDocument message = new XmlDocument();
+            message.LoadXml("<Message><Lot type='JIS8'>" + lot + "</Lot><Slots type='L'><Slot type='U4'>7</Slot><Slot>W-1</Slot></Slots></Message>");
+
+            handlers.InvokeHandler("Second", message);
+
+            TestSupport.WaitFor(() => { lock (hostPrimaryIn) return hostPrimaryIn.Count == 1; });
+            SecsItem[] items = hostPrimaryIn[0].Primary.Item.GetChildList();
+            Assert.Equal(Encoding.GetEncoding(932).GetBytes(lot), items[0].JIS8);
+            Assert.Equal(7u, items[1][0].U4[0]);
+            Assert.Equal("W-1", items[1][1].ASCII);
+            Assert.Equal(2, items[1].Count);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void FormatHelperWritesFloatsWithAPointWhateverTheCulture()
+        {
+            SecsTransaction trans = equipment.NewTransaction(1, 1);
+            trans.Primary.Item = SecsItemHelper.FromSmlToSecsItem("<L <F4 1.5> <F8 2.5 -0.25> >");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("<Primary><Item>1.5</Item><Array><Item>2.5</Item><Item>-0.25</Item></Array></Primary>",
+                    SecsFormatHelper.MessageToXml(trans)["Message"]["Primary"].OuterXml);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -102,16 +102,15 @@ namespace Torvonix.SECS.AutoSecsHandler
                                 for (int i = 0; i < values.Length; i++)
                                 {
                                     XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    // Values are rendered with the current culture, so 1.5 may
-                                    // appear as "1,5". The reverse conversion in SetValue uses the
-                                    // invariant culture, so such text would not parse back.
-                                    childs.InnerText = values[i].ToString();
+                                    // Values are rendered with the invariant culture, as SetValue
+                                    // reads them back, so 1.5 is "1.5" on every machine.
+                                    childs.InnerText = values[i].ToString(CultureInfo.InvariantCulture);
                                     xmlNodeToSet.AppendChild(childs);
                                 }
                             }
                             else
                             {
-                                xmlNodeToSet.InnerText = values[0].ToString();
+                                xmlNodeToSet.InnerText = values[0].ToString(CultureInfo.InvariantCulture);
                             }
                             break;
                         }
@@ -123,13 +122,13 @@ namespace Torvonix.SECS.AutoSecsHandler
                                 for (int i = 0; i < values.Length; i++)
                                 {
                                     XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
+                                    childs.InnerText = values[i].ToString(CultureInfo.InvariantCulture);
                                     xmlNodeToSet.AppendChild(childs);
                                 }
                             }
                             else
                             {
-                                xmlNodeToSet.InnerText = values[0].ToString();
+                                xmlNodeToSet.InnerText = values[0].ToString(CultureInfo.InvariantCulture);
                             }
                             break;
                         }
@@ -758,10 +757,11 @@ namespace Torvonix.SECS.AutoSecsHandler
                     if (thisType == SecsItem.ItemType.List)
                     {
                         // A list-typed value is filled by adding a child that selects all element
-                        // children. The child is named, not commented, with the directive text.
+                        // children. The child carries the directive in its comment, where the
+                        // recursion below reads it.
                         SecsItem newItemSubItem = new SecsItem();
 
-                        newItemSubItem.Name = "$XPath:./*";
+                        newItemSubItem.Comment = "$XPath:./*";
                         newItem.Add(newItemSubItem);
 
                         if (objNode is XPathNavigator)
@@ -945,9 +945,9 @@ namespace Torvonix.SECS.AutoSecsHandler
         /// <summary>
         /// Handles $StringFormat:"fmt","xpath1","xpath2",... The text between the outer quotes is
         /// split on "," boundaries only. A format or XPath that itself contains "," would be cut
-        /// apart. Each XPath takes the inner text of its first match. Misses are skipped rather
-        /// than left as blanks, so later values shift down one placeholder. For example,
-        /// "{0}-{1}","a","b" with a missing gives "b-" and leaves {1} unfilled.
+        /// apart. Each XPath takes the inner text of its first match, and a miss leaves its
+        /// placeholder blank. For example, "{0}-{1}","a","b" with a missing gives "-" followed by
+        /// the text of b.
         /// </summary>
         private static bool HandleStringFormatParameterXml(SecsDriver theDriver, SecsItem item, ref int index, SecsItem parentItem, XmlNode xmlNode)
         {
@@ -985,10 +985,14 @@ namespace Torvonix.SECS.AutoSecsHandler
                 {
                     values.Add(xmlNoder.InnerText);
                 }
+                else
+                {
+                    values.Add(string.Empty);
+                }
             }
 
-            // More placeholders than found values makes string.Format throw FormatException, which
-            // is not caught here.
+            // More placeholders than XPaths makes string.Format throw FormatException, which is
+            // not caught here.
             string result = string.Format(format, values.ToArray());
 
             SecsItem newItem = item.Duplicate();
@@ -1072,8 +1076,8 @@ namespace Torvonix.SECS.AutoSecsHandler
         #region SetSECsItemValue
 
         /// <summary>
-        /// Any conversion or type-name error is swallowed, which leaves the item unchanged or
-        /// partly set.
+        /// A type-name error is swallowed, which leaves the item unchanged. A value that does not
+        /// convert to the type throws to the caller, as in SetValue.
         /// </summary>
         private static void SetSECsItemValue(SecsItem secsItem2Set, string itemType, string valueToSet)
         {
@@ -1081,7 +1085,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             {
                 secsItem2Set.SetValue(StringToSecsItemType(itemType), valueToSet);
             }
-            catch
+            catch (ArgumentException)
             {
             }
         }
@@ -1138,8 +1142,8 @@ namespace Torvonix.SECS.AutoSecsHandler
         /// Writes a string into the item as the given type. An empty or null string yields a
         /// zero-length array for numeric types. Otherwise the text is converted with the invariant
         /// culture into a one-element array, so "3.5" becomes F4 [3.5] whatever the machine
-        /// culture. Any conversion failure is swallowed, which leaves the item holding the freshly
-        /// allocated zero-valued array.
+        /// culture. A value that does not convert throws to the caller, so that no zero is sent in
+        /// its place. A type that holds no value, such as List, leaves the item unchanged.
         /// </summary>
         public static void SetValue(this SecsItem secsItem2Set, SecsItem.ItemType referenceItemType, string valueToSet)
         {
@@ -1159,7 +1163,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                     }
                 }
             }
-            catch
+            catch (NotSupportedException)
             {
             }
         }
@@ -1185,11 +1189,10 @@ namespace Torvonix.SECS.AutoSecsHandler
                 case SecsItem.ItemType.JIS8:
                     valueType = null;
 
-                    // JIS8 text from XML is encoded as ASCII here, but it is decoded with code
-                    // page 932 when rendered. Characters outside ASCII therefore do not
-                    // round-trip; each becomes '?'.
-                    System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
-                    byte[] byteArrayValue = asciiEncoding.GetBytes(value);
+                    // JIS8 text from XML is encoded with code page 932, the Shift-JIS encoding
+                    // it is decoded with when rendered, so Japanese text round-trips.
+                    Encoding jisEncoding = Encoding.GetEncoding(932);
+                    byte[] byteArrayValue = jisEncoding.GetBytes(value);
 
                     secsItem.JIS8 = byteArrayValue;
                     return secsItem.JIS8;
