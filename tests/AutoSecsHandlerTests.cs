@@ -247,6 +247,21 @@ namespace Torvonix.Tests
         }
 
         [Fact]
+        public void SettingAMessagesTextRefillsItsLinesForTheNextEdit()
+        {
+            AutoMessageHandler handler = handlers.Single(h => h.Name == "AreYouThere");
+            SecsMessageProperties message = handler.SendMessageList[0];
+
+            message.MessageString = "<L\n<A 'NEW'>";
+            message.MessageContent.Add(">");
+            handler.ReplyMessageString = "<L\n>";
+            handler.ReplyMessageContent.Insert(1, "<A 'R'>");
+
+            Assert.Equal("<L\n<A 'NEW'>\n>", message.MessageString);
+            Assert.Equal("<L\n<A 'R'>\n>", handler.ReplyMessageString);
+        }
+
+        [Fact]
         public void FormatHelperWritesFloatsWithAPointWhateverTheCulture()
         {
             SecsTransaction trans = equipment.NewTransaction(1, 1);

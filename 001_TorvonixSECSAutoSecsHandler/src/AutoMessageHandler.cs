@@ -110,6 +110,11 @@ namespace Torvonix.SECS.AutoSecsHandler
             set 
             { 
                 ReplyMessageContentNode.InnerText = value;
+                // The ReplyMessageContent lines are refilled in place from the new text, so that
+                // the next edit of them starts from it; refilling writes the same text back.
+                string[] lines = ReplyMessageContentNode.InnerText.Split('\n');
+                _ReplyMessageContentStrCollection.Clear();
+                _ReplyMessageContentStrCollection.AddRange(lines);
                 RaisePropertyChanged("ReplyMessageString");
                 RaisePropertyChanged("ReplyMessageContent");
             }

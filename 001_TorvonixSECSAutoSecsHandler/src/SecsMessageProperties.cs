@@ -53,9 +53,12 @@ namespace Torvonix.SECS.AutoSecsHandler
             }
             set
             {
-                // Writing the text directly leaves the MessageContent collection as it was until
-                // the config node is set again.
+                // The MessageContent lines are refilled in place from the new text, so that the
+                // next edit of them starts from it; refilling writes the same text back.
                 MessageContentNode.InnerText = value;
+                string[] lines = MessageContentNode.InnerText.Split('\n');
+                _MessageContentStrCollection.Clear();
+                _MessageContentStrCollection.AddRange(lines);
                 RaisePropertyChanged("MessageString");
                 RaisePropertyChanged("MessageContent");
             }
