@@ -76,6 +76,37 @@ namespace Torvonix.Tests
         }
 
         [Fact]
+        public void ADocumentSetAfterAFileIsNotSavedOverThatFile()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "Editor." + Guid.NewGuid().ToString("N") + ".xml");
+            File.Copy(TestSupport.DataPath("Editor.config.xml"), file);
+            try
+            {
+                OnUiThread(() =>
+                {
+                    AutoSecsHandlerPropertiesWindow window = new AutoSecsHandlerPropertiesWindow();
+                    try
+                    {
+                        window.SetConfigFileName(file);
+                        window.Show();
+                        window.SetConfigDocument(new XmlDocument());
+                        Click(window, "btSaveConfig");
+                    }
+                    finally
+                    {
+                        window.AllowSaveFile = false;
+                        window.Close();
+                    }
+                });
+                Assert.Equal(File.ReadAllText(TestSupport.DataPath("Editor.config.xml")), File.ReadAllText(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void ManualSendAsksForTheMissingParameterThenSends()
         {
             int port = TestSupport.FreePort();

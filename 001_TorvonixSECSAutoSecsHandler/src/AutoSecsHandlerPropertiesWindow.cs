@@ -146,6 +146,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         private void HandlerListCleared()
         {
             _ConfigFileName = null;
+            tConfigFileName.Text = "";
             tHandlerDetails.Text = "";
             ConfigDoc = null;
 
@@ -215,8 +216,8 @@ namespace Torvonix.SECS.AutoSecsHandler
         private void bSaveConfig_Click(object sender, EventArgs e)
         {
             // The save goes to the path shown in the text box, which SetConfigFileName keeps equal
-            // to _ConfigFileName.
-            if (ConfigDoc != null) ConfigDoc.Save(tConfigFileName.Text);
+            // to _ConfigFileName. A document set without a file shows no path and is not saved.
+            if (ConfigDoc != null && !string.IsNullOrEmpty(tConfigFileName.Text)) ConfigDoc.Save(tConfigFileName.Text);
         }
 
         private void ObjectPropGrid_PropertyValueChanged(object s, PropertyValueChangedEventArgs e)
