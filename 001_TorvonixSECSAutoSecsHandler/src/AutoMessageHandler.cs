@@ -393,12 +393,15 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters.Count > 0)
                 {
-                    ParametersInputBox ib = new ParametersInputBox();
-                    ib.Parameters = parameters;
-
-                    if (ib.ShowDialog() != DialogResult.OK)
+                    // A form shown modally is not disposed when it closes, so it is disposed here.
+                    using (ParametersInputBox ib = new ParametersInputBox())
                     {
-                        return null;
+                        ib.Parameters = parameters;
+
+                        if (ib.ShowDialog() != DialogResult.OK)
+                        {
+                            return null;
+                        }
                     }
 
                     foreach (String key in parameters.Keys)

@@ -42,6 +42,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         private SecsDrivers _Drivers = null;
         private XmlNode _BaseNode;
         private EquipmentVariableCollection _EquipmentVariables = null;
+        private readonly object _EquipmentVariablesLock = new object();
 
         public AutoMessageHandlerCollection(XmlNode node) : base(Utilities.Utilities.GetXmlNodeByName(node, "Handlers"))
         {
@@ -84,15 +85,20 @@ namespace Torvonix.SECS.AutoSecsHandler
         {
             get
             {
-                if (_EquipmentVariables == null)
+                // Primary messages are handled on pool threads, so the first reads can come
+                // together; the lock lets one of them build and fill the collection.
+                lock (_EquipmentVariablesLock)
                 {
-                    _EquipmentVariables = new EquipmentVariableCollection(Utilities.Utilities.GetXmlNodeByName(_BaseNode, "EquipmentVariables"));
-                    foreach (XmlNode node in _BaseNode["EquipmentVariables"].ChildNodes)
+                    if (_EquipmentVariables == null)
                     {
-                        _EquipmentVariables.Add(new EquipmentVariable(node));
+                        _EquipmentVariables = new EquipmentVariableCollection(Utilities.Utilities.GetXmlNodeByName(_BaseNode, "EquipmentVariables"));
+                        foreach (XmlNode node in _BaseNode["EquipmentVariables"].ChildNodes)
+                        {
+                            _EquipmentVariables.Add(new EquipmentVariable(node));
+                        }
                     }
+                    return _EquipmentVariables;
                 }
-                return _EquipmentVariables;
             }
         }
 
@@ -237,6 +243,11 @@ namespace Torvonix.SECS.AutoSecsHandler
 
         protected override void SetItem(int index, AutoMessageHandler item)
         {
+            // The replaced item is unsubscribed first, so each stored item keeps one subscription.
+            if (this[index] != null)
+            {
+                this[index].OnException -= ExceptionHandler;
+            }
             if (item != null)
             {
                 item.Parent = this;

@@ -368,7 +368,8 @@ namespace Torvonix.SECS.AutoSecsHandler
         /// </summary>
         protected override void ConfigNodeChanged(XmlNode oldNode)
         {
-            // The previous _Driver is replaced here without being disposed.
+            // The previous _Driver is disposed before Create replaces it.
+            if (_Driver != null) _Driver.Dispose();
             Create();
             base.ConfigNodeChanged(oldNode);
         }

@@ -367,7 +367,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             // drName stays empty and nothing is sent.
             if (string.IsNullOrEmpty(drName))
             {
-                if (HandlerCollection.Drivers.Count == 1)
+                if (HandlerCollection != null && HandlerCollection.Drivers.Count == 1)
                 {
                     drName = HandlerCollection.Drivers.Names.ElementAt(0);
                 }

@@ -87,9 +87,12 @@ namespace Torvonix.SECS.AutoSecsHandler.PropertyGrid
                 Torvonix.SECS.AutoSecsHandler.Properties.Settings.Default.XmlEditor_Size = new Size(form.Width, form.Height);
                 Torvonix.SECS.AutoSecsHandler.Properties.Settings.Default.XmlEditor_Location = new Point(form.Left, form.Top);
                 Torvonix.SECS.AutoSecsHandler.Properties.Settings.Default.Save(); 
+                // A form shown modally is not disposed when it closes.
+                form.Dispose();
                 return DialogResult.OK;
             }
 
+            form.Dispose();
             return DialogResult.Cancel;
         }
 
