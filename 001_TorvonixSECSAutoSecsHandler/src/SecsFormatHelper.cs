@@ -792,7 +792,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                         {
                             if (string.IsNullOrEmpty(attribute))
                             {
-                                newItem.SetValue(thisType, objNode.ToString());
+                                // A number is written with the invariant culture that SetValue
+                                // reads it with.
+                                newItem.SetValue(thisType, Convert.ToString(objNode, CultureInfo.InvariantCulture));
                             }
                             else
                             {
