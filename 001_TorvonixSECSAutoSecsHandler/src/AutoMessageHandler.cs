@@ -110,6 +110,11 @@ namespace Torvonix.SECS.AutoSecsHandler
             set 
             { 
                 ReplyMessageContentNode.InnerText = value;
+                // The ReplyMessageContent lines are refilled in place from the new text, so that
+                // the next edit of them starts from it; refilling writes the same text back.
+                string[] lines = ReplyMessageContentNode.InnerText.Split('\n');
+                _ReplyMessageContentStrCollection.Clear();
+                _ReplyMessageContentStrCollection.AddRange(lines);
                 RaisePropertyChanged("ReplyMessageString");
                 RaisePropertyChanged("ReplyMessageContent");
             }
@@ -388,12 +393,15 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters.Count > 0)
                 {
-                    ParametersInputBox ib = new ParametersInputBox();
-                    ib.Parameters = parameters;
-
-                    if (ib.ShowDialog() != DialogResult.OK)
+                    // A form shown modally is not disposed when it closes, so it is disposed here.
+                    using (ParametersInputBox ib = new ParametersInputBox())
                     {
-                        return null;
+                        ib.Parameters = parameters;
+
+                        if (ib.ShowDialog() != DialogResult.OK)
+                        {
+                            return null;
+                        }
                     }
 
                     foreach (String key in parameters.Keys)
