@@ -63,6 +63,12 @@ namespace Torvonix.Tests
                 Assert.Equal("LOT-A", trans.Primary.Item[0].ASCII);
                 Assert.Equal("Selected Equipment Status", trans.Description);
                 Assert.NotNull(read.GetTransaction("S10F1"));
+
+                // A library read from its binary file saves its transactions again.
+                read.GenerateBinaryfile(file);
+                SecsLibrary again = new SecsLibrary(null);
+                again.ReadBinaryFile(file);
+                Assert.Equal("S1F4", again.GetTransaction("S1F3").Secondary.Name);
             }
             finally
             {
@@ -85,29 +91,6 @@ namespace Torvonix.Tests
         {
             SecsItem list = SecsItemHelper.FromSmlToSecsItem("<L <L <A 'x'><A 'y'>><U1 3>>");
             Assert.Equal("<  L \r\n\t<  L \r\n\t\t<A 'x'>\r\n\t\t<A 'y'>\r\n\t>\r\n\t<U1 3>\r\n>", list.ToSml());
-        }
-
-        [Fact]
-        public void LibraryReadFromItsBinaryFileSavesItsTransactionsAgain()
-        {
-            string file = System.IO.Path.GetTempFileName();
-            try
-            {
-                SecsLibrary library = new SecsLibrary(null);
-                Assert.Equal("", library.ParseXSCFile(TestSupport.DataPath("Test.xsc")));
-                library.GenerateBinaryfile(file);
-                SecsLibrary read = new SecsLibrary(null);
-                read.ReadBinaryFile(file);
-                read.GenerateBinaryfile(file);
-
-                SecsLibrary again = new SecsLibrary(null);
-                again.ReadBinaryFile(file);
-                Assert.Equal("S1F4", again.GetTransaction("S1F3").Secondary.Name);
-            }
-            finally
-            {
-                System.IO.File.Delete(file);
-            }
         }
 
         [Serializable]
