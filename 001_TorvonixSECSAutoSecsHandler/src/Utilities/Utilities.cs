@@ -34,7 +34,10 @@ namespace Torvonix.Utilities
         /// </summary>
         public static string GetDocumentXml(this XmlDocument doc)
         {
-            return GetFormatedXml(doc, true, "  ");
+            lock (doc)
+            {
+                return GetFormatedXml(doc, true, "  ");
+            }
         }
 
         public static string GetFormatedXml(XmlNode node, bool indent, string indentChars)
@@ -128,17 +131,22 @@ namespace Torvonix.Utilities
 
         /// <summary>
         /// Puts the child under the document's root element in place of the one with its name.
+        /// A handler's follow-up messages run on another thread with the same message document
+        /// while its reply is filled, so the change is made under the document's lock.
         /// </summary>
         private static void SetRootChild(XmlDocument doc, XmlNode child)
         {
-            XmlNode old = doc.DocumentElement[child.Name];
-            if (old != null)
+            lock (doc)
             {
-                doc.DocumentElement.ReplaceChild(child, old);
-            }
-            else
-            {
-                doc.DocumentElement.AppendChild(child);
+                XmlNode old = doc.DocumentElement[child.Name];
+                if (old != null)
+                {
+                    doc.DocumentElement.ReplaceChild(child, old);
+                }
+                else
+                {
+                    doc.DocumentElement.AppendChild(child);
+                }
             }
         }
 
