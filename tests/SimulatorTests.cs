@@ -179,7 +179,7 @@ namespace Torvonix.Tests
         public void StartupUriNamesACompiledPage()
         {
             XmlDocument app = new XmlDocument();
-            app.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "003_TorvonixEquipmentIntegrationGene", "src", "App.xaml"));
+            app.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "Torvonix.EquipmentIntegration.GenericEquipmentSimulator", "src", "App.xaml"));
             string startupUri = app.DocumentElement.GetAttribute("StartupUri");
             System.Reflection.Assembly simulator = typeof(Configuration).Assembly;
             using (Stream stream = simulator.GetManifestResourceStream(simulator.GetName().Name + ".g.resources"))
