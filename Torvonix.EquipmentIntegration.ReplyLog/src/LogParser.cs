@@ -41,18 +41,18 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
         /// <summary>
         /// Parses the secs gem communication.
         /// </summary>
-        /// <param name="logFile">The log file.</param>
+        /// <param name="logText">The text of the log file.</param>
         /// <returns></returns>
-        private List<string> ParseSecsGemCommunication(string logFile)
+        private List<string> ParseSecsGemCommunication(string logText)
         {
             List<string> communications = new List<string>();
             // Splits only on "\r\n", so a file with bare '\n' line endings comes back as a single
             // element.
-            string[] lines = logFile.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = logText.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
             string communication = string.Empty;
-            int count_0 = 0;
-            int count_1 = 0;
+            int unbalancedBrackets = 0;
+            int closedBrackets = 0;
 
             foreach (string line in lines)
             {
@@ -65,20 +65,20 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
                             communication += line; //You need just concatenate the lines
                         else
                         {
-                            count_0 = line.Split(new string[] { "<" }, StringSplitOptions.RemoveEmptyEntries).Count()
+                            unbalancedBrackets = line.Split(new string[] { "<" }, StringSplitOptions.RemoveEmptyEntries).Count()
                                  - line.Split(new string[] { ">" }, StringSplitOptions.RemoveEmptyEntries).Count();
                             communication += line;
                         }
 
-                // count_1 is never raised above zero in this method, so this condition never holds
+                // closedBrackets is never raised above zero in this method, so this condition never holds
                 // and the returned list is always empty.
-                if ((count_0 == 0) && (count_1 > 1))
+                if ((unbalancedBrackets == 0) && (closedBrackets > 1))
                 {
                     //A full message was read
                     communications.Add(communication);
                     communication = string.Empty;
-                    count_0 = 0;
-                    count_1 = 0;
+                    unbalancedBrackets = 0;
+                    closedBrackets = 0;
                 }
             }
 
