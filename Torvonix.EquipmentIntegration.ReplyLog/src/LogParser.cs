@@ -180,19 +180,19 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
 
                         entry = new ReplayEntry(name, comment);
 
-                        Regex constantUsed = new Regex("<--|-->");
+                        Regex arrowRegex = new Regex("<--|-->");
                         // Any arrow other than "<--", including no match, counts as
                         // EquipmentToHost.
-                        string statement = constantUsed.Match(sysLogLines[0]).Value;
+                        string arrow = arrowRegex.Match(sysLogLines[0]).Value;
 
-                        if (statement == "<--")
+                        if (arrow == "<--")
                             entry.Direction = MessageDirection.HostToEquipment;
                         else
                             entry.Direction = MessageDirection.EquipmentToHost;
 
-                        // If no arrow matched, statement is empty and IndexOf returns 0, so
+                        // If no arrow matched, arrow is empty and IndexOf returns 0, so
                         // dateString is empty.
-                        string dateString = line.Substring(0, line.IndexOf(statement)).Trim();
+                        string dateString = line.Substring(0, line.IndexOf(arrow)).Trim();
 
                         //Pretty Date info
                         dateString = dateString.Remove(dateString.Length - 1);
