@@ -157,9 +157,7 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
                 }
             }
 
-            bool result = true;
-
-            return result;
+            return true;
         }
 
         /// <summary>
