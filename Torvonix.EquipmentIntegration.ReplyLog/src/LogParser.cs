@@ -24,7 +24,7 @@ namespace Torvonix.EquipmentIntegration.ReplyLog
         private const string PATTERN = @"[0-9]+[-|\/][0-9]+[-|\/][0-9]+ [0-9]+:[0-9]+:[0-9]+[ PM|AM]*: [-|<]-[-|>] [[]0x[0-9|A-F]+ 0x[0-9|A-F]+ 0x[0-9|A-F]+ 0x[0-9|A-F]+ []].*";
 
         /// <summary>
-        /// Gets the id_ pattern.
+        /// Matches the bracketed text of a header line that holds the entry's Id.
         /// </summary>
         private const string ID_PATTERN = "\\[\\b[^\\]]*\\]";
 
