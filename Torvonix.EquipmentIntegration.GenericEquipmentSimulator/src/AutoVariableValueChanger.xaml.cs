@@ -405,7 +405,6 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     if (var != null)
                     {
                         Type valueType = SecsFormatHelper.SecsItemTypeToSystemType(var.ValueFormat);
-                        object newValue = null;
                         // Only numeric variable formats are changed; any other format leaves the
                         // value alone and just re-arms the timer.
                         if (valueType.IsNumber())

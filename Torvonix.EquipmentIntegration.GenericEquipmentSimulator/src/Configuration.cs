@@ -159,8 +159,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             {
                 // The lines are joined with "\n", the same separator used to split them in
                 // ConfigNodeChanged, so a load and save round trip keeps the text.
-                string value = _EquipmentXAMLStrCollection.Aggregate((res, curr) => res + "\n" + curr);
-                EquipmentXAMLString = value;
+                EquipmentXAMLString = _EquipmentXAMLStrCollection.Aggregate((res, curr) => res + "\n" + curr);
             }
             else
             {

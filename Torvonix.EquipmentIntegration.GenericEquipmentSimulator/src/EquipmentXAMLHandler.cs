@@ -112,7 +112,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 
                 Container.Children.Add(controlParser);
 
-                ((FrameworkElement)controlParser).DataContext = Context;
+                controlParser.DataContext = Context;
 
                 if (XAMLParsingError != null)
                 {

@@ -41,11 +41,8 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 {
                     // If the target type is bitmap
 
-                    // Create the BitmapImage from the file path
-                    BitmapImage imageSource = new BitmapImage(new Uri(path));
-
-                    // return the image
-                    return imageSource;
+                    // Create the BitmapImage from the file path and return it
+                    return new BitmapImage(new Uri(path));
                 }
                 else
                 {

@@ -781,7 +781,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             }
             // Passing null for the state leaves "State" out of the custom values, so the handler
             // sends its configured default.
-            var reply = handler.ManualSend(customValues, Configuration.HandlerCollection.GlobalParameters, true);
+            handler.ManualSend(customValues, Configuration.HandlerCollection.GlobalParameters, true);
         }
 
         private void ClearLoggingWindow()

@@ -258,8 +258,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     switch (typeName)
                     {
                         case "Thickness":
-                            Thickness thickness = (Thickness)new ThicknessConverter().ConvertFrom(oParam.Value);
-                            return thickness;
+                            return (Thickness)new ThicknessConverter().ConvertFrom(oParam.Value);
                         case "String":
                             return oParam.Value;
                         case "Integer":

@@ -63,8 +63,6 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator.PropertyGrid
         /// </summary>
         public override void SetValue(object o, object value)
         {
-            var Collection = o as EquipmentVariableCollection;
-
             EquipmentVariable NewVariable = value as EquipmentVariable;
             if (NewVariable != null)
             {
@@ -242,8 +240,6 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator.PropertyGrid
 
         public override void SetValue(object o, object value)
         {
-            var Collection = o as EquipmentParameterCollection;
-
             EquipmentParameter NewParameter = value as EquipmentParameter;
             if (NewParameter != null)
             {
