@@ -401,10 +401,10 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 if (!string.IsNullOrEmpty(VariableName) && Context != null)
                 {
 
-                    EquipmentVariable var = Context.Variables.NamedVariable[VariableName];
-                    if (var != null)
+                    EquipmentVariable variable = Context.Variables.NamedVariable[VariableName];
+                    if (variable != null)
                     {
-                        Type valueType = SecsFormatHelper.SecsItemTypeToSystemType(var.ValueFormat);
+                        Type valueType = SecsFormatHelper.SecsItemTypeToSystemType(variable.ValueFormat);
                         // Only numeric variable formats are changed; any other format leaves the
                         // value alone and just re-arms the timer.
                         if (valueType.IsNumber())
@@ -415,7 +415,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                             // MaximumIncrement 2 gives 12.
                             if (ValueChangeType == ValueChangeTypes.ConstantIncrement)
                             {
-                                computedVal = Convert.ToDecimal(var.CurrentValue) + (MinimumIncrement != 0 ? MinimumIncrement : MaximumIncrement);
+                                computedVal = Convert.ToDecimal(variable.CurrentValue) + (MinimumIncrement != 0 ? MinimumIncrement : MaximumIncrement);
                             }
                             else
                             {
@@ -433,7 +433,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                                 {
                                     min = MinimumIncrement;
                                     max = MaximumIncrement;
-                                    current = Convert.ToDecimal(var.CurrentValue);
+                                    current = Convert.ToDecimal(variable.CurrentValue);
                                 }
                                 if (valueType.IsIntegerNumber())
                                 {
@@ -454,12 +454,12 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                             // InvokeHandlerIfValueNotChanged is set.
                             if (computedVal >= MinimumValue && computedVal <= MaximumValue)
                             {
-                                var.CurrentValue = Convert.ChangeType(computedVal, valueType);
-                                InvokeVarValueChangedHandler(var.CurrentValue);
+                                variable.CurrentValue = Convert.ChangeType(computedVal, valueType);
+                                InvokeVarValueChangedHandler(variable.CurrentValue);
                             }
                             else if (InvokeHandlerIfValueNotChanged)
                             {
-                                InvokeVarValueChangedHandler(var.CurrentValue);
+                                InvokeVarValueChangedHandler(variable.CurrentValue);
                             }
                         }
                         else

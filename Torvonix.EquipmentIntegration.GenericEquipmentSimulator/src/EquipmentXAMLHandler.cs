@@ -66,16 +66,16 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             // children, so controls nested in a Border or an items container are disposed too.
             if (control is Panel || control is Decorator || control is ItemsControl)
             {
-                foreach (UIElement children in LogicalTreeHelper.GetChildren(control).OfType<UIElement>())
+                foreach (UIElement child in LogicalTreeHelper.GetChildren(control).OfType<UIElement>())
                 {
-                    if (children is FrameworkElement)
+                    if (child is FrameworkElement)
                     {
-                        (children as FrameworkElement).DataContext = null;
+                        (child as FrameworkElement).DataContext = null;
                     }
-                    DisposeControls(children);
-                    if (children is IDisposable)
+                    DisposeControls(child);
+                    if (child is IDisposable)
                     {
-                        (children as IDisposable).Dispose();
+                        (child as IDisposable).Dispose();
                     }
                 }
             }
@@ -108,11 +108,11 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 // Relative paths written as "./" in attribute values are made absolute from the
                 // current directory.
                 xaml = xaml.Replace("\"./", string.Format("\"{0}/", Environment.CurrentDirectory));
-                FrameworkElement controlParser = XamlReader.Parse(xaml, pc) as FrameworkElement;
+                FrameworkElement parsedControl = XamlReader.Parse(xaml, pc) as FrameworkElement;
 
-                Container.Children.Add(controlParser);
+                Container.Children.Add(parsedControl);
 
-                controlParser.DataContext = Context;
+                parsedControl.DataContext = Context;
 
                 if (XAMLParsingError != null)
                 {

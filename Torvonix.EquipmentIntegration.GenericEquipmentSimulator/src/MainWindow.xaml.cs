@@ -443,9 +443,9 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             }
         }
 
-        private void EquipmentXAMLHandler_XAMLParsingError(string obj)
+        private void EquipmentXAMLHandler_XAMLParsingError(string message)
         {
-            LastMessage = obj;
+            LastMessage = message;
         }
 
         private void Configuration_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -69,13 +69,13 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 // twice.
                 if (_List != null)
                 {
-                    foreach (var list in _List.Values)
+                    foreach (var parameter in _List.Values)
                     {
                         try
                         {
                             // Each parameter wrapper is disposed on its own so one failing
                             // unsubscribe does not stop the rest from being released.
-                            list.Dispose();
+                            parameter.Dispose();
                         }
                         catch
                         {
@@ -157,11 +157,11 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             {
                 if (_List != null)
                 {
-                    foreach (var list in _List.Values)
+                    foreach (var parameter in _List.Values)
                     {
                         try
                         {
-                            list.Dispose();
+                            parameter.Dispose();
                         }
                         catch
                         {
