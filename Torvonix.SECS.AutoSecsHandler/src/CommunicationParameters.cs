@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Xml;
 using Torvonix.SECS.Driver;
 using Torvonix.Utilities;
-using SecsDriverModes = Torvonix.SECS.Driver.SecsDriver;
 using System.ComponentModel;
 
 namespace Torvonix.SECS.AutoSecsHandler
@@ -167,7 +166,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         }
 
         [Category("Settings")]
-        public SecsDriverModes.HSMSConnectionMode ConnectionMode
+        public SecsDriver.HSMSConnectionMode ConnectionMode
         {
             get
             {
@@ -209,7 +208,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         }
 
         [Category("Settings")]
-        public SecsDriverModes.SecsProtocolType Protocol
+        public SecsDriver.SecsProtocolType Protocol
         {
             get
             {
@@ -434,10 +433,10 @@ namespace Torvonix.SECS.AutoSecsHandler
             _Driver.AllowInterleave = true;
             _Driver.AllowMultipleOpen = true;
             _Driver.AllowtDuplicatedBlocks = false;
-            _Driver.ConnectionMode = SecsDriverModes.HSMSConnectionMode.PASSIVE;
+            _Driver.ConnectionMode = SecsDriver.HSMSConnectionMode.PASSIVE;
             _Driver.DeviceID = 0;
             _Driver.LinkTestInterval = 60;
-            _Driver.Protocol = SecsDriverModes.SecsProtocolType.HSMS;
+            _Driver.Protocol = SecsDriver.SecsProtocolType.HSMS;
             _Driver.MonitorEnabled = false;
             _Driver.RetryLimit = 0;
             _Driver.T1 = 1;
