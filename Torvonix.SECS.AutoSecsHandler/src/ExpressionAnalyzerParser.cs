@@ -294,7 +294,7 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                         // Copies the whole parameter collection into the input XML after each
                         // create or update, so later XPath calls see it.
-                        if(InputNode != null) Torvonix.Utilities.Utilities.AddEquipmentParameters((XmlNode)InputNode, InternalParameters);
+                        if(InputNode != null) Torvonix.Utilities.Utilities.AddEquipmentParameters(InputNode, InternalParameters);
                     }
 
                 }
@@ -493,7 +493,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                         // "LIFO*a;b". A new stack is "LIFO*".
                         localParameter.Value = stackOrder + "*";
 
-                        if (InputNode != null) Torvonix.Utilities.Utilities.AddEquipmentParameters((XmlNode)InputNode, InternalParameters);
+                        if (InputNode != null) Torvonix.Utilities.Utilities.AddEquipmentParameters(InputNode, InternalParameters);
                     }
                 }
             }
@@ -647,12 +647,12 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters != null && parameters.Count > 0)
                 {
-                    string item01 = Process(parameters[0]);
+                    string firstItem = Process(parameters[0]);
 
                     int intValue=0;
                     // A non-numeric first argument makes the whole result null; later non-numeric
                     // arguments are skipped, e.g. Sum(5, x, 3) gives "8".
-                    if (Int32.TryParse(item01, out intValue))
+                    if (Int32.TryParse(firstItem, out intValue))
                     {
                         for (int i = 1; i < parameters.Count; i++)
                         {
@@ -685,10 +685,10 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters != null && parameters.Count > 0)
                 {
-                    string item01 = Process(parameters[0]);
+                    string firstItem = Process(parameters[0]);
 
                     int intValue = 0;
-                    if (Int32.TryParse(item01, out intValue))
+                    if (Int32.TryParse(firstItem, out intValue))
                     {
                         for (int i = 1; i < parameters.Count; i++)
                         {
@@ -721,11 +721,11 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters != null && parameters.Count > 0)
                 {
-                    string item01 = Process(parameters[0]);
+                    string firstItem = Process(parameters[0]);
 
                     int intValue = 0;
                     // The first argument must be numeric; it seeds the running maximum.
-                    if (Int32.TryParse(item01, out intValue))
+                    if (Int32.TryParse(firstItem, out intValue))
                     {
                         for (int i = 1; i < parameters.Count; i++)
                         {
@@ -757,11 +757,11 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters != null && parameters.Count > 0)
                 {
-                    string item01 = Process(parameters[0]);
+                    string firstItem = Process(parameters[0]);
 
                     int intValue = 0;
                     // The first argument must be numeric; it seeds the running minimum.
-                    if (Int32.TryParse(item01, out intValue))
+                    if (Int32.TryParse(firstItem, out intValue))
                     {
                         for (int i = 1; i < parameters.Count; i++)
                         {
@@ -829,18 +829,18 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters != null )
                 {
-                    string item01 = Process(parameters[0]);
-                    var item02 = Process(parameters[1]);
-                    string item03 = Process(parameters[2]);
+                    string text = Process(parameters[0]);
+                    var widthText = Process(parameters[1]);
+                    string padText = Process(parameters[2]);
 
-                    int intItem02 = 0;
+                    int width = 0;
                     // The pad character must be exactly one character; otherwise the raw argument
                     // text is returned unchanged.
-                    if (item01 != null && Int32.TryParse(item02, out intItem02) && item03 != null && item03.Length == 1)
+                    if (text != null && Int32.TryParse(widthText, out width) && padText != null && padText.Length == 1)
                     {
                         // Example: PadLeft(7, 3, "0") gives "007"; a string already that long is
                         // returned as it is.
-                        return item01.PadLeft(intItem02, item03[0]);
+                        return text.PadLeft(width, padText[0]);
                     }
                 }
             }
@@ -862,17 +862,17 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters != null)
                 {
-                    string item01 = Process(parameters[0]);
-                    var item02 = Process(parameters[1]);
-                    string item03 = Process(parameters[2]);
+                    string text = Process(parameters[0]);
+                    var startText = Process(parameters[1]);
+                    string lengthText = Process(parameters[2]);
 
-                    int intItem02 = 0;
-                    int intItem03 = 0;
+                    int length = 0;
+                    int start = 0;
                     // The second argument is the start and the third the length;
                     // Substring("ABCDEF", 1, 3) gives "BCD". A range past the end throws.
-                    if (item01 != null && Int32.TryParse(item02, out intItem03) && Int32.TryParse(item03, out intItem02))
+                    if (text != null && Int32.TryParse(startText, out start) && Int32.TryParse(lengthText, out length))
                     {
-                        return item01.Substring(intItem03, intItem02);
+                        return text.Substring(start, length);
                     }
                 }
             }
@@ -901,21 +901,21 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                     // The XPath text goes through String.Format with InputNode as argument 0 via
                     // XPathFormatProvider, so literal braces in the path need doubling.
-                    object item01 =  Navigator.Evaluate( String.Format(new XPathFormatProvider(), parameters[0], InputNode));
+                    object evaluated =  Navigator.Evaluate( String.Format(new XPathFormatProvider(), parameters[0], InputNode));
 
                     // Exactly one node yields that node's string value; an empty or multi-node
                     // result gives null.
-                    if (item01 is XPathNodeIterator && (item01 as XPathNodeIterator).Count == 1)
+                    if (evaluated is XPathNodeIterator && (evaluated as XPathNodeIterator).Count == 1)
                     {
-                        (item01 as XPathNodeIterator).MoveNext();
-                        XPathNavigator result = ((XPathNodeIterator)item01).Current;
+                        (evaluated as XPathNodeIterator).MoveNext();
+                        XPathNavigator result = ((XPathNodeIterator)evaluated).Current;
                         return result.Value;
                     }
-                    else if (item01 != null && !(item01 is XPathNodeIterator) && !String.IsNullOrEmpty(item01.ToString()))
+                    else if (evaluated != null && !(evaluated is XPathNodeIterator) && !String.IsNullOrEmpty(evaluated.ToString()))
                     {
                         // Numbers, booleans and strings from XPath come back as their ToString
                         // text.
-                        return item01.ToString();
+                        return evaluated.ToString();
                     }
                     else
                     {
@@ -941,12 +941,12 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters != null)
                 {
-                    var item01 = Process(parameters[0]);
+                    var format = Process(parameters[0]);
 
                     // Local time; an invalid format string throws FormatException from
                     // DateTime.ToString.
-                    if(item01 != null)
-                        return DateTime.Now.ToString(item01);
+                    if(format != null)
+                        return DateTime.Now.ToString(format);
                 }
             }
 
@@ -966,17 +966,17 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 if (parameters != null)
                 {
-                    var item01 = Process(parameters[0]);
-                    var item02 = Process(parameters[1]);
+                    var startText = Process(parameters[0]);
+                    var endText = Process(parameters[1]);
 
-                    int intItem01 = 0;
-                    int intItem02 = 0;
+                    int start = 0;
+                    int end = 0;
 
-                    if (Int32.TryParse(item01, out intItem01) && Int32.TryParse(item02, out intItem02))
+                    if (Int32.TryParse(startText, out start) && Int32.TryParse(endText, out end))
                     {
                         // The upper bound is exclusive: Random(1, 6) returns 1 to 5. A start
                         // greater than the end throws.
-                        return rnd.Next(intItem01, intItem02).ToString();
+                        return rnd.Next(start, end).ToString();
                     }
                 }
             }
