@@ -361,85 +361,85 @@ namespace Torvonix.SECS.AutoSecsHandler
                     case SecsItem.ItemType.Ascii:
                         break;
                     case SecsItem.ItemType.Binary:
-                        byte[] bytes = ((SecsItem)SecsItemToCheck).Binary;
+                        byte[] bytes = SecsItemToCheck.Binary;
                         if (bytes.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.Boolean:
-                        bool[] values1 = ((SecsItem)SecsItemToCheck).Bool;
-                        if (values1.Length > 1)
+                        bool[] boolValues = SecsItemToCheck.Bool;
+                        if (boolValues.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.F4:
-                        float[] values2 = ((SecsItem)SecsItemToCheck).F4;
-                        if (values2.Length > 1)
+                        float[] f4Values = SecsItemToCheck.F4;
+                        if (f4Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.F8:
-                        double[] values3 = ((SecsItem)SecsItemToCheck).F8;
-                        if (values3.Length > 1)
+                        double[] f8Values = SecsItemToCheck.F8;
+                        if (f8Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.I1:
-                        sbyte[] values4 = ((SecsItem)SecsItemToCheck).I1;
-                        if (values4.Length > 1)
+                        sbyte[] i1Values = SecsItemToCheck.I1;
+                        if (i1Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.I2:
-                        short[] values5 = ((SecsItem)SecsItemToCheck).I2;
-                        if (values5.Length > 1)
+                        short[] i2Values = SecsItemToCheck.I2;
+                        if (i2Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.I4:
-                        int[] values6 = ((SecsItem)SecsItemToCheck).I4;
-                        if (values6.Length > 1)
+                        int[] i4Values = SecsItemToCheck.I4;
+                        if (i4Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.I8:
-                        long[] values7 = ((SecsItem)SecsItemToCheck).I8;
-                        if (values7.Length > 1)
+                        long[] i8Values = SecsItemToCheck.I8;
+                        if (i8Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.U1:
-                        byte[] values8 = ((SecsItem)SecsItemToCheck).U1;
-                        if (values8.Length > 1)
+                        byte[] u1Values = SecsItemToCheck.U1;
+                        if (u1Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.U2:
-                        ushort[] values9 = ((SecsItem)SecsItemToCheck).U2;
-                        if (values9.Length > 1)
+                        ushort[] u2Values = SecsItemToCheck.U2;
+                        if (u2Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.U4:
-                        uint[] values10 = ((SecsItem)SecsItemToCheck).U4;
-                        if (values10.Length > 1)
+                        uint[] u4Values = SecsItemToCheck.U4;
+                        if (u4Values.Length > 1)
                         {
                             value = true;
                         }
                         break;
                     case SecsItem.ItemType.U8:
-                        ulong[] values11 = ((SecsItem)SecsItemToCheck).U8;
-                        if (values11.Length > 1)
+                        ulong[] u8Values = SecsItemToCheck.U8;
+                        if (u8Values.Length > 1)
                         {
                             value = true;
                         }
@@ -642,10 +642,10 @@ namespace Torvonix.SECS.AutoSecsHandler
                 // The XPath is first passed through string.Format with xmlNode as argument {0}, so
                 // the provider can splice context values into the expression. Literal braces in an
                 // expression must therefore be doubled.
-                XmlNode xmlNoder = xmlNode.SelectSingleNode(string.Format(new XPathFormatProvider(), xpath, xmlNode));
-                if (xmlNoder != null)
+                XmlNode selectedNode = xmlNode.SelectSingleNode(string.Format(new XPathFormatProvider(), xpath, xmlNode));
+                if (selectedNode != null)
                 {
-                    List<XPathNavigator> list = new List<XPathNavigator>() { xmlNoder.CreateNavigator() };
+                    List<XPathNavigator> list = new List<XPathNavigator>() { selectedNode.CreateNavigator() };
                     objNodes = list;
                 }
                 else
@@ -702,9 +702,9 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                     if (type.StartsWith("$XPathRepeat"))
                     {
-                        foreach (SecsItem item2 in newItem.GetChildList())
+                        foreach (SecsItem childItem in newItem.GetChildList())
                         {
-                            parentItem.Insert(index, item2);
+                            parentItem.Insert(index, childItem);
                             index++;
                         }
                     }
@@ -980,11 +980,11 @@ namespace Torvonix.SECS.AutoSecsHandler
 
             for (int i = 1; i < args.Length; i++)
             {
-                XmlNode xmlNoder = xmlNode.SelectSingleNode(string.Format(new XPathFormatProvider(), args[i], xmlNode));
+                XmlNode selectedNode = xmlNode.SelectSingleNode(string.Format(new XPathFormatProvider(), args[i], xmlNode));
 
-                if (xmlNoder != null)
+                if (selectedNode != null)
                 {
-                    values.Add(xmlNoder.InnerText);
+                    values.Add(selectedNode.InnerText);
                 }
                 else
                 {
