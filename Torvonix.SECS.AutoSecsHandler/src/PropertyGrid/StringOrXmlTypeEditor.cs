@@ -21,9 +21,9 @@ namespace Torvonix.SECS.AutoSecsHandler.PropertyGrid
         public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
         {
             string text;
-            // The isXml flag is passed as the editor's "scalar" ref. It starts true for strings,
+            // The isScalar flag is passed as the editor's "scalar" ref. It starts true for strings,
             // so they open as plain text, and false for XmlNode, so nodes open in the XML editor.
-            bool isXml = true;
+            bool isScalar = true;
 
             if (value is string)
                 text = (string)value;
@@ -33,7 +33,7 @@ namespace Torvonix.SECS.AutoSecsHandler.PropertyGrid
                 // The node is pretty-printed with tab indentation; the dialog turns the tabs into
                 // spaces.
                 text = Torvonix.Utilities.Utilities.GetFormatedXml(node, true, "\t");
-                isXml = false;
+                isScalar = false;
             }
             else if (value == null)
                 text = "";
@@ -43,9 +43,9 @@ namespace Torvonix.SECS.AutoSecsHandler.PropertyGrid
             string caption = string.Format("{0} Editor", context.PropertyDescriptor.DisplayName);
             string title = string.Format("Enter {0}:", context.PropertyDescriptor.DisplayName);
 
-            if (XmlEditorWindow.Show(null, caption, title, false, ref text, ref isXml, true) == DialogResult.OK)
+            if (XmlEditorWindow.Show(null, caption, title, false, ref text, ref isScalar, true) == DialogResult.OK)
             {
-                if (!isXml)
+                if (!isScalar)
                 {
                     XmlDocument xmlDoc = new XmlDocument();
                     // When the user chose XML, LoadXml throws XmlException on malformed or empty
