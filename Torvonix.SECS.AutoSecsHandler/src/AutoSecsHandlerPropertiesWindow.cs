@@ -345,8 +345,8 @@ namespace Torvonix.SECS.AutoSecsHandler
         private bool IsValidClipboardContents(Type expectedType)
         {
             if (expectedType == null) return false;
-            string[] prefix;
-            return ClipboardContentsType(out prefix) == expectedType;
+            string[] clipParts;
+            return ClipboardContentsType(out clipParts) == expectedType;
         }
 
         private XmlConfigObject GetClipboardContents()

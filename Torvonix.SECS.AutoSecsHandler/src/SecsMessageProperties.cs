@@ -489,13 +489,13 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                         if (NeedReply)
                         {
-                            bool b;
+                            bool successful;
                             SyncSecsMessage sm = new SyncSecsMessage(HandlerCollection.Drivers[drName]);
                             // Waits up to 30 seconds for the reply; a timeout or failure aborts
                             // the remaining repetitions with an exception.
-                            SecsTransaction resp = sm.Execute(curr, 30 * 1000, out b);
+                            SecsTransaction resp = sm.Execute(curr, 30 * 1000, out successful);
 
-                            if (!b)
+                            if (!successful)
                                 throw new Exception("Error Sending Message.");
 
                             //process parameters

@@ -11,11 +11,11 @@ namespace Torvonix.SECS.AutoSecsHandler
         private EquipmentVariableCollection _EquipmentVariables;
         private AutoMessageHandlerCollection _HandlerCollection = null;
 
-        public SecsMessagePropertiesCollection(EquipmentVariableCollection eqpVariables, XmlNode node, AutoMessageHandlerCollection hanlderCollection)
+        public SecsMessagePropertiesCollection(EquipmentVariableCollection eqpVariables, XmlNode node, AutoMessageHandlerCollection handlerCollection)
             : base(node)
         {
             _EquipmentVariables = eqpVariables;
-            _HandlerCollection = hanlderCollection;
+            _HandlerCollection = handlerCollection;
         }
 
         protected override void ClearItems()

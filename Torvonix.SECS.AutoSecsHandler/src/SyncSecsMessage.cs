@@ -85,7 +85,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             }
         }
         
-        public SecsTransaction Execute(SecsTransaction transaction, int timeout, out bool successfull)
+        public SecsTransaction Execute(SecsTransaction transaction, int timeout, out bool successful)
         {
             // One execution at a time per instance, since the reply flags and timer are shared.
             lock (syncExec)
@@ -130,12 +130,12 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                         if (ReplyReceived)
                         {
-                            successfull = true;
+                            successful = true;
                             return ReceivedTransaction;
                         }
                         else
                         {
-                            // Caught just below, so a timeout comes out as successfull = false
+                            // Caught just below, so a timeout comes out as successful = false
                             // with the original transaction returned.
                             throw new Exception("Timeout");
                         }
@@ -151,7 +151,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                     Driver.SecondaryIn -= new SecsDriver.SecondaryInHandler(Driver_SecondaryIn);
                 }
             }
-            successfull = false;
+            successful = false;
             return transaction;
         }
     }
