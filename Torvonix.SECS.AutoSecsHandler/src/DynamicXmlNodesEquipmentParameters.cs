@@ -25,7 +25,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             // collection afterwards do not appear.
             foreach (EquipmentVariable pvConfigItem in this._Config)
             {
-                XmlNode node2 = this.AppendChild(new DynamicParametersParameterXmlElement(pvConfigItem, "Item", doc));
+                this.AppendChild(new DynamicParametersParameterXmlElement(pvConfigItem, "Item", doc));
             }
         }
         /// <summary>
