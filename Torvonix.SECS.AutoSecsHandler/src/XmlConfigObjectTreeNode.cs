@@ -15,7 +15,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         public T UnderlyingObject { get; private set; }
         
         #region member for sub items
-        private XmlConfigObjectCollectionTreeNodeContext<SecsMessageProperties> ChildreenContext { get; set; }
+        private XmlConfigObjectCollectionTreeNodeContext<SecsMessageProperties> ChildrenContext { get; set; }
         #endregion
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                 // its node without setting an icon on that node.
                 if (obj is AutoMessageHandler)
                 {
-                    this.ChildreenContext = new XmlConfigObjectCollectionTreeNodeContext<SecsMessageProperties>((obj as AutoMessageHandler).SendMessageList, Node, false);
+                    this.ChildrenContext = new XmlConfigObjectCollectionTreeNodeContext<SecsMessageProperties>((obj as AutoMessageHandler).SendMessageList, Node, false);
                 }
 
                 // The Tag is how collection contexts find this context again, to dispose it on
@@ -73,9 +73,9 @@ namespace Torvonix.SECS.AutoSecsHandler
             try
             {
                 UnderlyingObject.PropertyChanged -= new PropertyChangedEventHandler(UnderlyingObject_PropertyChanged);
-                if (ChildreenContext != null)
+                if (ChildrenContext != null)
                 {
-                    ChildreenContext.Dispose();
+                    ChildrenContext.Dispose();
                 }
                 // A root-level node has no Parent, so it stays in the TreeView.
                 if (Node.Parent != null)
@@ -165,10 +165,10 @@ namespace Torvonix.SECS.AutoSecsHandler
                 node.ImageKey = collection.GetType().Name + ".ico";
                 node.SelectedImageKey = node.ImageKey;
             }
-            AddChildreen();
+            AddChildren();
         }
 
-        private void ClearChildreen()
+        private void ClearChildren()
         {
             // The tags are copied to an array first, because disposing each context removes its
             // node from Node.Nodes during the loop.
@@ -178,7 +178,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             }
         }
 
-        private void AddChildreen()
+        private void AddChildren()
         {
             Node.TreeView.BeginUpdate();
             try
@@ -201,7 +201,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             try
             {
                 UnderlyingCollection.OnChange -= UnderlyingCollection_OnChange;
-                ClearChildreen();
+                ClearChildren();
             }
             finally
             {
@@ -242,8 +242,8 @@ namespace Torvonix.SECS.AutoSecsHandler
                     {
                         // Refresh rebuilds every child node, so selection and expansion state
                         // under this node are lost.
-                        ClearChildreen();
-                        AddChildreen();
+                        ClearChildren();
+                        AddChildren();
                     }
                     finally
                     {
