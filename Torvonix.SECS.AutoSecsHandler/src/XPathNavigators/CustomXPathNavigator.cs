@@ -296,7 +296,6 @@ namespace Torvonix.SECS.AutoSecsHandler.XPathNavigators
             return false;
         }
 
-        // HAS DEEP COPY DONE
         public override System.Xml.XPath.XPathNavigator Clone()
         {
             // The constructor builds fresh wrappers, and both are then replaced by deep clones, so
