@@ -351,7 +351,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         {
             // Reports whether an item holds more than one value, which decides between an "Array"
             // and an "Item" element. JIS8 always counts as an array even though it is rendered as
-            // a single string. ASCII, List and Unknown never do, and any exception returns false.
+            // a single string. ASCII, List and Variant never do, and any exception returns false.
             try
             {
                 bool value = false;
@@ -722,7 +722,7 @@ namespace Torvonix.SECS.AutoSecsHandler
             {
                 index++;
 
-                // An Unknown template takes its type per match. It comes from the node's "type"
+                // A Variant template takes its type per match. It comes from the node's "type"
                 // attribute, defaulting to ASCII, or from the CLR type name of a scalar result.
                 // Examples are "Double" for numbers and "Boolean" for booleans.
                 SecsItem.ItemType thisType = item.Type;
@@ -1173,7 +1173,7 @@ namespace Torvonix.SECS.AutoSecsHandler
         /// Resets the item to the requested type and returns its value storage. For numeric and
         /// boolean types it allocates an array of arrayLength zeros and reports the element type
         /// through valueType, so the caller can fill it. For ASCII and JIS8 it stores the string
-        /// directly and reports a null valueType, meaning nothing is left to fill. Unknown leaves
+        /// directly and reports a null valueType, meaning nothing is left to fill. Variant leaves
         /// the item unchanged, and List or any other type throws NotSupportedException.
         /// </summary>
         private static object PrepareSECsItemValue(SecsItem secsItem, SecsItem.ItemType itemType, string value, int arrayLength, out Type valueType)
@@ -1374,7 +1374,7 @@ namespace Torvonix.SECS.AutoSecsHandler
 
         /// <summary>
         /// Maps an item type to the CLR type of one element. Binary, U1 and JIS8 all map to byte,
-        /// and List maps to IList. Unknown returns null.
+        /// and List maps to IList. Variant returns null.
         /// </summary>
         public static Type SecsItemTypeToSystemType(SecsItem.ItemType itemType)
         {
