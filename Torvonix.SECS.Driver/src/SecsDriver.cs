@@ -397,11 +397,11 @@ namespace Torvonix.SECS.Driver
         #endregion
 
         #region Instance Methods
-        internal SescTransactionManager transactionManager;
+        internal SecsTransactionManager transactionManager;
 
         public SecsDriver()
         {
-            transactionManager = new SescTransactionManager(this);
+            transactionManager = new SecsTransactionManager(this);
         }
 
         /// <summary>
@@ -866,7 +866,7 @@ namespace Torvonix.SECS.Driver
                                 ThreadStart async = delegate() 
                                 {
                                     // The new SecsDriver made here also builds its own
-                                    // SescTransactionManager in its constructor, once for every
+                                    // SecsTransactionManager in its constructor, once for every
                                     // event and every subscriber.
                                     new SecsDriver().actionConnect(d); 
                                 };
@@ -1400,7 +1400,7 @@ namespace Torvonix.SECS.Driver
         }
         #endregion
 
-        internal SescTransactionManager TransactionManager
+        internal SecsTransactionManager TransactionManager
         {
             get { return transactionManager; }
         }

@@ -5,13 +5,13 @@ using log4net;
 
 namespace Torvonix.SECS.Driver
 {
-    internal class SescTransactionManager : IDisposable
+    internal class SecsTransactionManager : IDisposable
     {
         private log4net.ILog logger = log4net.LogManager.GetLogger("Torvonix.SECS.Driver");
         internal SecsDriver driver;
 
         List<SecsTransaction> transactionList = new List<SecsTransaction>();
-        internal SescTransactionManager(SecsDriver driver)
+        internal SecsTransactionManager(SecsDriver driver)
         {
             this.driver = driver;
         }
