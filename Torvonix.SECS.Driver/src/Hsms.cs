@@ -392,7 +392,7 @@ namespace Torvonix.SECS.Driver
             driver.TransactionManager.clearTransactionList();//clear message transaction
             if (interrupted == true)
             {
-                driver.addSecsError(new SecsError("Open Port interrupted by another Command.", 29));
+                driver.addSecsError(new SecsError("Open Port interrupted by another Command.", (int)SecsDriver.errorCode.openPortInterrupted));
                 // If another command arrived after a successful open, the port state is left as
                 // is. The queued command decides what happens next.
                 if (isPerformOpenPortSuccess == true)
@@ -726,7 +726,7 @@ namespace Torvonix.SECS.Driver
 
                 this.selectLinkTestTimeStamp = DateTime.Now;
                 newHsmsCarrier.SendSync(LINKTEST_REQ, GenerateID());
-                driver.addDataMonitorIn(false, 12, LINKTEST_REQ);
+                driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, LINKTEST_REQ);
 
                 this.LogDebug("Resetting looping LinkTest timer.");
                 testlinkTestTimer.resetTimer();
@@ -769,7 +769,7 @@ namespace Torvonix.SECS.Driver
             catch (Exception ex)
             {
                 String errorMsg = String.Format("Socket connection fail during client connection in passive mode. Cause: {0}", ex.ToString());
-                SecsError error = new SecsError(errorMsg, 23);
+                SecsError error = new SecsError(errorMsg, (int)SecsDriver.errorCode.secsIHSMSOpenPortError);
                 this.LogDebug(errorMsg);
                 driver.addSecsError(error);
                 IsConnected = false;
@@ -870,7 +870,7 @@ namespace Torvonix.SECS.Driver
                         if (incomingData[9] == 1)
                         {
                             this.LogDebug("HSMS received 'SELECT_REQ'.");
-                            driver.addDataMonitorIn(true, 10, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeSelectReq, incomingData);
                             this.selectStatusFlag = SelectStatus.COMMUNICATION_ESTABLISHED;
                             this.hs_Remote_Select_Req_Success = true;
 
@@ -889,7 +889,7 @@ namespace Torvonix.SECS.Driver
                             // remote select is accepted. The response timer is created only if
                             // none is running.
                             newHsmsCarrier.SendSync(SELECT_RSP, "~~SELECT_RSP~~" + GenerateID());
-                            driver.addDataMonitorIn(false, 11, incomingData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeSelectRes, incomingData);
 
                             byte[] sysByte1 = new byte[4];
                             sysByte1 = driver.getNextSystemByte();
@@ -911,12 +911,12 @@ namespace Torvonix.SECS.Driver
                             }
                             this.selectLinkTestTimeStamp = DateTime.Now;
                             newHsmsCarrier.SendSync(LINKTEST_REQ, GenerateID());
-                            driver.addDataMonitorIn(false, 12, incomingData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, incomingData);
                         }
                         else if (incomingData[9] == 2)
                         {
                             this.LogDebug("HSMS received 'SELECT_RSP'.");
-                            driver.addDataMonitorIn(true, 11, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeSelectRes, incomingData);
 
                             // Status 0 and 1 both count as success. Other values are handled by
                             // the branches below, and any remaining value is ignored.
@@ -947,7 +947,7 @@ namespace Torvonix.SECS.Driver
                                         this.selectStatusFlag = SelectStatus.CONNECT_EXHAUST;
                                         this.LogDebug("HSMS received 'SELECT_RSP' but timeout after T6.");
                                         this.LogDebug("HSMS local 'SELECT_REQ' reply timeout. Going into dis-connected routine to re-start.");
-                                        SecsError error = new SecsError("HSMS 'SELECT_REQ' reply timeout. Going into dis-connected routine to re-start.", 24);
+                                        SecsError error = new SecsError("HSMS 'SELECT_REQ' reply timeout. Going into dis-connected routine to re-start.", (int)SecsDriver.errorCode.secsIHSMSSELECT_REQTimeOut);
                                         driver.addSecsError(error);
                                         OnDisconnected(this);
                                         // The wait handle is released after the disconnect is
@@ -990,7 +990,7 @@ namespace Torvonix.SECS.Driver
                                         }
                                         this.selectLinkTestTimeStamp = DateTime.Now;
                                         newHsmsCarrier.SendSync(LINKTEST_REQ, GenerateID());
-                                        driver.addDataMonitorIn(false, 12, incomingData);
+                                        driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, incomingData);
                                         // Releasing the handle lets ExecuteThreadConnect in active
                                         // mode go on to PortOpen. It must come after the success
                                         // flag is set.
@@ -1038,7 +1038,7 @@ namespace Torvonix.SECS.Driver
                         else if (incomingData[9] == 5)
                         {
                             this.LogDebug("HSMS received LinkTest Request.");
-                            driver.addDataMonitorIn(true, 12, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeLinkTestReq, incomingData);
                             //reply that you accept LINKTEST_REQ
                             this.LINKTEST_RSP[linktestReqRspSize - 4] = incomingData[linktestReqRspSize - 4];
                             this.LINKTEST_RSP[linktestReqRspSize - 3] = incomingData[linktestReqRspSize - 3];
@@ -1046,11 +1046,11 @@ namespace Torvonix.SECS.Driver
                             this.LINKTEST_RSP[linktestReqRspSize - 1] = incomingData[linktestReqRspSize - 1];
                             this.LogDebug("HSMS replying LinkTest Request.");
                             newHsmsCarrier.SendSync(LINKTEST_RSP, "~~LINKTEST_RSP~~" + GenerateID());
-                            driver.addDataMonitorIn(false, 13, incomingData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestRes, incomingData);
                         }
                         else if (incomingData[9] == 6)
                         {
-                            driver.addDataMonitorIn(true, 13, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeLinkTestRes, incomingData);
                             // A link test response with no outstanding request, meaning a null
                             // timestamp, is recorded in the monitor but otherwise ignored.
                             if (selectLinkTestTimeStamp != null)
@@ -1090,7 +1090,7 @@ namespace Torvonix.SECS.Driver
                         else if (incomingData[9] == 3)
                         {
                             this.LogDebug("HSMS received DeSelect Request. " + DateTime.Now);
-                            driver.addDataMonitorIn(true, 7, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
 
                             this.DESELECT_RSP[4] = incomingData[4];
                             this.DESELECT_RSP[5] = incomingData[5];
@@ -1100,12 +1100,12 @@ namespace Torvonix.SECS.Driver
                             this.DESELECT_RSP[deselectReqRspSize - 1] = incomingData[deselectReqRspSize - 1];
                             this.LogDebug("HSMS replying DeSelect Request.");
                             newHsmsCarrier.SendSync(DESELECT_RSP, "~~DESELECT_RSP~~" + GenerateID());
-                            driver.addDataMonitorIn(true, 7, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
                         }
                         else if (incomingData[9] == 4)
                         {
                             this.LogDebug("HSMS received DeSelect Request Reply. " + DateTime.Now);
-                            driver.addDataMonitorIn(true, 7, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
                             if (incomingData[7] == 0)
                             {
                                 this.deSelectStatusFlag = DeSelectStatus.COMMUNICATION_ENDED;
@@ -1202,7 +1202,7 @@ namespace Torvonix.SECS.Driver
                                     newDataPacket1.State = SecsTransaction.TransactionState.Completed;
                                 }
                                 driver.addPrimaryIn(newDataPacket1);
-                                driver.addDataMonitorIn(true, 7, incomingData);
+                                driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
                                 ar4 = null;
                             }
                             else//Secondary
@@ -1227,18 +1227,18 @@ namespace Torvonix.SECS.Driver
                                         // After a matched reply, every finished transaction is
                                         // cleared too; those still waiting for a reply stay.
                                         driver.TransactionManager.clearTransactionList();
-                                        driver.addDataMonitorIn(true, 7, incomingData);
+                                        driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
                                     }
                                     else
                                     {
-                                        SecsError error1 = new SecsError("Received unexpected secondary message:" + header, 26);
+                                        SecsError error1 = new SecsError("Received unexpected secondary message:" + header, (int)SecsDriver.errorCode.secsIHSMSReceivedUnexpectedMessage);
                                         driver.addSecsError(error1);
                                         this.LogDebug("HSMS received unexpected secondary message.");
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    SecsError error1 = new SecsError("Received unexpected secondary message.", 26);
+                                    SecsError error1 = new SecsError("Received unexpected secondary message.", (int)SecsDriver.errorCode.secsIHSMSReceivedUnexpectedMessage);
                                     driver.addSecsError(error1);
                                     this.LogDebug("HSMS received unexpected secondary message. Exception: " + ex);
                                 }
@@ -1246,7 +1246,7 @@ namespace Torvonix.SECS.Driver
                         }
                         catch (Exception exp)
                         {
-                            SecsError error2 = new SecsError("HSMS error processing received data.", 25);
+                            SecsError error2 = new SecsError("HSMS error processing received data.", (int)SecsDriver.errorCode.secsIHSMSErrorProcessingReceivedData);
                             driver.addSecsError(error2);
                             this.LogError("HSMS processing received data. Exception: " + exp);
                         }
@@ -1268,7 +1268,7 @@ namespace Torvonix.SECS.Driver
             try
             {
                 this.hs_Local_Select_Req_Success = false;
-                driver.addSecsError(new SecsError("Select.Req timeout.", 24));
+                driver.addSecsError(new SecsError("Select.Req timeout.", (int)SecsDriver.errorCode.secsIHSMSSELECT_REQTimeOut));
                 Boolean disconnectTimerTimeOut = false;
                 lock (this.syncSelectTimer)
                 {
@@ -1414,11 +1414,11 @@ namespace Torvonix.SECS.Driver
             {
                 if (this.PortState == SecsPortState.PortOpen)
                 {
-                    driver.addSecsError(new SecsError("Port already Open.", 28));
+                    driver.addSecsError(new SecsError("Port already Open.", (int)SecsDriver.errorCode.portIsOpen));
                 }
                 else
                 {
-                    driver.addSecsError(new SecsError("Already Opening Port.", 27));
+                    driver.addSecsError(new SecsError("Already Opening Port.", (int)SecsDriver.errorCode.openPortInProgress));
                 }
 
                 return this.PortState == SecsPortState.PortOpen;
@@ -1435,7 +1435,7 @@ namespace Torvonix.SECS.Driver
                     }
                     else
                     {
-                        driver.addSecsError(new SecsError("Open Port is queued.", 27));
+                        driver.addSecsError(new SecsError("Open Port is queued.", (int)SecsDriver.errorCode.openPortInProgress));
                         return false;
                     }
                 }
@@ -1476,7 +1476,7 @@ namespace Torvonix.SECS.Driver
             // through to return false.
             if (driver.DeviceID > 65535)
             {
-                SecsError error = new SecsError("Device ID must be between 0 to 65535.", 22);
+                SecsError error = new SecsError("Device ID must be between 0 to 65535.", (int)SecsDriver.errorCode.secsIHSMSInvalidDeviceID);
                 driver.addSecsError(error);
                 this.LogDebug("Invalid DeviceID. DeviceID must be between 0 to 65535.");
             }
@@ -1527,7 +1527,7 @@ namespace Torvonix.SECS.Driver
                                 this.newHsmsCarrier.Initialize();
                             }
 
-                            SecsWarning warning = new SecsWarning("TCP Connection established.", 0);
+                            SecsWarning warning = new SecsWarning("TCP Connection established.", (int)SecsDriver.warningCode.success);
                             driver.addSecsWarning(warning);
                             this.IsConnected = true;
 
@@ -1568,11 +1568,11 @@ namespace Torvonix.SECS.Driver
                             // T6 timeout from the moment of sending.
                             this.selectLinkTestTimeStamp = DateTime.Now;
                             newHsmsCarrier.SendSync(SELECT_REQ, GenerateID());
-                            driver.addDataMonitorIn(false, 10, SELECT_REQ);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeSelectReq, SELECT_REQ);
                         }
                         catch (SocketException)
                         {
-                            SecsWarning warning1 = new SecsWarning("Socket connection fail during open port. Retry 5 seconds later.", 1);
+                            SecsWarning warning1 = new SecsWarning("Socket connection fail during open port. Retry 5 seconds later.", (int)SecsDriver.warningCode.secsIHSMSOpenPortError);
                             this.LogDebug("Socket connection fail during open port. Retry 5 seconds later.");
                             driver.addSecsWarning(warning1);
                             IsConnected = false;
@@ -1620,7 +1620,7 @@ namespace Torvonix.SECS.Driver
                         }
                         catch (Exception)
                         {
-                            SecsError error = new SecsError("Socket connection fail during open port in passive mode.", 23);
+                            SecsError error = new SecsError("Socket connection fail during open port in passive mode.", (int)SecsDriver.errorCode.secsIHSMSOpenPortError);
                             this.LogDebug("Socket connection fail during open port in passive mode.");
                             driver.addSecsError(error);
                             if (this.tcpListener != null)
@@ -1761,7 +1761,7 @@ namespace Torvonix.SECS.Driver
                         this.LogDebug("HSMS error adding transaction into primary out queue. Exception: " + ex);
                     }
 
-                    driver.addDataMonitorIn(false, 7, SecsMessageArray);
+                    driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeMsg, SecsMessageArray);
                 }
                 else //Secondary
                 {
@@ -1797,7 +1797,7 @@ namespace Torvonix.SECS.Driver
                         this.LogDebug("HSMS error adding transaction into secondary out queue. Exception: " + ex);
                     }
 
-                    driver.addDataMonitorIn(false, 7, SecsMessageArray);
+                    driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeMsg, SecsMessageArray);
                 }
                 this.LogDebug("HSMS exit transaction send.");
             }

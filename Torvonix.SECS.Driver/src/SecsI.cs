@@ -145,12 +145,12 @@ namespace Torvonix.SECS.Driver
                 catch (Exception)
                 {
                     // Code 2 means the carrier threw an exception. Code 1 means the time ran out.
-                    err = new SecsError("SecsI protocol timeout", 2);
+                    err = new SecsError("SecsI protocol timeout", (int)SecsDriver.errorCode.secsIReadError);
                     driver.addSecsError(err); ;
                     return false;
                 }
             }
-            err = new SecsError("SecsI protocol timeout", 1);
+            err = new SecsError("SecsI protocol timeout", (int)SecsDriver.errorCode.secsIReadTimeout);
             driver.addSecsError(err);
             logger.Debug("SecsI protocol timeout");
             return false;
@@ -187,14 +187,14 @@ namespace Torvonix.SECS.Driver
                 }
                 catch (Exception)
                 {
-                    SecsError x = new SecsError("SecsI protocol timeout", 2);
+                    SecsError x = new SecsError("SecsI protocol timeout", (int)SecsDriver.errorCode.secsIReadError);
                     driver.addSecsError(x);
                     return false;
                 }
             }
             if (errorOnTimeout)
             {
-                SecsError err = new SecsError("SecsI protocol timeout", 1);
+                SecsError err = new SecsError("SecsI protocol timeout", (int)SecsDriver.errorCode.secsIReadTimeout);
                 driver.addSecsError(err); ;
             }
             return false;
@@ -214,14 +214,14 @@ namespace Torvonix.SECS.Driver
                 // timeout error with code 1.
                 while (this.readByteWithTimeOut(readByte, driver.T1, 100))
                 {
-                    driver.addDataMonitorIn(true, 0x07, readByte);
+                    driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, readByte);
                     logger.Debug("BTP_COMPLETION clearing byte:" + readByte[0]);
                 }
                 logger.Debug("BTP_COMPLETION Exit");
             }
             catch (Exception e)
             {
-                SecsError err = new SecsError("btpCompletion failed", 2);
+                SecsError err = new SecsError("btpCompletion failed", (int)SecsDriver.errorCode.secsIReadError);
                 driver.addSecsError(err); ;
                 logger.Debug("SbtpCompletion");
                 logger.Debug(e);
@@ -238,14 +238,14 @@ namespace Torvonix.SECS.Driver
             if ((!readByteWithTimeOut(readByte, driver.T2, 100)))
             {
                 carrier.Send(NAK);
-                driver.addDataMonitorIn(false, 0x04, new byte[] { NAK });
+                driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK });
 
-                SecsError err = new SecsError("BTP_RECEIVE: T2 timeout", 14);
+                SecsError err = new SecsError("BTP_RECEIVE: T2 timeout", (int)SecsDriver.errorCode.secsIT2Timeout);
                 driver.addSecsError(err);
             }
             else
             {
-                driver.addDataMonitorIn(true, 0x05, readByte);
+                driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeLength, readByte);
                 int len = readByte[0];
                 len = len & 0xff;
                 // The length byte counts header plus data; the 2 checksum bytes follow it. For
@@ -259,9 +259,9 @@ namespace Torvonix.SECS.Driver
                     // buffer.
                     this.btpCompletion();
                     this.carrier.Send(NAK);
-                    driver.addDataMonitorIn(false, 0x04, new byte[] { NAK }); ;
+                    driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK }); ;
 
-                    SecsError err = new SecsError("btpReceive got length invalid", 5);
+                    SecsError err = new SecsError("btpReceive got length invalid", (int)SecsDriver.errorCode.SecsILengthInvalid);
                     driver.addSecsError(err);
 
                 }
@@ -271,15 +271,15 @@ namespace Torvonix.SECS.Driver
                     if (!readByteWithTimeOut(stream, len, driver.T1, 100))
                     {
                         carrier.Send(NAK);
-                        driver.addDataMonitorIn(false, 0x04, new byte[] { NAK }); ;
+                        driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK }); ;
 
-                        SecsError err = new SecsError("btpReceive T1 Timeout", 13);
+                        SecsError err = new SecsError("btpReceive T1 Timeout", (int)SecsDriver.errorCode.secsIT1Timeout);
                         driver.addSecsError(err);
                     }
                     else
                     {
                         byte[] readBytes = stream.ToArray();
-                        driver.addDataMonitorIn(true, 0x07, readBytes);
+                        driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, readBytes);
 
                         int checksum = 0;
                         // A 16-bit sum of every byte except the last two. For example, bytes 0x01
@@ -298,15 +298,15 @@ namespace Torvonix.SECS.Driver
                             // of order.
                             byte[] moveToStream = new byte[] { this.messageReceiveAlgorithm(readBytes) ? ACK : NAK };
                             this.carrier.Send(moveToStream);
-                            driver.addDataMonitorIn(false, 0x03, moveToStream);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeACK, moveToStream);
                         }
                         else
                         {
                             this.btpCompletion();
                             this.carrier.Send(NAK);
-                            driver.addDataMonitorIn(false, 0x04, new byte[] { NAK }); ;
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK }); ;
 
-                            SecsError err = new SecsError("btpReceive Checksum error", 6);
+                            SecsError err = new SecsError("btpReceive Checksum error", (int)SecsDriver.errorCode.secsIChecksumErr);
                             driver.addSecsError(err);
                         }
                     }
@@ -326,7 +326,7 @@ namespace Torvonix.SECS.Driver
             if (header.DeviceID != driver.DeviceID)
             {
                 logger.Debug("MRA:wrong Device ID: current:" + driver.DeviceID + " receive:" + header.DeviceID + ", Exit");
-                SecsError x = new SecsError("MRA receive wrong deviceID", 7);
+                SecsError x = new SecsError("MRA receive wrong deviceID", (int)SecsDriver.errorCode.secsIDeviceIDWrong);
                 driver.addSecsError(x);
                 return false;
             }
@@ -343,7 +343,7 @@ namespace Torvonix.SECS.Driver
                 else
                 {
                     logger.Debug("MRA: driver setup does not allow duplicated block, receive ducplicated block, Exit");
-                    SecsError x = new SecsError("MRA receive ducplicated block(not allow)", 8);
+                    SecsError x = new SecsError("MRA receive ducplicated block(not allow)", (int)SecsDriver.errorCode.secsIDuplicatedBlockNotAllow);
                     driver.addSecsError(x);
                     return false;
                 }
@@ -374,7 +374,7 @@ namespace Torvonix.SECS.Driver
                             trans.Active = SecsTransaction.ActiveType.SecondaryIn;
                         else
                         {
-                            SecsWarning warning = new SecsWarning("messageReceiveAlgorithm", 3);
+                            SecsWarning warning = new SecsWarning("messageReceiveAlgorithm", (int)SecsDriver.warningCode.SecsIRecvInvalidTrans);
                             driver.addSecsWarning(warning);
                             return false;
                         }
@@ -476,7 +476,7 @@ namespace Torvonix.SECS.Driver
                     {
                         logger.Debug("MRA:NonInterleave no previous block, expecting first block but receieve block:" + header.BlockNumber + ", Exiting");
 
-                        SecsError x = new SecsError("MRA receive wrong block(expecting first block)", 9);
+                        SecsError x = new SecsError("MRA receive wrong block(expecting first block)", (int)SecsDriver.errorCode.secsIWrongBlock);
                         driver.addSecsError(x);
                         return false;
                     }
@@ -559,7 +559,7 @@ namespace Torvonix.SECS.Driver
                     else
                     {
                         logger.Debug("MRA:NonInterleave Receive incorrect SecsIBlock, lastHeader:" + lastBlockHeader + ", receive header:" + header);
-                        SecsError x = new SecsError("MRA receive incorrect SecsIBlock, lastHeader:" + lastBlockHeader + ", receive header:" + header, 10);
+                        SecsError x = new SecsError("MRA receive incorrect SecsIBlock, lastHeader:" + lastBlockHeader + ", receive header:" + header, (int)SecsDriver.errorCode.secsIInvalidBlock);
                         // The message being assembled is dropped, and the next block must start
                         // again at block 1.
                         lastBlockHeader = null;
@@ -610,7 +610,7 @@ namespace Torvonix.SECS.Driver
                     tryTime++;
                     // Each try, also after a T2 timeout or a block without ACK, asks for the line.
                     carrier.Send(ENQ);
-                    driver.addDataMonitorIn(false, 0x01, new byte[] { ENQ });
+                    driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeENQ, new byte[] { ENQ });
                     success = readByteWithTimeOut(receiveByte, driver.T2, 100);
                     // Contention: the host gives way and receives, while the equipment keeps
                     // waiting for EOT.
@@ -618,11 +618,11 @@ namespace Torvonix.SECS.Driver
                     {
                         try
                         {
-                            driver.addDataMonitorIn(true, 0x01, new byte[] { ENQ });
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeENQ, new byte[] { ENQ });
                             if (driver.IsSecsHost)
                             {
                                 carrier.Send(EOT);
-                                driver.addDataMonitorIn(false, 0x02, new byte[] { EOT });
+                                driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeEOT, new byte[] { EOT });
 
                                 btpReceive();
                                 return;
@@ -636,7 +636,7 @@ namespace Torvonix.SECS.Driver
                     }
                     if ((success) && (receiveByte[0] == EOT))
                     {
-                        driver.addDataMonitorIn(true, 0x02, new byte[] { EOT });
+                        driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeEOT, new byte[] { EOT });
                         try
                         {
                             // Block number 0 means the message has not yet been split into blocks.
@@ -651,20 +651,20 @@ namespace Torvonix.SECS.Driver
                             // The length byte excludes the 2 checksum bytes, to match the receive
                             // side.
                             carrier.Send((byte)(send.Length - 2));
-                            driver.addDataMonitorIn(false, 0x05, new byte[] { (byte)(send.Length - 2) });
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLength, new byte[] { (byte)(send.Length - 2) });
                             carrier.Send(send);
 
                             byte[] sendData = new byte[10];
                             Buffer.BlockCopy(send, 0, sendData, 0, 10);
-                            driver.addDataMonitorIn(false, 0x06, sendData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeHeader, sendData);
                             // The monitor splits the block into header (10 bytes), data, and
                             // checksum (2 bytes).
                             sendData = new byte[send.Length - 10 - 2];
                             Buffer.BlockCopy(send, 10, sendData, 0, send.Length - 12);
-                            driver.addDataMonitorIn(false, 0x07, sendData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeMsg, sendData);
                             sendData = new byte[2];
                             Buffer.BlockCopy(send, send.Length - 2, sendData, 0, 2);
-                            driver.addDataMonitorIn(false, 0x08, sendData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeChecksum, sendData);
 
                             receiveByte[0] = 0;
                             success = readByteWithTimeOut(receiveByte, driver.T2, 100);
@@ -672,7 +672,7 @@ namespace Torvonix.SECS.Driver
                             // retried until RetryLimit is reached.
                             if ((success) && (receiveByte[0] == ACK))
                             {
-                                driver.addDataMonitorIn(true, 0x03, new byte[] { ACK });
+                                driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeACK, new byte[] { ACK });
                                 if ((request.currentBlockNum == request.totalSendBlockNum))
                                 {
                                     if (!temp.Reply)
@@ -744,15 +744,15 @@ namespace Torvonix.SECS.Driver
                         // warning and discarded.
                         if (receiveByte[0] == ENQ)
                         {
-                            driver.addDataMonitorIn(true, 0x01, receiveByte);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeENQ, receiveByte);
                             carrier.Send(EOT);
-                            driver.addDataMonitorIn(false, 0x02, new byte[] { EOT });
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeEOT, new byte[] { EOT });
                             btpReceive();
                         }
                         else
                         {
-                            driver.addDataMonitorIn(true, 0x00, receiveByte);
-                            driver.addSecsWarning(new SecsWarning("Btp_idle no expected ENQ receive", 2));
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeInvalid, receiveByte);
+                            driver.addSecsWarning(new SecsWarning("Btp_idle no expected ENQ receive", (int)SecsDriver.warningCode.secsIDataNotExpect));
 
                         }
                     }
@@ -768,7 +768,7 @@ namespace Torvonix.SECS.Driver
                 }
                 catch (Exception e)
                 {
-                    driver.addSecsError(new SecsError("BTP_IDLE Error", 12));
+                    driver.addSecsError(new SecsError("BTP_IDLE Error", (int)SecsDriver.errorCode.secsIError));
                     logger.Debug(e);
                 }
 

@@ -43,7 +43,7 @@ namespace Torvonix.SECS.Driver
             {
                 // Code 21 covers every open failure, such as a missing or busy port or a bad baud
                 // rate.
-                err = new SecsError("Serial port:" + serial.PortName + " ", 21);
+                err = new SecsError("Serial port:" + serial.PortName + " ", (int)SecsDriver.errorCode.secsIPortOpenFailed);
                 driver.addSecsError(err);
                 isConnected = false;
                 return false;
