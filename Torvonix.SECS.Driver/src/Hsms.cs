@@ -39,8 +39,8 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
-            0x01,   //function_1
+            0x00,   //PType
+            0x01,   //SType
             0x00, 
             0x00, 
             0x00, 
@@ -57,7 +57,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x02, 
             0x80, 
             0x00, 
@@ -76,7 +76,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x03, 
             0x00, 
             0x00, 
@@ -94,7 +94,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x04, 
             0x00, 
             0x00, 
@@ -113,7 +113,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x05, 
             0x00, 
             0x00, 
@@ -131,7 +131,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x06, 
             0x00, 
             0x00, 
@@ -150,7 +150,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x09, 
             0x00, 
             0x00, 
@@ -193,10 +193,10 @@ namespace Torvonix.SECS.Driver
                 secondByte = "0";
             }
 
-            internal DeviceIDBytes(string incomingFirstByte, string incomdingSecondByte)
+            internal DeviceIDBytes(string incomingFirstByte, string incomingSecondByte)
             {
                 firstByte = incomingFirstByte;
-                secondByte = incomdingSecondByte;
+                secondByte = incomingSecondByte;
             }
 
             private string firstByte;
@@ -207,7 +207,7 @@ namespace Torvonix.SECS.Driver
         }
         private string deviceID = "0";
         private bool isAutoDeviceID = false;
-        private DeviceIDBytes thisDevieIDBytes;
+        private DeviceIDBytes thisDeviceIDBytes;
         private EventWaitHandle _SelectReqWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
         private bool hs_Local_Select_Req_Success = false;
         private bool hs_Remote_Select_Req_Success = false;
@@ -263,7 +263,7 @@ namespace Torvonix.SECS.Driver
             this.driver = driver;
             this.isAutoDeviceID = driver.AutoDevice;
             this.deviceID = driver.DeviceID.ToString();
-            this.thisDevieIDBytes = new DeviceIDBytes();
+            this.thisDeviceIDBytes = new DeviceIDBytes();
             // The worker thread is not a background thread, so it keeps the process alive until
             // Dispose aborts it.
             this._ConnectDisconnectThread = new Thread(ProcessConnectDisconnect);
@@ -448,9 +448,7 @@ namespace Torvonix.SECS.Driver
 
                 if (newHsmsCarrier != null)
                 {
-                    // The allocation is replaced by the next line's result.
-                    byte[] sysByte = new byte[4];
-                    sysByte = driver.getNextSystemByte();
+                    byte[] sysByte = driver.getNextSystemByte();
                     // The last four bytes carry the system bytes in reverse order. sysByte[0] goes
                     // to index 13 and sysByte[3] to index 10. The same size of 14 is used for
                     // every control frame here.
@@ -703,8 +701,7 @@ namespace Torvonix.SECS.Driver
                 // periodic link test; those still waiting for a reply stay.
                 driver.TransactionManager.clearTransactionList();
 
-                byte[] sysByte = new byte[4];
-                sysByte = driver.getNextSystemByte();
+                byte[] sysByte = driver.getNextSystemByte();
                 for (int i = 0; i <= 3; i++)
                 {
                     this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte[i];
@@ -891,11 +888,10 @@ namespace Torvonix.SECS.Driver
                             newHsmsCarrier.SendSync(SELECT_RSP, "~~SELECT_RSP~~" + GenerateID());
                             driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeSelectRes, incomingData);
 
-                            byte[] sysByte1 = new byte[4];
-                            sysByte1 = driver.getNextSystemByte();
+                            byte[] sysByte = driver.getNextSystemByte();
                             for (int i = 0; i <= 3; i++)
                             {
-                                this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte1[i];
+                                this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte[i];
                             }
                             this.LogDebug("HSMS Sending 'LINKTEST_REQ'.");
                             lock (this.syncLinkTestTimer)
@@ -968,12 +964,11 @@ namespace Torvonix.SECS.Driver
                                         {
                                             this.selectStatusFlag = SelectStatus.COMMUNICATION_ALREADY_ACTIVE;
                                         }
-                                        byte[] sysByte1 = new byte[4];
-                                        sysByte1 = driver.getNextSystemByte();
+                                        byte[] sysByte = driver.getNextSystemByte();
 
                                         for (int i = 0; i <= 3; i++)
                                         {
-                                            this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte1[i];
+                                            this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte[i];
                                         }
 
                                         this.LogDebug("HSMS sending 'LINKTEST_REQ'. " + DateTime.Now);
@@ -1138,10 +1133,10 @@ namespace Torvonix.SECS.Driver
                                 driver.DeviceID = Convert.ToInt32(this.deviceID);
                                 this.LogDebug("HSMS incoming message DeviceID: " + this.deviceID);
                             }
-                            lock (this.thisDevieIDBytes)
+                            lock (this.thisDeviceIDBytes)
                             {
-                                this.thisDevieIDBytes.FirstByte = incomingData[4].ToString("X2");
-                                this.thisDevieIDBytes.SecondByte = incomingData[5].ToString("X2");
+                                this.thisDeviceIDBytes.FirstByte = incomingData[4].ToString("X2");
+                                this.thisDeviceIDBytes.SecondByte = incomingData[5].ToString("X2");
                             }
                         }
 
@@ -1157,12 +1152,12 @@ namespace Torvonix.SECS.Driver
 
                             if (header.IsPrimary == true)//Primary
                             {
-                                SecsTransaction newDataPacket1 = null;
+                                SecsTransaction newPrimary = null;
                                 // The transaction type is looked up by an "S{stream}F{function}"
                                 // key. If the library returns null, Init throws and the outer
                                 // catch records error 25.
-                                newDataPacket1 = driver.Library.GetTransaction("S" + header.Stream + "F" + header.Function);
-                                newDataPacket1.Init(header);
+                                newPrimary = driver.Library.GetTransaction("S" + header.Stream + "F" + header.Function);
+                                newPrimary.Init(header);
 
                                 byte[] WBitByte = new byte[1];
                                 WBitByte[0] = incomingData[6];
@@ -1170,14 +1165,14 @@ namespace Torvonix.SECS.Driver
                                 // BitArray stores bit 0 of byte 0 at index 0, so index Length-1
                                 // (7) is the high bit of header byte 6. A set high bit marks a
                                 // primary that expects a reply.
-                                BitArray ar4 = new BitArray(WBitByte);
-                                if (ar4[ar4.Length - 1] == true)
+                                BitArray wBitArray = new BitArray(WBitByte);
+                                if (wBitArray[wBitArray.Length - 1] == true)
                                 {
-                                    newDataPacket1.NeedReply = true;
+                                    newPrimary.NeedReply = true;
                                 }
                                 else
                                 {
-                                    newDataPacket1.NeedReply = false;
+                                    newPrimary.NeedReply = false;
                                 }
 
                                 // The item body starts at offset 14: a 4-byte length plus a
@@ -1187,43 +1182,43 @@ namespace Torvonix.SECS.Driver
                                 byte[] itemByteValue = new byte[incomingData.Length - 14];
                                 Buffer.BlockCopy(incomingData, 14, itemByteValue, 0, incomingData.Length - 14);
 
-                                newDataPacket1.Primary.Item = SecsItemHelper.FromByteToSecsItem(itemByteValue);
-                                newDataPacket1.Primary.setByte(itemByteValue);
-                                newDataPacket1.Active = SecsTransaction.ActiveType.PrimaryIn;
+                                newPrimary.Primary.Item = SecsItemHelper.FromByteToSecsItem(itemByteValue);
+                                newPrimary.Primary.setByte(itemByteValue);
+                                newPrimary.Active = SecsTransaction.ActiveType.PrimaryIn;
                                 //only set status to waitforreply if the need reply=true
-                                if (ar4[ar4.Length - 1] == true)
+                                if (wBitArray[wBitArray.Length - 1] == true)
                                 {
-                                    newDataPacket1.State = SecsTransaction.TransactionState.Wait_For_Reply;
+                                    newPrimary.State = SecsTransaction.TransactionState.Wait_For_Reply;
                                 }
                                 else//if primary message does not need reply, the transaction will completed
                                 {
                                     // A primary that needs no reply is complete as soon as it
                                     // arrives.
-                                    newDataPacket1.State = SecsTransaction.TransactionState.Completed;
+                                    newPrimary.State = SecsTransaction.TransactionState.Completed;
                                 }
-                                driver.addPrimaryIn(newDataPacket1);
+                                driver.addPrimaryIn(newPrimary);
                                 driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
-                                ar4 = null;
+                                wBitArray = null;
                             }
                             else//Secondary
                             {
-                                SecsTransaction newSecondary1 = null;
+                                SecsTransaction newSecondary = null;
                                 try
                                 {
                                     // A secondary is accepted only if it matches an open
                                     // transaction. Otherwise error 26 is recorded and the data is
                                     // dropped.
-                                    newSecondary1 = driver.TransactionManager.getOpenSecondaryTransaction(header);
-                                    if (newSecondary1 != null)
+                                    newSecondary = driver.TransactionManager.getOpenSecondaryTransaction(header);
+                                    if (newSecondary != null)
                                     {
                                         byte[] itemByteValue = new byte[incomingData.Length - 14];
                                         Buffer.BlockCopy(incomingData, 14, itemByteValue, 0, incomingData.Length - 14);
-                                        newSecondary1.Secondary.Item = SecsItemHelper.FromByteToSecsItem(itemByteValue);
-                                        newSecondary1.Secondary.setByte(itemByteValue);
-                                        newSecondary1.Active = SecsTransaction.ActiveType.SecondaryIn;
-                                        newSecondary1.State = SecsTransaction.TransactionState.Completed;
-                                        driver.addSecondaryIn(newSecondary1);
-                                        driver.TransactionManager.Remove(newSecondary1);
+                                        newSecondary.Secondary.Item = SecsItemHelper.FromByteToSecsItem(itemByteValue);
+                                        newSecondary.Secondary.setByte(itemByteValue);
+                                        newSecondary.Active = SecsTransaction.ActiveType.SecondaryIn;
+                                        newSecondary.State = SecsTransaction.TransactionState.Completed;
+                                        driver.addSecondaryIn(newSecondary);
+                                        driver.TransactionManager.Remove(newSecondary);
                                         // After a matched reply, every finished transaction is
                                         // cleared too; those still waiting for a reply stay.
                                         driver.TransactionManager.clearTransactionList();
@@ -1231,23 +1226,23 @@ namespace Torvonix.SECS.Driver
                                     }
                                     else
                                     {
-                                        SecsError error1 = new SecsError("Received unexpected secondary message:" + header, (int)SecsDriver.errorCode.secsIHSMSReceivedUnexpectedMessage);
-                                        driver.addSecsError(error1);
+                                        SecsError error = new SecsError("Received unexpected secondary message:" + header, (int)SecsDriver.errorCode.secsIHSMSReceivedUnexpectedMessage);
+                                        driver.addSecsError(error);
                                         this.LogDebug("HSMS received unexpected secondary message.");
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    SecsError error1 = new SecsError("Received unexpected secondary message.", (int)SecsDriver.errorCode.secsIHSMSReceivedUnexpectedMessage);
-                                    driver.addSecsError(error1);
+                                    SecsError error = new SecsError("Received unexpected secondary message.", (int)SecsDriver.errorCode.secsIHSMSReceivedUnexpectedMessage);
+                                    driver.addSecsError(error);
                                     this.LogDebug("HSMS received unexpected secondary message. Exception: " + ex);
                                 }
                             }
                         }
                         catch (Exception exp)
                         {
-                            SecsError error2 = new SecsError("HSMS error processing received data.", (int)SecsDriver.errorCode.secsIHSMSErrorProcessingReceivedData);
-                            driver.addSecsError(error2);
+                            SecsError error = new SecsError("HSMS error processing received data.", (int)SecsDriver.errorCode.secsIHSMSErrorProcessingReceivedData);
+                            driver.addSecsError(error);
                             this.LogError("HSMS processing received data. Exception: " + exp);
                         }
                     }
@@ -1341,7 +1336,7 @@ namespace Torvonix.SECS.Driver
             long i = 1;
             foreach (byte b in Guid.NewGuid().ToByteArray())
             {
-                i *= ((int)b + 1);
+                i *= (b + 1);
             }
             return string.Format("{0:x}", i - DateTime.Now.Ticks);
 
@@ -1491,23 +1486,23 @@ namespace Torvonix.SECS.Driver
                 switch (digit.Length)
                 {
                     case 1:
-                        this.thisDevieIDBytes.FirstByte = "0";
-                        this.thisDevieIDBytes.SecondByte = byte.Parse(digit, System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.FirstByte = "0";
+                        this.thisDeviceIDBytes.SecondByte = byte.Parse(digit, System.Globalization.NumberStyles.HexNumber).ToString();
                         break;
                     case 2:
-                        this.thisDevieIDBytes.FirstByte = "0";
-                        this.thisDevieIDBytes.SecondByte = byte.Parse(digit, System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.FirstByte = "0";
+                        this.thisDeviceIDBytes.SecondByte = byte.Parse(digit, System.Globalization.NumberStyles.HexNumber).ToString();
                         break;
                     // Three digits means the high byte is a single hex digit. Example: DeviceID
                     // 300 gives "12C", so FirstByte "1" and SecondByte "44".
                     case 3:
-                        this.thisDevieIDBytes.FirstByte = byte.Parse(digit.Substring(0, 1), System.Globalization.NumberStyles.HexNumber).ToString();
-                        this.thisDevieIDBytes.SecondByte = byte.Parse(digit.Substring(1, 2), System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.FirstByte = byte.Parse(digit.Substring(0, 1), System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.SecondByte = byte.Parse(digit.Substring(1, 2), System.Globalization.NumberStyles.HexNumber).ToString();
                         break;
                     // Example: DeviceID 4660 gives "1234", so FirstByte "18" and SecondByte "52".
                     case 4:
-                        this.thisDevieIDBytes.FirstByte = byte.Parse(digit.Substring(0, 2), System.Globalization.NumberStyles.HexNumber).ToString();
-                        this.thisDevieIDBytes.SecondByte = byte.Parse(digit.Substring(2, 2), System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.FirstByte = byte.Parse(digit.Substring(0, 2), System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.SecondByte = byte.Parse(digit.Substring(2, 2), System.Globalization.NumberStyles.HexNumber).ToString();
                         break;
                 }
                 // Cleared so that a select or link test response left over from an earlier
@@ -1538,8 +1533,7 @@ namespace Torvonix.SECS.Driver
                             this.newHsmsCarrier.ReceivedData += new HsmsCarrier.ReceivedDataHandler(OnReceivedData);
                             this.newHsmsCarrier.OnAsyncSent += new HsmsCarrier.OnAsyncSentHandler(OnAsyncSent);
 
-                            byte[] sysByte = new byte[4];
-                            sysByte = driver.getNextSystemByte();
+                            byte[] sysByte = driver.getNextSystemByte();
                             // Same reversed placement as the other control frames: sysByte[i]
                             // lands at index 13 - i.
                             for (int i = 0; i <= 3; i++)
@@ -1572,9 +1566,9 @@ namespace Torvonix.SECS.Driver
                         }
                         catch (SocketException)
                         {
-                            SecsWarning warning1 = new SecsWarning("Socket connection fail during open port. Retry 5 seconds later.", (int)SecsDriver.warningCode.secsIHSMSOpenPortError);
+                            SecsWarning warning = new SecsWarning("Socket connection fail during open port. Retry 5 seconds later.", (int)SecsDriver.warningCode.secsIHSMSOpenPortError);
                             this.LogDebug("Socket connection fail during open port. Retry 5 seconds later.");
-                            driver.addSecsWarning(warning1);
+                            driver.addSecsWarning(warning);
                             IsConnected = false;
                             return false;
                         }
