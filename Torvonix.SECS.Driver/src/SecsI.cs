@@ -146,7 +146,7 @@ namespace Torvonix.SECS.Driver
                 {
                     // Code 2 means the carrier threw an exception. Code 1 means the time ran out.
                     err = new SecsError("SecsI protocol timeout", (int)SecsDriver.errorCode.secsIReadError);
-                    driver.addSecsError(err); ;
+                    driver.addSecsError(err);
                     return false;
                 }
             }
@@ -187,15 +187,15 @@ namespace Torvonix.SECS.Driver
                 }
                 catch (Exception)
                 {
-                    SecsError x = new SecsError("SecsI protocol timeout", (int)SecsDriver.errorCode.secsIReadError);
-                    driver.addSecsError(x);
+                    SecsError err = new SecsError("SecsI protocol timeout", (int)SecsDriver.errorCode.secsIReadError);
+                    driver.addSecsError(err);
                     return false;
                 }
             }
             if (errorOnTimeout)
             {
                 SecsError err = new SecsError("SecsI protocol timeout", (int)SecsDriver.errorCode.secsIReadTimeout);
-                driver.addSecsError(err); ;
+                driver.addSecsError(err);
             }
             return false;
         }
@@ -222,7 +222,7 @@ namespace Torvonix.SECS.Driver
             catch (Exception e)
             {
                 SecsError err = new SecsError("btpCompletion failed", (int)SecsDriver.errorCode.secsIReadError);
-                driver.addSecsError(err); ;
+                driver.addSecsError(err);
                 logger.Debug("SbtpCompletion");
                 logger.Debug(e);
             }
@@ -259,7 +259,7 @@ namespace Torvonix.SECS.Driver
                     // buffer.
                     this.btpCompletion();
                     this.carrier.Send(NAK);
-                    driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK }); ;
+                    driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK });
 
                     SecsError err = new SecsError("btpReceive got length invalid", (int)SecsDriver.errorCode.SecsILengthInvalid);
                     driver.addSecsError(err);
@@ -271,7 +271,7 @@ namespace Torvonix.SECS.Driver
                     if (!readByteWithTimeOut(stream, len, driver.T1, 100))
                     {
                         carrier.Send(NAK);
-                        driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK }); ;
+                        driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK });
 
                         SecsError err = new SecsError("btpReceive T1 Timeout", (int)SecsDriver.errorCode.secsIT1Timeout);
                         driver.addSecsError(err);
@@ -296,15 +296,15 @@ namespace Torvonix.SECS.Driver
                             // Even a block with a valid checksum gets NAK when message assembly
                             // rejects it, for example because of a wrong device ID or a block out
                             // of order.
-                            byte[] moveToStream = new byte[] { this.messageReceiveAlgorithm(readBytes) ? ACK : NAK };
-                            this.carrier.Send(moveToStream);
-                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeACK, moveToStream);
+                            byte[] reply = new byte[] { this.messageReceiveAlgorithm(readBytes) ? ACK : NAK };
+                            this.carrier.Send(reply);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeACK, reply);
                         }
                         else
                         {
                             this.btpCompletion();
                             this.carrier.Send(NAK);
-                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK }); ;
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeNAK, new byte[] { NAK });
 
                             SecsError err = new SecsError("btpReceive Checksum error", (int)SecsDriver.errorCode.secsIChecksumErr);
                             driver.addSecsError(err);
@@ -326,8 +326,8 @@ namespace Torvonix.SECS.Driver
             if (header.DeviceID != driver.DeviceID)
             {
                 logger.Debug("MRA:wrong Device ID: current:" + driver.DeviceID + " receive:" + header.DeviceID + ", Exit");
-                SecsError x = new SecsError("MRA receive wrong deviceID", (int)SecsDriver.errorCode.secsIDeviceIDWrong);
-                driver.addSecsError(x);
+                SecsError err = new SecsError("MRA receive wrong deviceID", (int)SecsDriver.errorCode.secsIDeviceIDWrong);
+                driver.addSecsError(err);
                 return false;
             }
             // A header exactly equal to the last one means the sender resent a block because our
@@ -343,8 +343,8 @@ namespace Torvonix.SECS.Driver
                 else
                 {
                     logger.Debug("MRA: driver setup does not allow duplicated block, receive ducplicated block, Exit");
-                    SecsError x = new SecsError("MRA receive ducplicated block(not allow)", (int)SecsDriver.errorCode.secsIDuplicatedBlockNotAllow);
-                    driver.addSecsError(x);
+                    SecsError err = new SecsError("MRA receive ducplicated block(not allow)", (int)SecsDriver.errorCode.secsIDuplicatedBlockNotAllow);
+                    driver.addSecsError(err);
                     return false;
                 }
             }
@@ -476,8 +476,8 @@ namespace Torvonix.SECS.Driver
                     {
                         logger.Debug("MRA:NonInterleave no previous block, expecting first block but receieve block:" + header.BlockNumber + ", Exiting");
 
-                        SecsError x = new SecsError("MRA receive wrong block(expecting first block)", (int)SecsDriver.errorCode.secsIWrongBlock);
-                        driver.addSecsError(x);
+                        SecsError err = new SecsError("MRA receive wrong block(expecting first block)", (int)SecsDriver.errorCode.secsIWrongBlock);
+                        driver.addSecsError(err);
                         return false;
                     }
                     SecsTransaction trans = header.IsPrimary ? createNewTransaction(header) : driver.TransactionManager.getOpenSecondaryTransactionForBlock(header);
@@ -559,13 +559,13 @@ namespace Torvonix.SECS.Driver
                     else
                     {
                         logger.Debug("MRA:NonInterleave Receive incorrect SecsIBlock, lastHeader:" + lastBlockHeader + ", receive header:" + header);
-                        SecsError x = new SecsError("MRA receive incorrect SecsIBlock, lastHeader:" + lastBlockHeader + ", receive header:" + header, (int)SecsDriver.errorCode.secsIInvalidBlock);
+                        SecsError err = new SecsError("MRA receive incorrect SecsIBlock, lastHeader:" + lastBlockHeader + ", receive header:" + header, (int)SecsDriver.errorCode.secsIInvalidBlock);
                         // The message being assembled is dropped, and the next block must start
                         // again at block 1.
                         lastBlockHeader = null;
                         lastTransaction = null;
 
-                        driver.addSecsError(x);
+                        driver.addSecsError(err);
                         logger.Debug("MRA:NonInterleave Exit");
                         return false;
                     }
@@ -646,8 +646,8 @@ namespace Torvonix.SECS.Driver
                                 request.setupSecsIBlock();
                             }
                             byte[] send = request.getCurrentBlockWithCheckSum();
-                            SecsHeader temp = new SecsHeader();
-                            temp.ByteValue = send;
+                            SecsHeader header = new SecsHeader();
+                            header.ByteValue = send;
                             // The length byte excludes the 2 checksum bytes, to match the receive
                             // side.
                             carrier.Send((byte)(send.Length - 2));
@@ -675,7 +675,7 @@ namespace Torvonix.SECS.Driver
                                 driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeACK, new byte[] { ACK });
                                 if ((request.currentBlockNum == request.totalSendBlockNum))
                                 {
-                                    if (!temp.Reply)
+                                    if (!header.Reply)
                                     {
                                         request.State = SecsTransaction.TransactionState.Completed;
                                     }
@@ -776,19 +776,18 @@ namespace Torvonix.SECS.Driver
 
         }
 
-        private int unsignByte(byte b1)
+        private int unsignByte(byte b)
         {
             // Turns a byte into 0 to 255; for example, 0x85 gives 128 + 5 = 133.
-            int a = (byte)(b1 >> 7);
+            int a = (byte)(b >> 7);
             if (a == 0)
             {
-                return (int)b1;
+                return b;
             }
             else
             {
-                a = (byte)(b1 & 0x7f);
-                int c = (128 + a);
-                return c;
+                a = (byte)(b & 0x7f);
+                return 128 + a;
             }
         }
 
