@@ -10,7 +10,7 @@ namespace Torvonix.SECS.Driver
         /// <summary>
         /// Connection state
         /// </summary>
-        protected bool ad = false;
+        protected bool connected = false;
 
         internal virtual bool OpenPort()
         {
@@ -37,7 +37,7 @@ namespace Torvonix.SECS.Driver
         }
         internal virtual bool IsConnected
         {
-            get { return ad; }
+            get { return connected; }
         }
 
 

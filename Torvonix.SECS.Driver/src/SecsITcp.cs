@@ -84,7 +84,7 @@ namespace Torvonix.SECS.Driver
 
         internal override bool IsConnected
         {
-            get { return ad; }
+            get { return connected; }
         }
 
        
@@ -119,14 +119,14 @@ namespace Torvonix.SECS.Driver
                         socket.Connect(endPoint);
                         isOpen = true;
                         driver.addConnect();
-                        ad=true;
+                        connected=true;
                     }
                     catch (Exception exception)
                     {
                         isOpen = false;
                         Thread.Sleep(500);
                         logger.Debug("reconnect fail");
-                        ad=false;
+                        connected=false;
                     }
                 }
 
@@ -167,7 +167,7 @@ namespace Torvonix.SECS.Driver
                 socket.Close();
                 isOpen = false;
                 socket = null;
-                ad = false;
+                connected = false;
 
             }
             catch (Exception e)
@@ -181,7 +181,7 @@ namespace Torvonix.SECS.Driver
                 waitConnect.Set();
                 reconnectThread.Join();
                 reconnectThread = null;
-                ad = false;
+                connected = false;
             }
             catch (Exception e)
             {
