@@ -51,7 +51,6 @@ namespace Torvonix.SECS.Driver
         /// <returns>SecsItem object in SecsItem.cs</returns>
         public static SecsItem FromByteToSecsItem(byte[] byteArray)
         {
-            SecsItem sitem = null;
             // An empty input gives a fresh SecsItem, not an exception. Any other input must start
             // with a valid item header.
             if (byteArray.Length == 0)
@@ -61,8 +60,7 @@ namespace Torvonix.SECS.Driver
             MemoryStream byteArrayStream = new MemoryStream();
             byteArrayStream.Write(byteArray, 0, byteArray.Length);
             byteArrayStream.Position = 0;
-            sitem = FromMemoryStreamToSecsItem(byteArrayStream);
-            return sitem;
+            return FromMemoryStreamToSecsItem(byteArrayStream);
         }
         #endregion
 
@@ -213,12 +211,12 @@ namespace Torvonix.SECS.Driver
                     break;
 
                 case SecsItem.ItemType.F8:
-                    double[] doulbe_array = new double[len / 8];
+                    double[] double_array = new double[len / 8];
                     for (int i = 0; i < len / 8; i++)
                     {
-                        doulbe_array[i] = readFloat8(byteArrayStream);
+                        double_array[i] = readFloat8(byteArrayStream);
                     }
-                    sitem.F8 = doulbe_array;
+                    sitem.F8 = double_array;
                     break;
 
                 case SecsItem.ItemType.U1:
@@ -495,9 +493,9 @@ namespace Torvonix.SECS.Driver
                     addItemHeader(memory, sitem.Type, sitem.F8.Length, 8);        // write f8item
                     for (int i = 0; i < sitem.F8.Length; i++)
                     {
-                        byte[] f4 = BitConverter.GetBytes(sitem.F8[i]);
-                        Array.Reverse(f4);
-                        memory.Write(f4, 0, f4.Length);
+                        byte[] f8 = BitConverter.GetBytes(sitem.F8[i]);
+                        Array.Reverse(f8);
+                        memory.Write(f8, 0, f8.Length);
                     }
                     break;
                 case SecsItem.ItemType.Ascii:
@@ -987,14 +985,14 @@ namespace Torvonix.SECS.Driver
         /// <summary>
         /// New implementation version
         /// </summary>
-        private static void processTokenSmlToSecsItem3(string s1, SecsItem sitem)
+        private static void processNamedTokenToSecsItem(string fragment, SecsItem sitem)
         {
             var i = 0;
             string[] tokens = null;
 
             // Splitting on single spaces with empty entries removed means runs of spaces do not
             // shift the token positions checked below.
-            tokens = s1.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            tokens = fragment.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
             if (tokens.Length == 0)
             {
@@ -1183,7 +1181,7 @@ namespace Torvonix.SECS.Driver
                 // ASCII text is taken from the untokenized fragment so that spaces inside the
                 // quotes survive. Double quotes are used if any are present; otherwise single
                 // quotes are used.
-                tstring = s1;
+                tstring = fragment;
                 if (tstring.IndexOf(splitChar) < 0)
                 {
                     splitChar = '\'';
@@ -1229,7 +1227,7 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         /// <param name="s"></param>
         /// <param name="sitem"></param>
-        private static void processTokenSmlToSecsItem2(string s, SecsItem sitem)
+        private static void processValueTokenToSecsItem(string s, SecsItem sitem)
         {
             if (s.StartsWith("U") || s.StartsWith("u"))
             {
@@ -1372,7 +1370,7 @@ namespace Torvonix.SECS.Driver
             return s;
         }
 
-        private static int processTokenSmlToSecsItem(string[] ss, SecsItem sitem)
+        private static int processTokenSmlToSecsItem(string[] fragments, SecsItem sitem)
         {
             var i = 0;
             var depth = 0;
@@ -1387,14 +1385,14 @@ namespace Torvonix.SECS.Driver
 
             SecsItem currentSecsItem = sitem;
 
-            while (i < ss.Length)
+            while (i < fragments.Length)
             {
-                ss[i] = ss[i].TrimStart(" \t\r\n".ToCharArray());
+                fragments[i] = fragments[i].TrimStart(" \t\r\n".ToCharArray());
 
                 // After TrimStart, an empty fragment marks a closing bracket: the innermost open
                 // item is popped, and parsing continues in its parent. If this pops the root, Peek
                 // throws InvalidOperationException on the now-empty stack.
-                if (ss[i].Length == 0)
+                if (fragments[i].Length == 0)
                 {
                     if (parentStack.Count != 0)
                     {
@@ -1405,29 +1403,29 @@ namespace Torvonix.SECS.Driver
                     continue;
                 }
 
-                ss[i] = ss[i].TrimEnd(" \t\r\n".ToCharArray());
+                fragments[i] = fragments[i].TrimEnd(" \t\r\n".ToCharArray());
 
                 // Only an uppercase 'L' starts a list. Every other fragment is parsed as a scalar
-                // by processTokenSmlToSecsItem3.
-                if (ss[i].StartsWith("L"))
+                // by processNamedTokenToSecsItem.
+                if (fragments[i].StartsWith("L"))
                 {
                     SecsItem childItem = new SecsItem();
                     childItem.SetTypeToList();
                     // The fragment is split into at most three parts: "L", an optional name, and
                     // the rest. "L * text" stores "text" as the comment with no name. "L name *
                     // text" stores both the name and the comment.
-                    string[] listSlit = ss[i].Split(new char[] { ' ' }, 3);
-                    if (listSlit.Length > 1 && listSlit[1] != "*")
+                    string[] listSplit = fragments[i].Split(new char[] { ' ' }, 3);
+                    if (listSplit.Length > 1 && listSplit[1] != "*")
                     {
-                        childItem.Name = listSlit[1];
+                        childItem.Name = listSplit[1];
                     }
-                    if (listSlit.Length > 2 && listSlit[1] == "*")
+                    if (listSplit.Length > 2 && listSplit[1] == "*")
                     {
-                        childItem.Comment = listSlit[2];
+                        childItem.Comment = listSplit[2];
                     }
-                    else if (listSlit.Length > 2 && listSlit[2].StartsWith("* "))
+                    else if (listSplit.Length > 2 && listSplit[2].StartsWith("* "))
                     {
-                        childItem.Comment = listSlit[2].Substring(2);
+                        childItem.Comment = listSplit[2].Substring(2);
                     }
                     parentStack.Push(childItem);
                     currentSecsItem.Add(childItem);
@@ -1440,21 +1438,21 @@ namespace Torvonix.SECS.Driver
                     // The leaf is pushed like a list so that the empty fragment after its '>' pops
                     // it, not its parent.
                     parentStack.Push(childItem);
-                    processTokenSmlToSecsItem3(ss[i].TrimEnd(" ".ToCharArray()), childItem);
+                    processNamedTokenToSecsItem(fragments[i].TrimEnd(" ".ToCharArray()), childItem);
                     currentSecsItem.Add(childItem);
                     currentSecsItem = childItem;
 
-                    if (i + 1 < ss.Length)
+                    if (i + 1 < fragments.Length)
                     {
-                        string str2 = ss[i + 1].Trim(" \t\r\n".ToCharArray());
+                        string nextFragment = fragments[i + 1].Trim(" \t\r\n".ToCharArray());
                         // A fragment starting with "* " that follows a leaf is that leaf's
                         // comment. It is blanked so the next pass treats it as the close of the
                         // leaf, which takes the place of the whitespace fragment that would
                         // otherwise have done that.
-                        if (str2.StartsWith("* "))
+                        if (nextFragment.StartsWith("* "))
                         {
-                            currentSecsItem.Comment = str2.Substring(2);
-                            ss[i + 1] = "";
+                            currentSecsItem.Comment = nextFragment.Substring(2);
+                            fragments[i + 1] = "";
                         }
                     }
                 }
@@ -1471,7 +1469,7 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         /// <param name="s">input token</param>
         /// <param name="byteArrayStream">output a memory stream</param>
-        private static void processTokenSmlToByte2(string s, MemoryStream byteArrayStream)
+        private static void processTokenSmlToByte(string s, MemoryStream byteArrayStream)
         {
             if (s.StartsWith("U") || s.StartsWith("u"))
             {
@@ -1666,11 +1664,9 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read char (1 byte)</returns>
         private static char readChar(MemoryStream memoryStream)
         {
-            char cresult = ' ';
             byte[] buf = new byte[1];
             memoryStream.Read(buf, 0, 1);
-            cresult = (char)buf[0];
-            return cresult;
+            return (char)buf[0];
         }
         /// <summary>
         /// Read a boolean data from a MemoryStream
@@ -1701,14 +1697,12 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read Int16 (2 byte)</returns>
         private static Int16 readShort(MemoryStream memoryStream)
         {
-            Int16 sresult = 0;
             byte[] buf = new byte[2];
             memoryStream.Read(buf, 0, 2);
             // Wire values are big-endian. The reversal gives host order for BitConverter on
             // little-endian hosts.
             Array.Reverse(buf);
-            sresult = BitConverter.ToInt16(buf, 0);
-            return sresult;
+            return BitConverter.ToInt16(buf, 0);
         }
         /// <summary>
         /// Read a UInt16 data from a MemoryStream
@@ -1717,12 +1711,10 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read UInt16 (2 byte)</returns>
         private static UInt16 readUShort(MemoryStream memoryStream)
         {
-            UInt16 uresult = 0;
             byte[] buf = new byte[2];
             memoryStream.Read(buf, 0, 2);
             Array.Reverse(buf);
-            uresult = BitConverter.ToUInt16(buf, 0);
-            return uresult;
+            return BitConverter.ToUInt16(buf, 0);
         }
         /// <summary>
         /// Read a Int32 data from a MemoryStream
@@ -1731,14 +1723,12 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read Int32 (4 byte)</returns>
         private static Int32 readInt(MemoryStream memoryStream)
         {
-            Int32 iresult = 0;
             byte[] buf = new byte[4];
 
             memoryStream.Read(buf, 0, 4);
             Array.Reverse(buf);
 
-            iresult = BitConverter.ToInt32(buf, 0);
-            return iresult;
+            return BitConverter.ToInt32(buf, 0);
         }
         /// <summary>
         /// Read a UInt32 data from a MemoryStream
@@ -1747,14 +1737,12 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read UInt32 (4 byte)</returns>
         private static UInt32 readUInt(MemoryStream memoryStream)
         {
-            UInt32 uresult = 0;
             byte[] buf = new byte[4];
 
             memoryStream.Read(buf, 0, 4);
             Array.Reverse(buf);
 
-            uresult = BitConverter.ToUInt32(buf, 0);
-            return uresult;
+            return BitConverter.ToUInt32(buf, 0);
         }
         /// <summary>
         /// Read a sbyte data from a MemoryStream
@@ -1763,12 +1751,10 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read sbyte (1 byte)</returns>
         private static sbyte readSbyte(MemoryStream memoryStream)
         {
-            sbyte sresult = 0;
             byte[] buf = new byte[1];
             // ReadByte returns -1 at the end of the stream, which becomes the sbyte -1 after the
             // cast, not an exception.
-            sresult = (sbyte)memoryStream.ReadByte();
-            return sresult;
+            return (sbyte)memoryStream.ReadByte();
         }
         /// <summary>
         /// Read a long data from a MemoryStream
@@ -1777,14 +1763,12 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read long (8 byte)</returns>
         private static long readLong(MemoryStream memoryStream)
         {
-            long lresult = 0;
             byte[] buf = new byte[8];
 
             memoryStream.Read(buf, 0, 8);
             Array.Reverse(buf);
 
-            lresult = BitConverter.ToInt64(buf, 0);
-            return lresult;
+            return BitConverter.ToInt64(buf, 0);
         }
         /// <summary>
         /// Read a ulong data from a MemoryStream
@@ -1793,14 +1777,12 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read ulong (8 byte)</returns>
         private static ulong readULong(MemoryStream memoryStream)
         {
-            ulong lresult = 0;
             byte[] buf = new byte[8];
 
             memoryStream.Read(buf, 0, 8);
             Array.Reverse(buf);
 
-            lresult = BitConverter.ToUInt64(buf, 0);
-            return lresult;
+            return BitConverter.ToUInt64(buf, 0);
         }
         /// <summary>
         /// Read a Float data from a MemoryStream
@@ -1809,14 +1791,12 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read float (4 byte)</returns>
         private static float readFloat(MemoryStream memoryStream)
         {
-            float floatResult = 0;
             byte[] buf = new byte[4];
 
             memoryStream.Read(buf, 0, 4);
             Array.Reverse(buf);
 
-            floatResult = BitConverter.ToSingle(buf, 0);
-            return floatResult;
+            return BitConverter.ToSingle(buf, 0);
         }
         /// <summary>
         /// Read a 8 byte float data from a MemoryStream
@@ -1825,14 +1805,12 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read double (8 byte)</returns>
         private static double readFloat8(MemoryStream memoryStream)
         {
-            double floatResult = 0;
             byte[] buf = new byte[8];
 
             memoryStream.Read(buf, 0, 8);
             Array.Reverse(buf);
 
-            floatResult = BitConverter.ToDouble(buf, 0);
-            return floatResult;
+            return BitConverter.ToDouble(buf, 0);
         }
         /// <summary>
         /// Read a double data from a MemoryStream
@@ -1841,14 +1819,12 @@ namespace Torvonix.SECS.Driver
         /// <returns>a read double (8 byte)</returns>
         private static double readDouble(MemoryStream memoryStream)
         {
-            double doubleResult = 0;
             byte[] buf = new byte[8];
 
             memoryStream.Read(buf, 0, 8);
             Array.Reverse(buf);
 
-            doubleResult = BitConverter.ToDouble(buf, 0);
-            return doubleResult;
+            return BitConverter.ToDouble(buf, 0);
         }
         #endregion
 
@@ -1860,11 +1836,9 @@ namespace Torvonix.SECS.Driver
         /// <returns>a item type</returns>
         private static SecsItem.ItemType getItemType(int i)
         {
-            int new_i = i;
             // Masking with 0xFC keeps the top six bits, and the shift drops the two length-size
             // bits. For example, 0x51 gives 0x14.
-            new_i = (new_i & 0xFC) >> 2;
-            return (SecsItem.ItemType)new_i;
+            return (SecsItem.ItemType)((i & 0xFC) >> 2);
         }
         /// <summary>
         /// Get the length type size from a int
@@ -1873,11 +1847,9 @@ namespace Torvonix.SECS.Driver
         /// <returns>a length size</returns>
         private static int getLenSize(byte i)
         {
-            int length_size = i;
             // The lower two bits give how many length bytes follow, from 0 to 3. A value of 0
             // makes getLenByte return length 0 without reading anything.
-            length_size = length_size & 0x03;
-            return length_size;
+            return i & 0x03;
         }
 
         /// <summary>
