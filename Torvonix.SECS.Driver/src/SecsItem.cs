@@ -263,13 +263,13 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         private void ArrayToString(StringBuilder str, byte[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (byte j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -280,13 +280,13 @@ namespace Torvonix.SECS.Driver
 
         private void ArrayToString(StringBuilder str, sbyte[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (sbyte j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -297,13 +297,13 @@ namespace Torvonix.SECS.Driver
 
         private void ArrayToString(StringBuilder str, Int16[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (Int16 j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -314,13 +314,13 @@ namespace Torvonix.SECS.Driver
 
         private void ArrayToString(StringBuilder str, UInt16[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (UInt16 j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -331,13 +331,13 @@ namespace Torvonix.SECS.Driver
 
         private void ArrayToString(StringBuilder str, Int32[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (Int32 j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -348,13 +348,13 @@ namespace Torvonix.SECS.Driver
 
         private void ArrayToString(StringBuilder str, UInt32[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (UInt32 j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -369,14 +369,14 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         private void ArrayToString(StringBuilder str, float[] array)
         {
-            bool o = true;
+            bool first = true;
 
             foreach (float j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j.ToString(CultureInfo.InvariantCulture));
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -387,13 +387,13 @@ namespace Torvonix.SECS.Driver
 
         private void ArrayToString(StringBuilder str, double[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (double j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j.ToString(CultureInfo.InvariantCulture));
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -407,13 +407,13 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         private void ArrayToString(StringBuilder str, bool[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (bool j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -424,13 +424,13 @@ namespace Torvonix.SECS.Driver
 
         private void ArrayToString(StringBuilder str, Int64[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (Int64 j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -441,13 +441,13 @@ namespace Torvonix.SECS.Driver
 
         private void ArrayToString(StringBuilder str, UInt64[] array)
         {
-            bool o = true;
+            bool first = true;
             foreach (UInt64 j in array)
             {
-                if (o)
+                if (first)
                 {
                     str.Append(j);
-                    o = false;
+                    first = false;
                 }
                 else
                 {
@@ -518,12 +518,12 @@ namespace Torvonix.SECS.Driver
                 // List<object>, and an empty list gives an empty List<object>.
                 case ItemType.List:
                 {
-                    List<object> v = new List<object>();
-                    foreach (SecsItem ws in this.s2itemlist)
+                    List<object> values = new List<object>();
+                    foreach (SecsItem child in this.s2itemlist)
                     {
-                        v.Add(ws.GetValue());
+                        values.Add(child.GetValue());
                     }
-                    return v;
+                    return values;
                 }
             }
 
@@ -540,34 +540,34 @@ namespace Torvonix.SECS.Driver
             this.type = ItemType.List;
         }
 
-        public void Add(SecsItem ws)
+        public void Add(SecsItem item)
         {
             // The type switches to List before the null check, so Add(null) still turns a value
             // item into an empty list.
             this.type = ItemType.List;
-            if (ws == null) return;
-            ws.parent = this;
-            s2itemlist.Add(ws);
+            if (item == null) return;
+            item.parent = this;
+            s2itemlist.Add(item);
         }
 
-        public void Remove(SecsItem ws)
+        public void Remove(SecsItem item)
         {
             // Only a child whose parent is this item is removed. Its parent field is left pointing
             // here afterwards.
-            if (ws == null || ws.parent != this) return;
-            s2itemlist.Remove(ws);
+            if (item == null || item.parent != this) return;
+            s2itemlist.Remove(item);
         }
 
         /// <summary>
-        /// Like Add, the type becomes List even when ws is null. An index outside 0..Count throws
+        /// Like Add, the type becomes List even when item is null. An index outside 0..Count throws
         /// from List&lt;T&gt; after the parent has already been set.
         /// </summary>
-        public void Insert(int index, SecsItem ws)
+        public void Insert(int index, SecsItem item)
         {
             this.type = ItemType.List;
-            if (ws == null) return;
-            ws.parent = this;
-            s2itemlist.Insert(index, ws);
+            if (item == null) return;
+            item.parent = this;
+            s2itemlist.Insert(index, item);
         }
 
         /// <summary>
@@ -1166,23 +1166,23 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         public SecsItem Duplicate()
         {
-            SecsItem tmp = new SecsItem();
+            SecsItem copy = new SecsItem();
             if (type == ItemType.List)
             {
-                tmp.Comment = this.comment;
-                tmp.Name = this.name;
+                copy.Comment = this.comment;
+                copy.Name = this.name;
                 // An empty list needs its type set by hand because no Add call happens to set it.
                 if (this.s2itemlist.Count == 0)
                 {
-                    tmp.type = ItemType.List;
+                    copy.type = ItemType.List;
                 }
                 else
                 {
-                    foreach (SecsItem sit in this.s2itemlist)
+                    foreach (SecsItem child in this.s2itemlist)
                     {
                         // Add sets each copied child's parent to the new list, so Remove works on
                         // the copy.
-                        tmp.Add(sit.Duplicate());
+                        copy.Add(child.Duplicate());
                     }
                 }
             }
@@ -1194,159 +1194,159 @@ namespace Torvonix.SECS.Driver
                 {
                     case ItemType.Binary:
                         {
-                            byte[] bt;
-                            bt = new byte[binary.Length];
-                            for (int i = 0; i < bt.Length; ++i)
+                            byte[] values;
+                            values = new byte[binary.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bt[i] = binary[i];
+                                values[i] = binary[i];
                             }
-                            tmp.Binary = bt;
+                            copy.Binary = values;
                             break;
                         }
                     case ItemType.Boolean:
                         {
-                            bool[] bl;
-                            bl = new bool[vbool.Length];
-                            for (int i = 0; i < bl.Length; ++i)
+                            bool[] values;
+                            values = new bool[vbool.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bl[i] = vbool[i];
+                                values[i] = vbool[i];
                             }
-                            tmp.Bool = bl;
+                            copy.Bool = values;
                             break;
                         }
                     case ItemType.Ascii:
                         {
                             // Assigning through ASCII also sets the copy's type to Ascii.
-                            tmp.ASCII = new string(ASCII.ToCharArray());
+                            copy.ASCII = new string(ASCII.ToCharArray());
                             break;
                         }
                     case ItemType.F4:
                         {
-                            float[] bl;
-                            bl = new float[f4.Length];
-                            for (int i = 0; i < bl.Length; ++i)
+                            float[] values;
+                            values = new float[f4.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bl[i] = f4[i];
+                                values[i] = f4[i];
                             }
 
-                            tmp.F4 = bl;
+                            copy.F4 = values;
                             break;
                         }
                     case ItemType.F8:
                         {
-                            double[] bl;
-                            bl = new double[f8.Length];
-                            for (int i = 0; i < bl.Length; ++i)
+                            double[] values;
+                            values = new double[f8.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bl[i] = f8[i];
+                                values[i] = f8[i];
                             }
 
-                            tmp.F8 = bl;
+                            copy.F8 = values;
                             break;
                         }
                     case ItemType.I1:
                         {
-                            sbyte[] bl;
-                            bl = new sbyte[i1.Length];
-                            for (int i = 0; i < bl.Length; ++i)
+                            sbyte[] values;
+                            values = new sbyte[i1.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bl[i] = i1[i];
+                                values[i] = i1[i];
                             }
 
-                            tmp.I1 = bl;
+                            copy.I1 = values;
                             break;
                         }
                     case ItemType.I2:
                         {
-                            Int16[] bl;
-                            bl = new Int16[i2.Length];
-                            for (int i = 0; i < bl.Length; ++i)
+                            Int16[] values;
+                            values = new Int16[i2.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bl[i] = i2[i];
+                                values[i] = i2[i];
                             }
 
-                            tmp.I2 = bl;
+                            copy.I2 = values;
                             break;
                         }
                     case ItemType.I4:
                         {
-                            Int32[] bl;
-                            bl = new Int32[i4.Length];
-                            for (int i = 0; i < bl.Length; ++i)
+                            Int32[] values;
+                            values = new Int32[i4.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bl[i] = i4[i];
+                                values[i] = i4[i];
                             }
 
-                            tmp.I4 = bl;
+                            copy.I4 = values;
                             break;
                         }
                     case ItemType.I8:
                         {
-                            Int64[] bl;
-                            bl = new Int64[i8.Length];
-                            for (int i = 0; i < bl.Length; ++i)
+                            Int64[] values;
+                            values = new Int64[i8.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bl[i] = i8[i];
+                                values[i] = i8[i];
                             }
 
-                            tmp.I8 = bl;
+                            copy.I8 = values;
                             break;
                         }
                     // Reads through JIS8, which is the same array as binary, so this copies the
                     // shared storage.
                     case ItemType.JIS8:
                         {
-                            byte[] bt;
-                            bt = new byte[binary.Length];
-                            for (int i = 0; i < bt.Length; ++i)
+                            byte[] values;
+                            values = new byte[binary.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bt[i] = JIS8[i];
+                                values[i] = JIS8[i];
                             }
-                            tmp.JIS8 = bt;
+                            copy.JIS8 = values;
                             break;
                         }
                     case ItemType.U1:
                         {
-                            byte[] bt;
-                            bt = new byte[u1.Length];
-                            for (int i = 0; i < bt.Length; ++i)
+                            byte[] values;
+                            values = new byte[u1.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bt[i] = u1[i];
+                                values[i] = u1[i];
                             }
-                            tmp.U1 = bt;
+                            copy.U1 = values;
                             break;
                         }
                     case ItemType.U2:
                         {
-                            UInt16[] bt;
-                            bt = new UInt16[u2.Length];
-                            for (int i = 0; i < bt.Length; ++i)
+                            UInt16[] values;
+                            values = new UInt16[u2.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bt[i] = u2[i];
+                                values[i] = u2[i];
                             }
-                            tmp.U2 = bt;
+                            copy.U2 = values;
                             break;
                         }
                     case ItemType.U4:
                         {
-                            UInt32[] bt;
-                            bt = new UInt32[u4.Length];
-                            for (int i = 0; i < bt.Length; ++i)
+                            UInt32[] values;
+                            values = new UInt32[u4.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bt[i] = u4[i];
+                                values[i] = u4[i];
                             }
-                            tmp.U4 = bt;
+                            copy.U4 = values;
                             break;
                         }
                     case ItemType.U8:
                         {
-                            UInt64[] bt;
-                            bt = new UInt64[u8.Length];
-                            for (int i = 0; i < bt.Length; ++i)
+                            UInt64[] values;
+                            values = new UInt64[u8.Length];
+                            for (int i = 0; i < values.Length; ++i)
                             {
-                                bt[i] = u8[i];
+                                values[i] = u8[i];
                             }
-                            tmp.U8 = bt;
+                            copy.U8 = values;
                             break;
                         }
                 }
@@ -1354,10 +1354,10 @@ namespace Torvonix.SECS.Driver
                 // The name and comment are set after the value setter. The setters change only the
                 // type, so the order is not required, but these two lines must run for every
                 // branch.
-                tmp.Comment = this.comment;
-                tmp.Name = this.name;
+                copy.Comment = this.comment;
+                copy.Name = this.name;
             }
-            return tmp;
+            return copy;
         }
 
         /// <summary>
