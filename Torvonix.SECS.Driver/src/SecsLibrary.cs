@@ -51,7 +51,7 @@ namespace Torvonix.SECS.Driver
 				SecsTransaction trans=null;
 				lock(this.transactionMap)
 				{
-					trans=(SecsTransaction)this.transactionMap[name];
+					trans=this.transactionMap[name];
 				}
 				if(trans!=null)
 				{
@@ -166,11 +166,11 @@ namespace Torvonix.SECS.Driver
 
 				SecsTransaction trans=new SecsTransaction(driver);
 
-				trans.Primary=(SecsMessage)this.messageMap[str[0]];
+				trans.Primary=this.messageMap[str[0]];
 				trans.NeedReply=trans.Primary.NeedReply;
 				if(str.Length>1)
 				{
-					trans.Secondary=(SecsMessage)this.messageMap[str[1]];
+					trans.Secondary=this.messageMap[str[1]];
 				}
 				trans.Name=transactionName;
 				trans.Description=descStr;
@@ -290,7 +290,7 @@ namespace Torvonix.SECS.Driver
 						}
 						else
 						{
-							if(line.Substring(0).ToLower().StartsWith(".library"))
+							if(line.ToLower().StartsWith(".library"))
 							{
 								errorMsg+=parseLibraryName(line);
 							}
