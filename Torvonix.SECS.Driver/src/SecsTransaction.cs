@@ -66,8 +66,8 @@ namespace Torvonix.SECS.Driver
 		internal bool isSendAndWait=false;
 		internal int expectBlockNum=1;
 		internal int currentBlockNum=0;
-		private MemoryStream secsIBlock=new MemoryStream();
-		private List<byte[]> secsiBlock=new List<byte[]>();
+		private MemoryStream receivedBlockData=new MemoryStream();
+		private List<byte[]> sendBlocks=new List<byte[]>();
 
 		private bool autoSystemByte=false;
 		public bool AutoSystemByte { 
@@ -237,7 +237,7 @@ namespace Torvonix.SECS.Driver
 		{
 			get 
 			{
-				return this.secsiBlock.Count;
+				return this.sendBlocks.Count;
 			}
 		}
 
@@ -269,7 +269,7 @@ namespace Torvonix.SECS.Driver
 		internal void addBlock(byte[] block)
 		{
 			logger.Debug("bloc: block.length:"+ (block.Length-12));
-			this.secsIBlock.Write(block, 10, block.Length - 12);
+			this.receivedBlockData.Write(block, 10, block.Length - 12);
 			this.expectBlockNum++;
 			this.state=TransactionState.Receiving;
 		}
@@ -278,9 +278,9 @@ namespace Torvonix.SECS.Driver
 		{
 			try
 			{
-				this.secsIBlock.Position=0;
-				byte[] value=new byte[this.secsIBlock.Length];
-				int lvalue = this.secsIBlock.Read(value, 0, value.Length);
+				this.receivedBlockData.Position=0;
+				byte[] value=new byte[this.receivedBlockData.Length];
+				int lvalue = this.receivedBlockData.Read(value, 0, value.Length);
 				if(this.active==ActiveType.PrimaryIn)
 				{
 					activeMessage=this.Primary;
@@ -289,8 +289,8 @@ namespace Torvonix.SECS.Driver
 				{
 					activeMessage=this.Secondary;
 				}
-				logger.Debug("Receive following byte:"+lvalue+",,,"+secsIBlock.Length);
-				if(secsIBlock.Length>0)
+				logger.Debug("Receive following byte:"+lvalue+",,,"+receivedBlockData.Length);
+				if(receivedBlockData.Length>0)
 				{
 					activeMessage.setByte(value);
 				}
@@ -300,8 +300,8 @@ namespace Torvonix.SECS.Driver
 				logger.Debug(e);
 				this.state=TransactionState.Fail;
 			}
-			this.secsIBlock.Flush();
-			this.secsIBlock.Position = 0;
+			this.receivedBlockData.Flush();
+			this.receivedBlockData.Position = 0;
 			this.expectBlockNum = 0;
 			if(this.active==ActiveType.PrimaryIn)
 			{
@@ -316,7 +316,7 @@ namespace Torvonix.SECS.Driver
 			{
 				return null;
 			}
-			return (byte[])secsiBlock[this.currentBlockNum-1];
+			return sendBlocks[this.currentBlockNum-1];
 		}
 
 		#region logic
@@ -401,7 +401,7 @@ namespace Torvonix.SECS.Driver
 					return;
 				}
 				this.currentBlockNum=1;
-				this.secsiBlock.Clear();
+				this.sendBlocks.Clear();
 				SecsHeader header=new SecsHeader();
 				header.setHeader(driver.DeviceID,activeMessage.Stream,activeMessage.Function, currentBlockNum, driver.Direction,activeMessage.NeedReply , false,systemByte);
 				
@@ -450,7 +450,7 @@ namespace Torvonix.SECS.Driver
 					message[message.Length-2]= result[1];
 					message[message.Length-1]= result[0];
 					logger.Debug("CheckSum for block"+i+":"+BitConverter.ToString(result));
-					this.secsiBlock.Add(message);
+					this.sendBlocks.Add(message);
 
 					header.BlockNumber=header.BlockNumber+1;
 				}
@@ -491,8 +491,7 @@ namespace Torvonix.SECS.Driver
 		/// <returns></returns>
 		internal bool isExpectedTransaction(int stream,int function,int deviceID,byte[] systembyte)
 		{
-			int compareFunction=function;
-			if(stream!=this.activeMessage.Stream || compareFunction!=this.activeMessage.Function)
+			if(stream!=this.activeMessage.Stream || function!=this.activeMessage.Function)
 			{
 				return false;
 			}
