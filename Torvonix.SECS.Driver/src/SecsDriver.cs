@@ -663,8 +663,7 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         public SecsTransaction NewTransaction(int stream, int function)
         {
-            SecsTransaction trans = library.GetTransaction("S" + stream + "F" + function);
-            return trans;
+            return library.GetTransaction("S" + stream + "F" + function);
         }
 
         /// <summary>
@@ -1219,12 +1218,12 @@ namespace Torvonix.SECS.Driver
                     }
                     while (queueMonitorDataInOut != null && queueMonitorDataInOut.Count > 0)
                     {
-                        string trans = null;
+                        string dataMsg = null;
                         lock (queueMonitorDataInOut)
                         {
-                            trans = queueMonitorDataInOut.Dequeue();
+                            dataMsg = queueMonitorDataInOut.Dequeue();
                         }
-                        if (Monitor != null && trans != null)
+                        if (Monitor != null && dataMsg != null)
                         {
                             Delegate[] ds = Monitor.GetInvocationList();
                             for (int i = 0; i < ds.Length; i++)
@@ -1232,7 +1231,7 @@ namespace Torvonix.SECS.Driver
                                 Delegate d = ds[i];
                                 ThreadStart async = delegate() 
                                 {
-                                    new SecsDriver().actionMonitor(trans, d); 
+                                    new SecsDriver().actionMonitor(dataMsg, d); 
                                 };
                                 new Thread(async).Start();
                             }
@@ -1388,12 +1387,12 @@ namespace Torvonix.SECS.Driver
             status = "secondaryOut";
         }
 
-        internal void actionMonitor(string trans, Delegate d)
+        internal void actionMonitor(string dataMsg, Delegate d)
         {
-            logger.Debug("monitor:" + trans);
+            logger.Debug("monitor:" + dataMsg);
             try
             {
-                d.DynamicInvoke(trans);
+                d.DynamicInvoke(dataMsg);
             }
             catch { }
             status = "monitor";
