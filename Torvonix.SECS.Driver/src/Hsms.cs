@@ -39,8 +39,8 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
-            0x01,   //function_1
+            0x00,   //PType
+            0x01,   //SType
             0x00, 
             0x00, 
             0x00, 
@@ -57,7 +57,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x02, 
             0x80, 
             0x00, 
@@ -76,7 +76,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x03, 
             0x00, 
             0x00, 
@@ -94,7 +94,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x04, 
             0x00, 
             0x00, 
@@ -113,7 +113,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x05, 
             0x00, 
             0x00, 
@@ -131,7 +131,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x06, 
             0x00, 
             0x00, 
@@ -150,7 +150,7 @@ namespace Torvonix.SECS.Driver
             0xFF, 
             0x00, 
             0x00, 
-            0x00,   //stream_0
+            0x00,   //PType
             0x09, 
             0x00, 
             0x00, 
@@ -193,10 +193,10 @@ namespace Torvonix.SECS.Driver
                 secondByte = "0";
             }
 
-            internal DeviceIDBytes(string incomingFirstByte, string incomdingSecondByte)
+            internal DeviceIDBytes(string incomingFirstByte, string incomingSecondByte)
             {
                 firstByte = incomingFirstByte;
-                secondByte = incomdingSecondByte;
+                secondByte = incomingSecondByte;
             }
 
             private string firstByte;
@@ -207,7 +207,7 @@ namespace Torvonix.SECS.Driver
         }
         private string deviceID = "0";
         private bool isAutoDeviceID = false;
-        private DeviceIDBytes thisDevieIDBytes;
+        private DeviceIDBytes thisDeviceIDBytes;
         private EventWaitHandle _SelectReqWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
         private bool hs_Local_Select_Req_Success = false;
         private bool hs_Remote_Select_Req_Success = false;
@@ -263,7 +263,7 @@ namespace Torvonix.SECS.Driver
             this.driver = driver;
             this.isAutoDeviceID = driver.AutoDevice;
             this.deviceID = driver.DeviceID.ToString();
-            this.thisDevieIDBytes = new DeviceIDBytes();
+            this.thisDeviceIDBytes = new DeviceIDBytes();
             // The worker thread is not a background thread, so it keeps the process alive until
             // Dispose aborts it.
             this._ConnectDisconnectThread = new Thread(ProcessConnectDisconnect);
@@ -392,7 +392,7 @@ namespace Torvonix.SECS.Driver
             driver.TransactionManager.clearTransactionList();//clear message transaction
             if (interrupted == true)
             {
-                driver.addSecsError(new SecsError("Open Port interrupted by another Command.", 29));
+                driver.addSecsError(new SecsError("Open Port interrupted by another Command.", (int)SecsDriver.errorCode.openPortInterrupted));
                 // If another command arrived after a successful open, the port state is left as
                 // is. The queued command decides what happens next.
                 if (isPerformOpenPortSuccess == true)
@@ -448,9 +448,7 @@ namespace Torvonix.SECS.Driver
 
                 if (newHsmsCarrier != null)
                 {
-                    // The allocation is replaced by the next line's result.
-                    byte[] sysByte = new byte[4];
-                    sysByte = driver.getNextSystemByte();
+                    byte[] sysByte = driver.getNextSystemByte();
                     // The last four bytes carry the system bytes in reverse order. sysByte[0] goes
                     // to index 13 and sysByte[3] to index 10. The same size of 14 is used for
                     // every control frame here.
@@ -703,8 +701,7 @@ namespace Torvonix.SECS.Driver
                 // periodic link test; those still waiting for a reply stay.
                 driver.TransactionManager.clearTransactionList();
 
-                byte[] sysByte = new byte[4];
-                sysByte = driver.getNextSystemByte();
+                byte[] sysByte = driver.getNextSystemByte();
                 for (int i = 0; i <= 3; i++)
                 {
                     this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte[i];
@@ -726,7 +723,7 @@ namespace Torvonix.SECS.Driver
 
                 this.selectLinkTestTimeStamp = DateTime.Now;
                 newHsmsCarrier.SendSync(LINKTEST_REQ, GenerateID());
-                driver.addDataMonitorIn(false, 12, LINKTEST_REQ);
+                driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, LINKTEST_REQ);
 
                 this.LogDebug("Resetting looping LinkTest timer.");
                 testlinkTestTimer.resetTimer();
@@ -769,7 +766,7 @@ namespace Torvonix.SECS.Driver
             catch (Exception ex)
             {
                 String errorMsg = String.Format("Socket connection fail during client connection in passive mode. Cause: {0}", ex.ToString());
-                SecsError error = new SecsError(errorMsg, 23);
+                SecsError error = new SecsError(errorMsg, (int)SecsDriver.errorCode.secsIHSMSOpenPortError);
                 this.LogDebug(errorMsg);
                 driver.addSecsError(error);
                 IsConnected = false;
@@ -870,7 +867,7 @@ namespace Torvonix.SECS.Driver
                         if (incomingData[9] == 1)
                         {
                             this.LogDebug("HSMS received 'SELECT_REQ'.");
-                            driver.addDataMonitorIn(true, 10, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeSelectReq, incomingData);
                             this.selectStatusFlag = SelectStatus.COMMUNICATION_ESTABLISHED;
                             this.hs_Remote_Select_Req_Success = true;
 
@@ -889,13 +886,12 @@ namespace Torvonix.SECS.Driver
                             // remote select is accepted. The response timer is created only if
                             // none is running.
                             newHsmsCarrier.SendSync(SELECT_RSP, "~~SELECT_RSP~~" + GenerateID());
-                            driver.addDataMonitorIn(false, 11, incomingData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeSelectRes, incomingData);
 
-                            byte[] sysByte1 = new byte[4];
-                            sysByte1 = driver.getNextSystemByte();
+                            byte[] sysByte = driver.getNextSystemByte();
                             for (int i = 0; i <= 3; i++)
                             {
-                                this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte1[i];
+                                this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte[i];
                             }
                             this.LogDebug("HSMS Sending 'LINKTEST_REQ'.");
                             lock (this.syncLinkTestTimer)
@@ -911,12 +907,12 @@ namespace Torvonix.SECS.Driver
                             }
                             this.selectLinkTestTimeStamp = DateTime.Now;
                             newHsmsCarrier.SendSync(LINKTEST_REQ, GenerateID());
-                            driver.addDataMonitorIn(false, 12, incomingData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, incomingData);
                         }
                         else if (incomingData[9] == 2)
                         {
                             this.LogDebug("HSMS received 'SELECT_RSP'.");
-                            driver.addDataMonitorIn(true, 11, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeSelectRes, incomingData);
 
                             // Status 0 and 1 both count as success. Other values are handled by
                             // the branches below, and any remaining value is ignored.
@@ -947,7 +943,7 @@ namespace Torvonix.SECS.Driver
                                         this.selectStatusFlag = SelectStatus.CONNECT_EXHAUST;
                                         this.LogDebug("HSMS received 'SELECT_RSP' but timeout after T6.");
                                         this.LogDebug("HSMS local 'SELECT_REQ' reply timeout. Going into dis-connected routine to re-start.");
-                                        SecsError error = new SecsError("HSMS 'SELECT_REQ' reply timeout. Going into dis-connected routine to re-start.", 24);
+                                        SecsError error = new SecsError("HSMS 'SELECT_REQ' reply timeout. Going into dis-connected routine to re-start.", (int)SecsDriver.errorCode.secsIHSMSSELECT_REQTimeOut);
                                         driver.addSecsError(error);
                                         OnDisconnected(this);
                                         // The wait handle is released after the disconnect is
@@ -968,12 +964,11 @@ namespace Torvonix.SECS.Driver
                                         {
                                             this.selectStatusFlag = SelectStatus.COMMUNICATION_ALREADY_ACTIVE;
                                         }
-                                        byte[] sysByte1 = new byte[4];
-                                        sysByte1 = driver.getNextSystemByte();
+                                        byte[] sysByte = driver.getNextSystemByte();
 
                                         for (int i = 0; i <= 3; i++)
                                         {
-                                            this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte1[i];
+                                            this.LINKTEST_REQ[linktestReqRspSize - i - 1] = sysByte[i];
                                         }
 
                                         this.LogDebug("HSMS sending 'LINKTEST_REQ'. " + DateTime.Now);
@@ -990,7 +985,7 @@ namespace Torvonix.SECS.Driver
                                         }
                                         this.selectLinkTestTimeStamp = DateTime.Now;
                                         newHsmsCarrier.SendSync(LINKTEST_REQ, GenerateID());
-                                        driver.addDataMonitorIn(false, 12, incomingData);
+                                        driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, incomingData);
                                         // Releasing the handle lets ExecuteThreadConnect in active
                                         // mode go on to PortOpen. It must come after the success
                                         // flag is set.
@@ -1038,7 +1033,7 @@ namespace Torvonix.SECS.Driver
                         else if (incomingData[9] == 5)
                         {
                             this.LogDebug("HSMS received LinkTest Request.");
-                            driver.addDataMonitorIn(true, 12, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeLinkTestReq, incomingData);
                             //reply that you accept LINKTEST_REQ
                             this.LINKTEST_RSP[linktestReqRspSize - 4] = incomingData[linktestReqRspSize - 4];
                             this.LINKTEST_RSP[linktestReqRspSize - 3] = incomingData[linktestReqRspSize - 3];
@@ -1046,11 +1041,11 @@ namespace Torvonix.SECS.Driver
                             this.LINKTEST_RSP[linktestReqRspSize - 1] = incomingData[linktestReqRspSize - 1];
                             this.LogDebug("HSMS replying LinkTest Request.");
                             newHsmsCarrier.SendSync(LINKTEST_RSP, "~~LINKTEST_RSP~~" + GenerateID());
-                            driver.addDataMonitorIn(false, 13, incomingData);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestRes, incomingData);
                         }
                         else if (incomingData[9] == 6)
                         {
-                            driver.addDataMonitorIn(true, 13, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeLinkTestRes, incomingData);
                             // A link test response with no outstanding request, meaning a null
                             // timestamp, is recorded in the monitor but otherwise ignored.
                             if (selectLinkTestTimeStamp != null)
@@ -1090,7 +1085,7 @@ namespace Torvonix.SECS.Driver
                         else if (incomingData[9] == 3)
                         {
                             this.LogDebug("HSMS received DeSelect Request. " + DateTime.Now);
-                            driver.addDataMonitorIn(true, 7, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
 
                             this.DESELECT_RSP[4] = incomingData[4];
                             this.DESELECT_RSP[5] = incomingData[5];
@@ -1100,12 +1095,12 @@ namespace Torvonix.SECS.Driver
                             this.DESELECT_RSP[deselectReqRspSize - 1] = incomingData[deselectReqRspSize - 1];
                             this.LogDebug("HSMS replying DeSelect Request.");
                             newHsmsCarrier.SendSync(DESELECT_RSP, "~~DESELECT_RSP~~" + GenerateID());
-                            driver.addDataMonitorIn(true, 7, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
                         }
                         else if (incomingData[9] == 4)
                         {
                             this.LogDebug("HSMS received DeSelect Request Reply. " + DateTime.Now);
-                            driver.addDataMonitorIn(true, 7, incomingData);
+                            driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
                             if (incomingData[7] == 0)
                             {
                                 this.deSelectStatusFlag = DeSelectStatus.COMMUNICATION_ENDED;
@@ -1138,10 +1133,10 @@ namespace Torvonix.SECS.Driver
                                 driver.DeviceID = Convert.ToInt32(this.deviceID);
                                 this.LogDebug("HSMS incoming message DeviceID: " + this.deviceID);
                             }
-                            lock (this.thisDevieIDBytes)
+                            lock (this.thisDeviceIDBytes)
                             {
-                                this.thisDevieIDBytes.FirstByte = incomingData[4].ToString("X2");
-                                this.thisDevieIDBytes.SecondByte = incomingData[5].ToString("X2");
+                                this.thisDeviceIDBytes.FirstByte = incomingData[4].ToString("X2");
+                                this.thisDeviceIDBytes.SecondByte = incomingData[5].ToString("X2");
                             }
                         }
 
@@ -1157,12 +1152,12 @@ namespace Torvonix.SECS.Driver
 
                             if (header.IsPrimary == true)//Primary
                             {
-                                SecsTransaction newDataPacket1 = null;
+                                SecsTransaction newPrimary = null;
                                 // The transaction type is looked up by an "S{stream}F{function}"
                                 // key. If the library returns null, Init throws and the outer
                                 // catch records error 25.
-                                newDataPacket1 = driver.Library.GetTransaction("S" + header.Stream + "F" + header.Function);
-                                newDataPacket1.Init(header);
+                                newPrimary = driver.Library.GetTransaction("S" + header.Stream + "F" + header.Function);
+                                newPrimary.Init(header);
 
                                 byte[] WBitByte = new byte[1];
                                 WBitByte[0] = incomingData[6];
@@ -1170,14 +1165,14 @@ namespace Torvonix.SECS.Driver
                                 // BitArray stores bit 0 of byte 0 at index 0, so index Length-1
                                 // (7) is the high bit of header byte 6. A set high bit marks a
                                 // primary that expects a reply.
-                                BitArray ar4 = new BitArray(WBitByte);
-                                if (ar4[ar4.Length - 1] == true)
+                                BitArray wBitArray = new BitArray(WBitByte);
+                                if (wBitArray[wBitArray.Length - 1] == true)
                                 {
-                                    newDataPacket1.NeedReply = true;
+                                    newPrimary.NeedReply = true;
                                 }
                                 else
                                 {
-                                    newDataPacket1.NeedReply = false;
+                                    newPrimary.NeedReply = false;
                                 }
 
                                 // The item body starts at offset 14: a 4-byte length plus a
@@ -1187,67 +1182,67 @@ namespace Torvonix.SECS.Driver
                                 byte[] itemByteValue = new byte[incomingData.Length - 14];
                                 Buffer.BlockCopy(incomingData, 14, itemByteValue, 0, incomingData.Length - 14);
 
-                                newDataPacket1.Primary.Item = SecsItemHelper.FromByteToSecsItem(itemByteValue);
-                                newDataPacket1.Primary.setByte(itemByteValue);
-                                newDataPacket1.Active = SecsTransaction.ActiveType.PrimaryIn;
+                                newPrimary.Primary.Item = SecsItemHelper.FromByteToSecsItem(itemByteValue);
+                                newPrimary.Primary.setByte(itemByteValue);
+                                newPrimary.Active = SecsTransaction.ActiveType.PrimaryIn;
                                 //only set status to waitforreply if the need reply=true
-                                if (ar4[ar4.Length - 1] == true)
+                                if (wBitArray[wBitArray.Length - 1] == true)
                                 {
-                                    newDataPacket1.State = SecsTransaction.TransactionState.Wait_For_Reply;
+                                    newPrimary.State = SecsTransaction.TransactionState.Wait_For_Reply;
                                 }
                                 else//if primary message does not need reply, the transaction will completed
                                 {
                                     // A primary that needs no reply is complete as soon as it
                                     // arrives.
-                                    newDataPacket1.State = SecsTransaction.TransactionState.Completed;
+                                    newPrimary.State = SecsTransaction.TransactionState.Completed;
                                 }
-                                driver.addPrimaryIn(newDataPacket1);
-                                driver.addDataMonitorIn(true, 7, incomingData);
-                                ar4 = null;
+                                driver.addPrimaryIn(newPrimary);
+                                driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
+                                wBitArray = null;
                             }
                             else//Secondary
                             {
-                                SecsTransaction newSecondary1 = null;
+                                SecsTransaction newSecondary = null;
                                 try
                                 {
                                     // A secondary is accepted only if it matches an open
                                     // transaction. Otherwise error 26 is recorded and the data is
                                     // dropped.
-                                    newSecondary1 = driver.TransactionManager.getOpenSecondaryTransaction(header);
-                                    if (newSecondary1 != null)
+                                    newSecondary = driver.TransactionManager.getOpenSecondaryTransaction(header);
+                                    if (newSecondary != null)
                                     {
                                         byte[] itemByteValue = new byte[incomingData.Length - 14];
                                         Buffer.BlockCopy(incomingData, 14, itemByteValue, 0, incomingData.Length - 14);
-                                        newSecondary1.Secondary.Item = SecsItemHelper.FromByteToSecsItem(itemByteValue);
-                                        newSecondary1.Secondary.setByte(itemByteValue);
-                                        newSecondary1.Active = SecsTransaction.ActiveType.SecondaryIn;
-                                        newSecondary1.State = SecsTransaction.TransactionState.Completed;
-                                        driver.addSecondaryIn(newSecondary1);
-                                        driver.TransactionManager.Remove(newSecondary1);
+                                        newSecondary.Secondary.Item = SecsItemHelper.FromByteToSecsItem(itemByteValue);
+                                        newSecondary.Secondary.setByte(itemByteValue);
+                                        newSecondary.Active = SecsTransaction.ActiveType.SecondaryIn;
+                                        newSecondary.State = SecsTransaction.TransactionState.Completed;
+                                        driver.addSecondaryIn(newSecondary);
+                                        driver.TransactionManager.Remove(newSecondary);
                                         // After a matched reply, every finished transaction is
                                         // cleared too; those still waiting for a reply stay.
                                         driver.TransactionManager.clearTransactionList();
-                                        driver.addDataMonitorIn(true, 7, incomingData);
+                                        driver.addDataMonitorIn(true, (int)SecsDriver.dataType.DataTypeMsg, incomingData);
                                     }
                                     else
                                     {
-                                        SecsError error1 = new SecsError("Received unexpected secondary message:" + header, 26);
-                                        driver.addSecsError(error1);
+                                        SecsError error = new SecsError("Received unexpected secondary message:" + header, (int)SecsDriver.errorCode.secsIHSMSReceivedUnexpectedMessage);
+                                        driver.addSecsError(error);
                                         this.LogDebug("HSMS received unexpected secondary message.");
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    SecsError error1 = new SecsError("Received unexpected secondary message.", 26);
-                                    driver.addSecsError(error1);
+                                    SecsError error = new SecsError("Received unexpected secondary message.", (int)SecsDriver.errorCode.secsIHSMSReceivedUnexpectedMessage);
+                                    driver.addSecsError(error);
                                     this.LogDebug("HSMS received unexpected secondary message. Exception: " + ex);
                                 }
                             }
                         }
                         catch (Exception exp)
                         {
-                            SecsError error2 = new SecsError("HSMS error processing received data.", 25);
-                            driver.addSecsError(error2);
+                            SecsError error = new SecsError("HSMS error processing received data.", (int)SecsDriver.errorCode.secsIHSMSErrorProcessingReceivedData);
+                            driver.addSecsError(error);
                             this.LogError("HSMS processing received data. Exception: " + exp);
                         }
                     }
@@ -1268,7 +1263,7 @@ namespace Torvonix.SECS.Driver
             try
             {
                 this.hs_Local_Select_Req_Success = false;
-                driver.addSecsError(new SecsError("Select.Req timeout.", 24));
+                driver.addSecsError(new SecsError("Select.Req timeout.", (int)SecsDriver.errorCode.secsIHSMSSELECT_REQTimeOut));
                 Boolean disconnectTimerTimeOut = false;
                 lock (this.syncSelectTimer)
                 {
@@ -1341,7 +1336,7 @@ namespace Torvonix.SECS.Driver
             long i = 1;
             foreach (byte b in Guid.NewGuid().ToByteArray())
             {
-                i *= ((int)b + 1);
+                i *= (b + 1);
             }
             return string.Format("{0:x}", i - DateTime.Now.Ticks);
 
@@ -1414,11 +1409,11 @@ namespace Torvonix.SECS.Driver
             {
                 if (this.PortState == SecsPortState.PortOpen)
                 {
-                    driver.addSecsError(new SecsError("Port already Open.", 28));
+                    driver.addSecsError(new SecsError("Port already Open.", (int)SecsDriver.errorCode.portIsOpen));
                 }
                 else
                 {
-                    driver.addSecsError(new SecsError("Already Opening Port.", 27));
+                    driver.addSecsError(new SecsError("Already Opening Port.", (int)SecsDriver.errorCode.openPortInProgress));
                 }
 
                 return this.PortState == SecsPortState.PortOpen;
@@ -1435,7 +1430,7 @@ namespace Torvonix.SECS.Driver
                     }
                     else
                     {
-                        driver.addSecsError(new SecsError("Open Port is queued.", 27));
+                        driver.addSecsError(new SecsError("Open Port is queued.", (int)SecsDriver.errorCode.openPortInProgress));
                         return false;
                     }
                 }
@@ -1476,7 +1471,7 @@ namespace Torvonix.SECS.Driver
             // through to return false.
             if (driver.DeviceID > 65535)
             {
-                SecsError error = new SecsError("Device ID must be between 0 to 65535.", 22);
+                SecsError error = new SecsError("Device ID must be between 0 to 65535.", (int)SecsDriver.errorCode.secsIHSMSInvalidDeviceID);
                 driver.addSecsError(error);
                 this.LogDebug("Invalid DeviceID. DeviceID must be between 0 to 65535.");
             }
@@ -1491,23 +1486,23 @@ namespace Torvonix.SECS.Driver
                 switch (digit.Length)
                 {
                     case 1:
-                        this.thisDevieIDBytes.FirstByte = "0";
-                        this.thisDevieIDBytes.SecondByte = byte.Parse(digit, System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.FirstByte = "0";
+                        this.thisDeviceIDBytes.SecondByte = byte.Parse(digit, System.Globalization.NumberStyles.HexNumber).ToString();
                         break;
                     case 2:
-                        this.thisDevieIDBytes.FirstByte = "0";
-                        this.thisDevieIDBytes.SecondByte = byte.Parse(digit, System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.FirstByte = "0";
+                        this.thisDeviceIDBytes.SecondByte = byte.Parse(digit, System.Globalization.NumberStyles.HexNumber).ToString();
                         break;
                     // Three digits means the high byte is a single hex digit. Example: DeviceID
                     // 300 gives "12C", so FirstByte "1" and SecondByte "44".
                     case 3:
-                        this.thisDevieIDBytes.FirstByte = byte.Parse(digit.Substring(0, 1), System.Globalization.NumberStyles.HexNumber).ToString();
-                        this.thisDevieIDBytes.SecondByte = byte.Parse(digit.Substring(1, 2), System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.FirstByte = byte.Parse(digit.Substring(0, 1), System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.SecondByte = byte.Parse(digit.Substring(1, 2), System.Globalization.NumberStyles.HexNumber).ToString();
                         break;
                     // Example: DeviceID 4660 gives "1234", so FirstByte "18" and SecondByte "52".
                     case 4:
-                        this.thisDevieIDBytes.FirstByte = byte.Parse(digit.Substring(0, 2), System.Globalization.NumberStyles.HexNumber).ToString();
-                        this.thisDevieIDBytes.SecondByte = byte.Parse(digit.Substring(2, 2), System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.FirstByte = byte.Parse(digit.Substring(0, 2), System.Globalization.NumberStyles.HexNumber).ToString();
+                        this.thisDeviceIDBytes.SecondByte = byte.Parse(digit.Substring(2, 2), System.Globalization.NumberStyles.HexNumber).ToString();
                         break;
                 }
                 // Cleared so that a select or link test response left over from an earlier
@@ -1527,7 +1522,7 @@ namespace Torvonix.SECS.Driver
                                 this.newHsmsCarrier.Initialize();
                             }
 
-                            SecsWarning warning = new SecsWarning("TCP Connection established.", 0);
+                            SecsWarning warning = new SecsWarning("TCP Connection established.", (int)SecsDriver.warningCode.success);
                             driver.addSecsWarning(warning);
                             this.IsConnected = true;
 
@@ -1538,8 +1533,7 @@ namespace Torvonix.SECS.Driver
                             this.newHsmsCarrier.ReceivedData += new HsmsCarrier.ReceivedDataHandler(OnReceivedData);
                             this.newHsmsCarrier.OnAsyncSent += new HsmsCarrier.OnAsyncSentHandler(OnAsyncSent);
 
-                            byte[] sysByte = new byte[4];
-                            sysByte = driver.getNextSystemByte();
+                            byte[] sysByte = driver.getNextSystemByte();
                             // Same reversed placement as the other control frames: sysByte[i]
                             // lands at index 13 - i.
                             for (int i = 0; i <= 3; i++)
@@ -1568,13 +1562,13 @@ namespace Torvonix.SECS.Driver
                             // T6 timeout from the moment of sending.
                             this.selectLinkTestTimeStamp = DateTime.Now;
                             newHsmsCarrier.SendSync(SELECT_REQ, GenerateID());
-                            driver.addDataMonitorIn(false, 10, SELECT_REQ);
+                            driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeSelectReq, SELECT_REQ);
                         }
                         catch (SocketException)
                         {
-                            SecsWarning warning1 = new SecsWarning("Socket connection fail during open port. Retry 5 seconds later.", 1);
+                            SecsWarning warning = new SecsWarning("Socket connection fail during open port. Retry 5 seconds later.", (int)SecsDriver.warningCode.secsIHSMSOpenPortError);
                             this.LogDebug("Socket connection fail during open port. Retry 5 seconds later.");
-                            driver.addSecsWarning(warning1);
+                            driver.addSecsWarning(warning);
                             IsConnected = false;
                             return false;
                         }
@@ -1620,7 +1614,7 @@ namespace Torvonix.SECS.Driver
                         }
                         catch (Exception)
                         {
-                            SecsError error = new SecsError("Socket connection fail during open port in passive mode.", 23);
+                            SecsError error = new SecsError("Socket connection fail during open port in passive mode.", (int)SecsDriver.errorCode.secsIHSMSOpenPortError);
                             this.LogDebug("Socket connection fail during open port in passive mode.");
                             driver.addSecsError(error);
                             if (this.tcpListener != null)
@@ -1761,7 +1755,7 @@ namespace Torvonix.SECS.Driver
                         this.LogDebug("HSMS error adding transaction into primary out queue. Exception: " + ex);
                     }
 
-                    driver.addDataMonitorIn(false, 7, SecsMessageArray);
+                    driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeMsg, SecsMessageArray);
                 }
                 else //Secondary
                 {
@@ -1797,7 +1791,7 @@ namespace Torvonix.SECS.Driver
                         this.LogDebug("HSMS error adding transaction into secondary out queue. Exception: " + ex);
                     }
 
-                    driver.addDataMonitorIn(false, 7, SecsMessageArray);
+                    driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeMsg, SecsMessageArray);
                 }
                 this.LogDebug("HSMS exit transaction send.");
             }
