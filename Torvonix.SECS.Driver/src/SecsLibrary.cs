@@ -189,19 +189,19 @@ namespace Torvonix.SECS.Driver
 			try
 			{
 				int startIndex=input.IndexOf('<');
-				string valueStr1="";
-				string valueStr2="";
+				string headerStr="";
+				string itemSml="";
 				if(startIndex>=0)
 				{
-					valueStr1=input.Substring(0,startIndex);
-					valueStr2=input.Substring(startIndex);
+					headerStr=input.Substring(0,startIndex);
+					itemSml=input.Substring(startIndex);
 				}
 				else
 				{
-					valueStr1=input;
+					headerStr=input;
 				}
 
-				string[] str = valueStr1.Split(new Char[] {' ', ':', '<'}, StringSplitOptions.RemoveEmptyEntries);
+				string[] str = headerStr.Split(new Char[] {' ', ':', '<'}, StringSplitOptions.RemoveEmptyEntries);
 				name=str[0].Trim("\n".ToCharArray());
 				str[1]=str[1].Trim("\n".ToCharArray());
 				int index=str[1].ToLower().IndexOf("s");
@@ -216,10 +216,10 @@ namespace Torvonix.SECS.Driver
 
 
 				string descStr="";
-				int desc_index=valueStr1.IndexOf("* ");
+				int desc_index=headerStr.IndexOf("* ");
 				if (desc_index >= 0)
 				{
-					descStr=valueStr1.Substring(desc_index+2).TrimEnd(" \t\n".ToCharArray());
+					descStr=headerStr.Substring(desc_index+2).TrimEnd(" \t\n".ToCharArray());
 				}
 
 				SecsMessage secsMessage=new SecsMessage();
@@ -231,9 +231,9 @@ namespace Torvonix.SECS.Driver
 				secsMessage.NeedReply=needReply;
 				secsMessage.Description=descStr;
 
-				if(!string.IsNullOrEmpty(valueStr2))
+				if(!string.IsNullOrEmpty(itemSml))
 				{
-					SecsItem valueItem=SecsItemHelper.FromSmlToSecsItem(valueStr2);
+					SecsItem valueItem=SecsItemHelper.FromSmlToSecsItem(itemSml);
 					secsMessage.Item=valueItem;
 				}
 				else
