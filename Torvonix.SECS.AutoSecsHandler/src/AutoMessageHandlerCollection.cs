@@ -119,12 +119,12 @@ namespace Torvonix.SECS.AutoSecsHandler
                 SecsTransaction trans = context as SecsTransaction;
                 XmlDocument inMessage = SecsFormatHelper.MessageToXml(trans);
                 inMessage.ChildNodes[0].AppendChild(new DynamicParametersRootXmlElement(EquipmentVariables, "EquipmentVariables", inMessage));
-                List<AutoMessageHandler> matchingHandlers = Items.Where(i => i.IsEnabled).ToList();
+                List<AutoMessageHandler> enabledHandlers = Items.Where(i => i.IsEnabled).ToList();
                 
                 bool replied = false;
 
                 // A reply is sent at once when no rule is enabled, and it counts as the reply.
-                if (matchingHandlers.Count == 0)
+                if (enabledHandlers.Count == 0)
                 {
                     trans.Reply();
                     replied = true;
@@ -132,7 +132,7 @@ namespace Torvonix.SECS.AutoSecsHandler
 
                 Utilities.Utilities.AddEquipmentParameters(inMessage, GlobalParameters);
 
-                foreach (AutoMessageHandler handler in matchingHandlers)
+                foreach (AutoMessageHandler handler in enabledHandlers)
                 {
                     if (handler.CheckMessageMatch(inMessage["Message"]["Primary"], GlobalParameters))
                     {
