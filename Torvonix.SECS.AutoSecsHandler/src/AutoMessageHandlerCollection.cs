@@ -142,7 +142,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                         // secondary message. Later matches still run their follow-ups.
                         if (!replied && handler.ReplyMessageContent != null && handler.ReplyMessageContent.Count > 0 && !String.IsNullOrWhiteSpace(handler.ReplyMessageString))
                         {
-                            bool message = false;
+                            bool replyBuilt = false;
                             try
                             {
                                 SecsMessage msgSecondary = new SecsMessage();
@@ -154,11 +154,11 @@ namespace Torvonix.SECS.AutoSecsHandler
                                 // answered with S1F2.
                                 msgSecondary.Function = trans.Primary.Function + 1;
                                 trans.Secondary = msgSecondary;
-                                message = true;
+                                replyBuilt = true;
                             }
                             catch
                             {
-                                message = false;
+                                replyBuilt = false;
                             }
 
                             if (!trans.Driver.IsConnected)
@@ -166,7 +166,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                                 throw new Exception("Not Connected.");
                             }
 
-                            if (message)
+                            if (replyBuilt)
                             {
                                 // Parameters are refreshed because ProcessStartMessage may have
                                 // changed them before reply items are filled.
