@@ -566,7 +566,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                         {
                             string order = localParameter.Value.Substring(0, 4);
                             string itemsValue = localParameter.Value.Substring(5, localParameter.Value.Length - 5);
-                            string popedValue ="";
+                            string poppedValue ="";
 
                             // Example: "FIFO*a;b;c" pops "a" and keeps "FIFO*b;c"; "LIFO*a;b;c"
                             // pops "c".
@@ -575,12 +575,12 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 if (order == "FIFO")
                                 {
-                                    popedValue = items.First();
+                                    poppedValue = items.First();
                                     items.RemoveAt(0);
                                 }
                                 else if (order == "LIFO")
                                 {
-                                    popedValue = items.Last();
+                                    poppedValue = items.Last();
                                     items.RemoveAt(items.Count - 1);
                                 }                        
                             }
@@ -588,7 +588,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                             localParameter.Value = String.Format("{0}*{1}", order, String.Join(";", items)); 
 
                             // An empty stack returns "", not null; an unknown stack returns null.
-                            return popedValue;
+                            return poppedValue;
                         }
                     }
                 }
