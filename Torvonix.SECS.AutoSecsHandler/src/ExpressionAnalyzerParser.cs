@@ -658,12 +658,12 @@ namespace Torvonix.SECS.AutoSecsHandler
                         {
                             string item = Process(parameters[i]);
 
-                            int intValue2 = 0;
-                            if (Int32.TryParse(item, out intValue2))
+                            int itemValue = 0;
+                            if (Int32.TryParse(item, out itemValue))
                             {
                                 // Unchecked int arithmetic, so an overflow wraps around without an
                                 // error.
-                                intValue += intValue2;
+                                intValue += itemValue;
                             }
                         }
                         return intValue.ToString();
@@ -694,12 +694,12 @@ namespace Torvonix.SECS.AutoSecsHandler
                         {
                             string item = Process(parameters[i]);
 
-                            int intValue2 = 0;
-                            if (Int32.TryParse(item, out intValue2))
+                            int itemValue = 0;
+                            if (Int32.TryParse(item, out itemValue))
                             {
                                 // Each later argument is subtracted from the running total, e.g.
                                 // Subtract(10, 3, 2) gives "5".
-                                intValue -= intValue2;
+                                intValue -= itemValue;
                             }
                         }
                         return intValue.ToString();
@@ -731,11 +731,11 @@ namespace Torvonix.SECS.AutoSecsHandler
                         {
                             string item = Process(parameters[i]);
 
-                            int intValue2 = 0;
-                            if (Int32.TryParse(item, out intValue2))
+                            int itemValue = 0;
+                            if (Int32.TryParse(item, out itemValue))
                             {
-                                if (intValue2 > intValue)
-                                    intValue = intValue2;
+                                if (itemValue > intValue)
+                                    intValue = itemValue;
                             }
                         }
                         return intValue.ToString();
@@ -767,11 +767,11 @@ namespace Torvonix.SECS.AutoSecsHandler
                         {
                             string item = Process(parameters[i]);
 
-                            int intValue2 = 0;
-                            if (Int32.TryParse(item, out intValue2))
+                            int itemValue = 0;
+                            if (Int32.TryParse(item, out itemValue))
                             {
-                                if (intValue2 < intValue)
-                                    intValue = intValue2;
+                                if (itemValue < intValue)
+                                    intValue = itemValue;
                             }
                         }
                         return intValue.ToString();
