@@ -50,9 +50,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < bytes.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = bytes[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = bytes[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -68,17 +68,17 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
                                     if (values[i])
                                     {
-                                        childs.InnerText = bool.TrueString;
+                                        itemElement.InnerText = bool.TrueString;
                                     }
                                     else
                                     {
-                                        childs.InnerText = bool.FalseString;
+                                        itemElement.InnerText = bool.FalseString;
                                     }
 
-                                    xmlNodeToSet.AppendChild(childs);
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -101,11 +101,11 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
                                     // Values are rendered with the invariant culture, as SetValue
                                     // reads them back, so 1.5 is "1.5" on every machine.
-                                    childs.InnerText = values[i].ToString(CultureInfo.InvariantCulture);
-                                    xmlNodeToSet.AppendChild(childs);
+                                    itemElement.InnerText = values[i].ToString(CultureInfo.InvariantCulture);
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -121,9 +121,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString(CultureInfo.InvariantCulture);
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString(CultureInfo.InvariantCulture);
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -139,9 +139,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -157,9 +157,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -175,9 +175,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -193,9 +193,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -226,9 +226,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -244,9 +244,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -262,9 +262,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -280,9 +280,9 @@ namespace Torvonix.SECS.AutoSecsHandler
                             {
                                 for (int i = 0; i < values.Length; i++)
                                 {
-                                    XmlElement childs = parentXMLDocument.CreateElement(@"Item");
-                                    childs.InnerText = values[i].ToString();
-                                    xmlNodeToSet.AppendChild(childs);
+                                    XmlElement itemElement = parentXMLDocument.CreateElement(@"Item");
+                                    itemElement.InnerText = values[i].ToString();
+                                    xmlNodeToSet.AppendChild(itemElement);
                                 }
                             }
                             else
@@ -311,21 +311,21 @@ namespace Torvonix.SECS.AutoSecsHandler
                             // scalar.
                             for (int i = 0; i < referenceSECsItem.Count; i++)
                             {
-                                XmlElement values;
+                                XmlElement childElement;
 
                                 if (referenceSECsItem[i].Type == SecsItem.ItemType.List)
                                 {
-                                    values = parentXMLDocument.CreateElement(@"L");
-                                    SetXMLNodeValueFromSECs(parentXMLDocument, xmlNodeToSet.AppendChild(values), referenceSECsItem[i]);
+                                    childElement = parentXMLDocument.CreateElement(@"L");
+                                    SetXMLNodeValueFromSECs(parentXMLDocument, xmlNodeToSet.AppendChild(childElement), referenceSECsItem[i]);
                                 }
                                 else
                                 {
                                     if (referenceSECsItem[i].IsArray())
-                                        values = parentXMLDocument.CreateElement(@"Array");
+                                        childElement = parentXMLDocument.CreateElement(@"Array");
                                     else
-                                        values = parentXMLDocument.CreateElement(@"Item");
+                                        childElement = parentXMLDocument.CreateElement(@"Item");
 
-                                    SetXMLNodeValueFromSECs(parentXMLDocument, xmlNodeToSet.AppendChild(values), referenceSECsItem[i]);
+                                    SetXMLNodeValueFromSECs(parentXMLDocument, xmlNodeToSet.AppendChild(childElement), referenceSECsItem[i]);
                                 }
                             }
                             break;
