@@ -645,8 +645,7 @@ namespace Torvonix.SECS.AutoSecsHandler
                 XmlNode selectedNode = xmlNode.SelectSingleNode(string.Format(new XPathFormatProvider(), xpath, xmlNode));
                 if (selectedNode != null)
                 {
-                    List<XPathNavigator> list = new List<XPathNavigator>() { selectedNode.CreateNavigator() };
-                    objNodes = list;
+                    objNodes = new List<XPathNavigator>() { selectedNode.CreateNavigator() };
                 }
                 else
                 {
