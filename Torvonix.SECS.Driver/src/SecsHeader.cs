@@ -340,23 +340,23 @@ namespace Torvonix.SECS.Driver
             SystemByte = systemByte;
         }
 
-        private int getByteXY(int x, int y)
+        private int getByteXY(int lowIndex, int highIndex)
         {
             byte[] b = new byte[2];
             // Little-endian layout: b[0] is the low byte and b[1] the high byte. The 0x7f mask
             // keeps the result in 0 to 32767.
-            b[0] = (byte)(headerByte[x] & 0xff);
-            b[1] = (byte)(headerByte[y] & 0x7f);
+            b[0] = (byte)(headerByte[lowIndex] & 0xff);
+            b[1] = (byte)(headerByte[highIndex] & 0x7f);
             return BitConverter.ToInt16(b, 0);
         }
 
-        private void setByteXY(int value, int x, int y)
+        private void setByteXY(int value, int highIndex, int lowIndex)
         {
             // GetBytes is little-endian here, so b[0] is the low byte. Bits above bit 14 are
             // discarded; for example, 0x8001 is stored as 1.
             byte[] b = BitConverter.GetBytes(value);
-            headerByte[y] = b[0];
-            headerByte[x] = (byte)(b[1] & 0x7f);
+            headerByte[lowIndex] = b[0];
+            headerByte[highIndex] = (byte)(b[1] & 0x7f);
         }
 
         /// <summary>
@@ -394,10 +394,10 @@ namespace Torvonix.SECS.Driver
             // short array counts as not equal.
             try
             {
-                byte[] test = header.ByteValue;
+                byte[] otherBytes = header.ByteValue;
                 for (int i = 0; i < 10; i++)
                 {
-                    if (test[i] != headerByte[i])
+                    if (otherBytes[i] != headerByte[i])
                     {
                         return false;
                     }
