@@ -170,8 +170,8 @@ namespace Torvonix.SECS.Driver
                     byte[] readByte = new byte[1];
                     if (carrier.available() > 0)
                     {
-                        int readSth = carrier.Receive(readByte);
-                        if (readSth > 0)
+                        int count = carrier.Receive(readByte);
+                        if (count > 0)
                         {
                             b[0] = readByte[0];
                             return true;
@@ -315,13 +315,13 @@ namespace Torvonix.SECS.Driver
         }
 
         // return true if it consumes data block, otherwise false
-        private bool messageReceiveAlgorithm(byte[] receiveByte)
+        private bool messageReceiveAlgorithm(byte[] block)
         {
             logger.Debug("MRA: Enter:");
             SecsHeader header = new SecsHeader();
             // The block is parsed with the checksum still attached; only the first 10 bytes are
             // used for the header.
-            header.ByteValue = receiveByte;
+            header.ByteValue = block;
             logger.Debug("MRA: SecsHeader Value:" + header);
             if (header.DeviceID != driver.DeviceID)
             {
@@ -379,7 +379,7 @@ namespace Torvonix.SECS.Driver
                             return false;
                         }
                     }
-                    trans.addBlock(receiveByte);
+                    trans.addBlock(block);
 
                     if (header.IsLastBlock == true)
                     {
@@ -429,7 +429,7 @@ namespace Torvonix.SECS.Driver
                     if (trans != null)
                     {
                         logger.Debug("MRA:Interleave Trasnaction found ! add block to transaction");
-                        trans.addBlock(receiveByte);
+                        trans.addBlock(block);
 
                         if (header.IsLastBlock == true)
                         {
@@ -497,7 +497,7 @@ namespace Torvonix.SECS.Driver
                     }
 
                     logger.Debug("MRA:NonInterleave add Block to transaction");
-                    trans.addBlock(receiveByte);
+                    trans.addBlock(block);
 
                     if (header.IsLastBlock == true)
                     {
@@ -532,7 +532,7 @@ namespace Torvonix.SECS.Driver
                     if (isSecsIExpectedBlock(header))
                     {
                         logger.Debug("MRA:NonInterleave receive expected block !");
-                        lastTransaction.addBlock(receiveByte);
+                        lastTransaction.addBlock(block);
                         lastBlockHeader = header;
                         if (header.IsLastBlock)
                         {
