@@ -280,7 +280,7 @@ namespace Torvonix.SECS.Driver
 			{
 				this.receivedBlockData.Position=0;
 				byte[] value=new byte[this.receivedBlockData.Length];
-				int lvalue = this.receivedBlockData.Read(value, 0, value.Length);
+				int bytesRead = this.receivedBlockData.Read(value, 0, value.Length);
 				if(this.active==ActiveType.PrimaryIn)
 				{
 					activeMessage=this.Primary;
@@ -289,7 +289,7 @@ namespace Torvonix.SECS.Driver
 				{
 					activeMessage=this.Secondary;
 				}
-				logger.Debug("Receive following byte:"+lvalue+",,,"+receivedBlockData.Length);
+				logger.Debug("Receive following byte:"+bytesRead+",,,"+receivedBlockData.Length);
 				if(receivedBlockData.Length>0)
 				{
 					activeMessage.setByte(value);
