@@ -584,7 +584,7 @@ namespace Torvonix.SECS.Driver
             byte[] byteArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
 
             // The first word (the type tag and anything before the first space) is skipped. For a
             // fragment with no space, IndexOf returns -1, so the whole string is kept. Example:
@@ -623,7 +623,7 @@ namespace Torvonix.SECS.Driver
             sbyte[] sbyteArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
 
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
@@ -656,7 +656,7 @@ namespace Torvonix.SECS.Driver
             Int32[] intArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
 
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
@@ -688,7 +688,7 @@ namespace Torvonix.SECS.Driver
             string[] strArray;
             Int16[] shortArray;
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -723,7 +723,7 @@ namespace Torvonix.SECS.Driver
             UInt32[] intArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
 
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
@@ -756,7 +756,7 @@ namespace Torvonix.SECS.Driver
             Int64[] longArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -788,7 +788,7 @@ namespace Torvonix.SECS.Driver
             UInt64[] longArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -821,7 +821,7 @@ namespace Torvonix.SECS.Driver
             UInt16[] shortArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -856,7 +856,7 @@ namespace Torvonix.SECS.Driver
             float[] floatArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -891,7 +891,7 @@ namespace Torvonix.SECS.Driver
             double[] doubleArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -911,13 +911,13 @@ namespace Torvonix.SECS.Driver
         }
         #endregion
 
-        #region Helper - getQuote
+        #region Helper - getSplitChar
         /// <summary>
         /// Method to get the char include in the entire string (, or space)
         /// </summary>
         /// <param name="s">source string</param>
         /// <returns></returns>
-        private static char getQuote(string s)
+        private static char getSplitChar(string s)
         {
             // A comma anywhere in the fragment, including in a name, switches the separator to
             // comma for all the values. Otherwise values are separated by single spaces.
@@ -945,7 +945,7 @@ namespace Torvonix.SECS.Driver
             string str = s.ToLower();
 
             // split based on ',' or ' '
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
