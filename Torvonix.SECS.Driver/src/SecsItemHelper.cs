@@ -1588,11 +1588,11 @@ namespace Torvonix.SECS.Driver
                 }
                 else if (s[1] == '8')
                 {
-                    double[] floatArray = getDoubleArrayFromString(s);
-                    addItemHeader(byteArrayStream, SecsItem.ItemType.F8, floatArray.Length, 8);
-                    for (int i = 0; i < floatArray.Length; i++)
+                    double[] doubleArray = getDoubleArrayFromString(s);
+                    addItemHeader(byteArrayStream, SecsItem.ItemType.F8, doubleArray.Length, 8);
+                    for (int i = 0; i < doubleArray.Length; i++)
                     {
-                        byte[] varArray = BitConverter.GetBytes(floatArray[i]);
+                        byte[] varArray = BitConverter.GetBytes(doubleArray[i]);
                         Array.Reverse(varArray);
                         byteArrayStream.Write(varArray, 0, varArray.Length);
                     }
