@@ -1159,14 +1159,14 @@ namespace Torvonix.SECS.Driver
             }
             else if (tstring.StartsWith("B") || tstring.StartsWith("b"))
             {
-                string temp = tstring.ToLower();
+                string lowerText = tstring.ToLower();
                 // "bool" has to be tested before "b", because every tag in this branch starts with
                 // 'b' and would otherwise be read as Binary.
-                if (temp.StartsWith("bool"))
+                if (lowerText.StartsWith("bool"))
                 {
                     sitem.Bool = getBooleanArrayFromString(tstring);
                 }
-                else if (temp.StartsWith("binary") || temp.StartsWith("b"))
+                else if (lowerText.StartsWith("binary") || lowerText.StartsWith("b"))
                 {
                     sitem.Binary = getByteArrayFromString(tstring);
                 }
@@ -1292,15 +1292,15 @@ namespace Torvonix.SECS.Driver
             }
             else if (s.StartsWith("B") || s.StartsWith("b"))
             {
-                string temp = s.ToLower();
+                string lowerText = s.ToLower();
                 // Here "binary" or "b " is checked before "bool". A plain "b" followed by a space
                 // is read as Binary, and any other fragment that contains "bool" is read as
                 // Boolean.
-                if (temp.StartsWith("binary") || temp.StartsWith("b "))
+                if (lowerText.StartsWith("binary") || lowerText.StartsWith("b "))
                 {
                     sitem.Binary = getByteArrayFromString(s);
                 }
-                else if (temp.Contains("boolean") || temp.Contains("bool"))
+                else if (lowerText.Contains("boolean") || lowerText.Contains("bool"))
                 {
                     sitem.Bool = getBooleanArrayFromString(s);
                 }
@@ -1603,14 +1603,14 @@ namespace Torvonix.SECS.Driver
             }
             else if (s.StartsWith("B") || s.StartsWith("b"))
             {
-                string temp = s.ToLower();
-                if (temp.StartsWith("binary") || temp.StartsWith("b "))
+                string lowerText = s.ToLower();
+                if (lowerText.StartsWith("binary") || lowerText.StartsWith("b "))
                 {
                     byte[] byteArray = getByteArrayFromString(s);
                     addItemHeader(byteArrayStream, SecsItem.ItemType.Binary, byteArray.Length, 1);
                     byteArrayStream.Write(byteArray, 0, byteArray.Length);
                 }
-                else if (temp.Contains("boolean") || temp.Contains("bool"))
+                else if (lowerText.Contains("boolean") || lowerText.Contains("bool"))
                 {
                     bool[] boolArray = getBooleanArrayFromString(s);
                     addItemHeader(byteArrayStream, SecsItem.ItemType.Boolean, boolArray.Length, 1);
