@@ -1000,9 +1000,9 @@ namespace Torvonix.SECS.Driver
                 return;
             }
 
-            string tstring = "";
+            string itemText = "";
 
-            tstring = tokens[0];
+            itemText = tokens[0];
 
             if (tokens.Length > 1)
             {
@@ -1021,7 +1021,7 @@ namespace Torvonix.SECS.Driver
                 }
                 // Tokens 1 and 2 may each be a name or a value. A token that looks like a quoted
                 // string, a number, or true/false counts as a value. The first token that is none
-                // of these becomes the Name and is left out of tstring, so "U1 count 5" gives Name
+                // of these becomes the Name and is left out of itemText, so "U1 count 5" gives Name
                 // "count" and value text "U1 5".
                 for (i = 1; i < tokens.Length; i++)
                 {
@@ -1033,18 +1033,18 @@ namespace Torvonix.SECS.Driver
                         }
                         else if (tokens[1].StartsWith("'") || tokens[1].StartsWith("\""))
                         {
-                            tstring = tstring + " " + tokens[1];
+                            itemText = itemText + " " + tokens[1];
                             first = false;
                         }
                         else if (IsNumber(tokens[1]))
                         {
-                            tstring = tstring + " " + tokens[1];
+                            itemText = itemText + " " + tokens[1];
                             first = false;
                         }
                         else if (tokens[1].ToUpper().StartsWith("TRUE") ||
                             tokens[1].ToUpper().StartsWith("FALSE"))
                         {
-                            tstring = tstring + " " + tokens[1];
+                            itemText = itemText + " " + tokens[1];
                             first = false;
                         }
                         else if (first)
@@ -1054,7 +1054,7 @@ namespace Torvonix.SECS.Driver
                         }
                         else
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                         }
                         continue;
                     }
@@ -1062,18 +1062,18 @@ namespace Torvonix.SECS.Driver
                     {
                         if (tokens[2].StartsWith("'") || tokens[2].StartsWith("\""))
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                             first = false;
                         }
                         else if (IsNumber(tokens[2]))
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                             first = false;
                         }
                         else if (tokens[2].ToUpper().StartsWith("TRUE") ||
                             tokens[2].ToUpper().StartsWith("FALSE"))
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                             first = false;
                         }
                         else if (first)
@@ -1083,112 +1083,112 @@ namespace Torvonix.SECS.Driver
                         }
                         else
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                         }
                         continue;
                     }
                     // From the fourth token on, everything is taken as value text.
-                    tstring = tstring + " " + tokens[i].ToString();
+                    itemText = itemText + " " + tokens[i].ToString();
                 }
 
             }
 
-            if (tstring.StartsWith("U") || tstring.StartsWith("u"))
+            if (itemText.StartsWith("U") || itemText.StartsWith("u"))
             {
                 // The type is chosen from the second character. A single-character tag such as "U"
                 // throws IndexOutOfRangeException here. Unknown digits mark the item as an error
                 // instead of throwing.
-                if (tstring[1] == '1')
+                if (itemText[1] == '1')
                 {
-                    sitem.U1 = getByteArrayFromString(tstring);
+                    sitem.U1 = getByteArrayFromString(itemText);
                 }
-                else if (tstring[1] == '2')
+                else if (itemText[1] == '2')
                 {
-                    sitem.U2 = getUShortArrayFromString(tstring);
+                    sitem.U2 = getUShortArrayFromString(itemText);
                 }
-                else if (tstring[1] == '4')
+                else if (itemText[1] == '4')
                 {
-                    sitem.U4 = getUIntegerArrayFromString(tstring);
+                    sitem.U4 = getUIntegerArrayFromString(itemText);
                 }
-                else if (tstring[1] == '8')
+                else if (itemText[1] == '8')
                 {
-                    sitem.U8 = getULongArrayFromString(tstring);
-                }
-                else
-                {
-                    sitem.SetError();
-                }
-            }
-            else if (tstring.StartsWith("I") || tstring.StartsWith("i"))
-            {
-                if (tstring[1] == '1')
-                {
-                    sitem.I1 = getSByteArrayFromString(tstring);
-                }
-                else if (tstring[1] == '2')
-                {
-                    sitem.I2 = getShortArrayFromString(tstring);
-                }
-                else if (tstring[1] == '4')
-                {
-                    sitem.I4 = getIntegerArrayFromString(tstring);
-                }
-                else if (tstring[1] == '8')
-                {
-                    sitem.I8 = getLongArrayFromString(tstring);
+                    sitem.U8 = getULongArrayFromString(itemText);
                 }
                 else
                 {
                     sitem.SetError();
                 }
             }
-            else if (tstring.StartsWith("F") || tstring.StartsWith("f"))
+            else if (itemText.StartsWith("I") || itemText.StartsWith("i"))
             {
-                if (tstring[1] == '4')
+                if (itemText[1] == '1')
                 {
-                    sitem.F4 = getFloatArrayFromString(tstring);
+                    sitem.I1 = getSByteArrayFromString(itemText);
                 }
-                else if (tstring[1] == '8')
+                else if (itemText[1] == '2')
                 {
-                    sitem.F8 = getDoubleArrayFromString(tstring);
+                    sitem.I2 = getShortArrayFromString(itemText);
+                }
+                else if (itemText[1] == '4')
+                {
+                    sitem.I4 = getIntegerArrayFromString(itemText);
+                }
+                else if (itemText[1] == '8')
+                {
+                    sitem.I8 = getLongArrayFromString(itemText);
                 }
                 else
                 {
                     sitem.SetError();
                 }
             }
-            else if (tstring.StartsWith("B") || tstring.StartsWith("b"))
+            else if (itemText.StartsWith("F") || itemText.StartsWith("f"))
             {
-                string lowerText = tstring.ToLower();
+                if (itemText[1] == '4')
+                {
+                    sitem.F4 = getFloatArrayFromString(itemText);
+                }
+                else if (itemText[1] == '8')
+                {
+                    sitem.F8 = getDoubleArrayFromString(itemText);
+                }
+                else
+                {
+                    sitem.SetError();
+                }
+            }
+            else if (itemText.StartsWith("B") || itemText.StartsWith("b"))
+            {
+                string lowerText = itemText.ToLower();
                 // "bool" has to be tested before "b", because every tag in this branch starts with
                 // 'b' and would otherwise be read as Binary.
                 if (lowerText.StartsWith("bool"))
                 {
-                    sitem.Bool = getBooleanArrayFromString(tstring);
+                    sitem.Bool = getBooleanArrayFromString(itemText);
                 }
                 else if (lowerText.StartsWith("binary") || lowerText.StartsWith("b"))
                 {
-                    sitem.Binary = getByteArrayFromString(tstring);
+                    sitem.Binary = getByteArrayFromString(itemText);
                 }
                 else
                 {
                     sitem.SetError();
                 }
             }
-            else if (tstring.StartsWith("A") || tstring.StartsWith("a"))
+            else if (itemText.StartsWith("A") || itemText.StartsWith("a"))
             {
                 char splitChar = '"';
                 // ASCII text is taken from the untokenized fragment so that spaces inside the
                 // quotes survive. Double quotes are used if any are present; otherwise single
                 // quotes are used.
-                tstring = fragment;
-                if (tstring.IndexOf(splitChar) < 0)
+                itemText = fragment;
+                if (itemText.IndexOf(splitChar) < 0)
                 {
                     splitChar = '\'';
                 }
 
-                var start = tstring.IndexOf(splitChar) + 1;
-                var end = tstring.LastIndexOf(splitChar);
+                var start = itemText.IndexOf(splitChar) + 1;
+                var end = itemText.LastIndexOf(splitChar);
                 if (end < 0)
                 {
                     sitem.ASCII = "";
@@ -1199,18 +1199,18 @@ namespace Torvonix.SECS.Driver
                     // quote is then kept as the value.
                     if (end >= start)
                     {
-                        sitem.ASCII = tstring.Substring(start, end - start);
+                        sitem.ASCII = itemText.Substring(start, end - start);
                     }
                     else
                     {
-                        sitem.ASCII = tstring.Substring(start);
+                        sitem.ASCII = itemText.Substring(start);
                     }
                 }
             }
-            else if (tstring.StartsWith("V") || tstring.StartsWith("v"))
+            else if (itemText.StartsWith("V") || itemText.StartsWith("v"))
             {
                 // A 'V' fragment sets only the item's Name. No value is stored.
-                string[] tok = tstring.Split(new char[] { ' ' });
+                string[] tok = itemText.Split(new char[] { ' ' });
                 if (tok.Length > 1)
                 {
                     sitem.Name = tok[1];
