@@ -1088,7 +1088,7 @@ namespace Torvonix.SECS.Driver
                         continue;
                     }
                     // From the fourth token on, everything is taken as value text.
-                    itemText = itemText + " " + tokens[i].ToString();
+                    itemText = itemText + " " + tokens[i];
                 }
 
             }
