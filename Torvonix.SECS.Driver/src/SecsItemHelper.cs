@@ -982,9 +982,6 @@ namespace Torvonix.SECS.Driver
         #endregion
 
         #region SML Parser
-        /// <summary>
-        /// New implementation version
-        /// </summary>
         private static void processNamedTokenToSecsItem(string fragment, SecsItem sitem)
         {
             var i = 0;
