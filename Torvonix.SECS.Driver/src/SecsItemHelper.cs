@@ -129,16 +129,16 @@ namespace Torvonix.SECS.Driver
         /// <summary>
         /// Convert a Secsitem to byte
         /// </summary>
-        /// <param name="s"></param>
+        /// <param name="item"></param>
         /// <returns></returns>
-        public static byte[] FromSecsItemToByte(SecsItem s)
+        public static byte[] FromSecsItemToByte(SecsItem item)
         {
             // A null item gives a null byte array, not an empty one.
-            if (s == null)
+            if (item == null)
             {
                 return null;
             }
-            return SecsItemHelper.convertSecsItemToByte(s);
+            return SecsItemHelper.convertSecsItemToByte(item);
         }
         #endregion
 
@@ -518,9 +518,9 @@ namespace Torvonix.SECS.Driver
                     // A list header stores the child count, not a byte size. Each child is then
                     // encoded by recursion and appended in order.
                     addItemHeader(memory, SecsItem.ItemType.List, childList.Length, 1);  // list = 0 item
-                    foreach (SecsItem s in childList)
+                    foreach (SecsItem child in childList)
                     {
-                        byte[] listByte = convertSecsItemToByte(s);
+                        byte[] listByte = convertSecsItemToByte(child);
                         memory.Write(listByte, 0, listByte.Length);
                     }
                     break;
