@@ -1829,24 +1829,24 @@ namespace Torvonix.SECS.Driver
         /// <summary>
         /// Get the item type from a int
         /// </summary>
-        /// <param name="i">input a int</param>
+        /// <param name="formatByte">input a int</param>
         /// <returns>a item type</returns>
-        private static SecsItem.ItemType getItemType(int i)
+        private static SecsItem.ItemType getItemType(int formatByte)
         {
             // Masking with 0xFC keeps the top six bits, and the shift drops the two length-size
             // bits. For example, 0x51 gives 0x14.
-            return (SecsItem.ItemType)((i & 0xFC) >> 2);
+            return (SecsItem.ItemType)((formatByte & 0xFC) >> 2);
         }
         /// <summary>
         /// Get the length type size from a int
         /// </summary>
-        /// <param name="i">input a int</param>
+        /// <param name="formatByte">input a int</param>
         /// <returns>a length size</returns>
-        private static int getLenSize(byte i)
+        private static int getLenSize(byte formatByte)
         {
             // The lower two bits give how many length bytes follow, from 0 to 3. A value of 0
             // makes getLenByte return length 0 without reading anything.
-            return i & 0x03;
+            return formatByte & 0x03;
         }
 
         /// <summary>
