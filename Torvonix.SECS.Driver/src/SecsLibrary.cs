@@ -151,12 +151,12 @@ namespace Torvonix.SECS.Driver
 		public string parseSecsTransactionBlock(string input)
 		{
 			string transactionName="";
-			string[] str=new string[0];
+			string[] messageNames=new string[0];
 			string descStr="";
 			try
 			{
 				transactionName=input.Substring(0,input.IndexOf(" "));
-				str  = input.Substring(input.IndexOf("<")+1,input.IndexOf(">.")-input.IndexOf("<")-1).Split(new char[] {' ', '\t', '\n'}, StringSplitOptions.RemoveEmptyEntries);		
+				messageNames  = input.Substring(input.IndexOf("<")+1,input.IndexOf(">.")-input.IndexOf("<")-1).Split(new char[] {' ', '\t', '\n'}, StringSplitOptions.RemoveEmptyEntries);		
 					
 				int index = input.IndexOf("* ");
 				if (index >= 0)
@@ -166,11 +166,11 @@ namespace Torvonix.SECS.Driver
 
 				SecsTransaction trans=new SecsTransaction(driver);
 
-				trans.Primary=this.messageMap[str[0]];
+				trans.Primary=this.messageMap[messageNames[0]];
 				trans.NeedReply=trans.Primary.NeedReply;
-				if(str.Length>1)
+				if(messageNames.Length>1)
 				{
-					trans.Secondary=this.messageMap[str[1]];
+					trans.Secondary=this.messageMap[messageNames[1]];
 				}
 				trans.Name=transactionName;
 				trans.Description=descStr;
@@ -201,15 +201,15 @@ namespace Torvonix.SECS.Driver
 					headerStr=input;
 				}
 
-				string[] str = headerStr.Split(new Char[] {' ', ':', '<'}, StringSplitOptions.RemoveEmptyEntries);
-				name=str[0].Trim("\n".ToCharArray());
-				str[1]=str[1].Trim("\n".ToCharArray());
-				int index=str[1].ToLower().IndexOf("s");
-				int index_f=str[1].ToLower().IndexOf("f");
-				string stream=str[1].Substring(index+1,index_f-index-1);
-				string function=str[1].Substring(index_f+1);
+				string[] headerTokens = headerStr.Split(new Char[] {' ', ':', '<'}, StringSplitOptions.RemoveEmptyEntries);
+				name=headerTokens[0].Trim("\n".ToCharArray());
+				headerTokens[1]=headerTokens[1].Trim("\n".ToCharArray());
+				int index=headerTokens[1].ToLower().IndexOf("s");
+				int index_f=headerTokens[1].ToLower().IndexOf("f");
+				string stream=headerTokens[1].Substring(index+1,index_f-index-1);
+				string function=headerTokens[1].Substring(index_f+1);
 				bool needReply=false;
-				if(str.Length>2 && str[2][0]=='W')
+				if(headerTokens.Length>2 && headerTokens[2][0]=='W')
 				{
 					needReply=true;
 				}
@@ -404,14 +404,14 @@ namespace Torvonix.SECS.Driver
 				{
 					KeyValuePair<string,SecsMessage> pair=messageMap.ElementAt(i);
 					SecsMessage message=pair.Value;
-					string mestr=message.ToString();
-					if(mestr.EndsWith("\r\n>"))
+					string messageText=message.ToString();
+					if(messageText.EndsWith("\r\n>"))
 					{
-						xsc.WriteLine(mestr+".\r\n");
+						xsc.WriteLine(messageText+".\r\n");
 					}
 					else
 					{
-						xsc.WriteLine(mestr+"\r\n.\r\n");
+						xsc.WriteLine(messageText+"\r\n.\r\n");
 					}
 				}
 				for(int i=0;i<transactionMap.Count;i++)
