@@ -331,18 +331,18 @@ namespace Torvonix.SECS.Driver
 				BinaryFormatter formatter=new BinaryFormatter();
 				formatter.Binder=new SerializeLibraryBinder();
 				ms.Position=0;
-				SerializeLibrary deserialize=(SerializeLibrary)formatter.Deserialize(ms);
+				SerializeLibrary library=(SerializeLibrary)formatter.Deserialize(ms);
 
 				transactionMap.Clear();
 				messageMap.Clear();
-				transblock=deserialize.transactionBlock;
+				transblock=library.transactionBlock;
 				
-				for(int i=0;i<deserialize.messageList.Length;i++)
+				for(int i=0;i<library.messageList.Length;i++)
 				{
-					messageMap.Add(deserialize.messageList[i].Name,deserialize.messageList[i]);
+					messageMap.Add(library.messageList[i].Name,library.messageList[i]);
 				}
 
-				string[] block=deserialize.transactionBlock.Split(new string[] {".\n"}, StringSplitOptions.None);
+				string[] block=library.transactionBlock.Split(new string[] {".\n"}, StringSplitOptions.None);
 				for(int i=0;i<block.Length;i++)
 				{
 					parseSecsTransactionBlock(block[i]);
@@ -362,24 +362,24 @@ namespace Torvonix.SECS.Driver
 
 		public void GenerateBinaryfile(string filename)
 		{
-			BinaryWriter br=null;
+			BinaryWriter writer=null;
 			try
 			{
-				SerializeLibrary ser=new SerializeLibrary();
-				ser.transactionBlock=transblock;
+				SerializeLibrary library=new SerializeLibrary();
+				library.transactionBlock=transblock;
 				
-				ser.messageList=messageMap.Values.ToArray();
+				library.messageList=messageMap.Values.ToArray();
 				
 				File.Delete(filename);
 				
 				BinaryFormatter formatter=new BinaryFormatter();
 				MemoryStream ms=new MemoryStream();
-				formatter.Serialize(ms,ser);
+				formatter.Serialize(ms,library);
 				ms.Position=0;
 				
-				br=new BinaryWriter(File.OpenWrite(filename));
-				br.Write(ms.ToArray());
-				br.Close();
+				writer=new BinaryWriter(File.OpenWrite(filename));
+				writer.Write(ms.ToArray());
+				writer.Close();
 			}
 			catch(Exception ex)
 			{
@@ -387,8 +387,8 @@ namespace Torvonix.SECS.Driver
 			}
 			finally
 			{
-				if(br!=null)
-					br.Close();
+				if(writer!=null)
+					writer.Close();
 			}
 		}
 
