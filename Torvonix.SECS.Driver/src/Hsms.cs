@@ -245,7 +245,7 @@ namespace Torvonix.SECS.Driver
         /// outstanding, and response handlers ignore replies while it is null.
         /// </summary>
         private DateTime? selectLinkTestTimeStamp = null;
-        private SecsTimer testlinkTestTimer;
+        private SecsTimer periodicLinkTestTimer;
 
         /// <summary>
         /// Only the setter is synchronized. Reads are not locked.
@@ -525,10 +525,10 @@ namespace Torvonix.SECS.Driver
                     case SecsDriver.HSMSConnectionMode.ALTERNATIVE:
                         break;
                 }
-                if (testlinkTestTimer != null)
+                if (periodicLinkTestTimer != null)
                 {
-                    testlinkTestTimer.abortTimer();
-                    testlinkTestTimer = null;
+                    periodicLinkTestTimer.abortTimer();
+                    periodicLinkTestTimer = null;
                 }
 
                 if (newHsmsCarrier != null)
@@ -580,8 +580,8 @@ namespace Torvonix.SECS.Driver
             {
                 // The link test stops with the link, so that it cannot time out and abort the
                 // next listener. The timer object stays for the next select, which starts it.
-                if (testlinkTestTimer != null)
-                    testlinkTestTimer.resetTimer();
+                if (periodicLinkTestTimer != null)
+                    periodicLinkTestTimer.resetTimer();
                 lock (syncLinkTestTimer)
                 {
                     if (this.linkTestTimer != null)
@@ -680,7 +680,7 @@ namespace Torvonix.SECS.Driver
         /// arms a T6 response timer. That timer is cleared when a reply arrives or fires as a
         /// disconnect. It then restarts the periodic timer.
         /// </summary>
-        private void testlinkTestTimer_timeout()
+        private void periodicLinkTestTimer_timeout()
         {
             try
             {
@@ -726,7 +726,7 @@ namespace Torvonix.SECS.Driver
                 driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, LINKTEST_REQ);
 
                 this.LogDebug("Resetting looping LinkTest timer.");
-                testlinkTestTimer.resetTimer();
+                periodicLinkTestTimer.resetTimer();
                 this.LogDebug("Exit HSMS LinkTest Timer elapsed.");
             }
             catch { }
@@ -1062,7 +1062,7 @@ namespace Torvonix.SECS.Driver
                                     }
                                 }
                                 //loop link test timer
-                                testlinkTestTimer.resetTimer();
+                                periodicLinkTestTimer.resetTimer();
 
                                 TimeSpan elapsedtime = DateTime.Now.Subtract(selectLinkTestTimeStamp ?? DateTime.Now);
                                 if (elapsedtime.TotalSeconds > Convert.ToDouble(driver.T6)) //timeout after T6
@@ -1078,7 +1078,7 @@ namespace Torvonix.SECS.Driver
                                     this.LogDebug("HSMS local 'LINKTEST_REQ' success. " + DateTime.Now);
                                     // The interval is configured in seconds and converted to
                                     // milliseconds here.
-                                    testlinkTestTimer.startTimer("LinkTestTimer", driver.LinkTestInterval * 1000, 1000);
+                                    periodicLinkTestTimer.startTimer("LinkTestTimer", driver.LinkTestInterval * 1000, 1000);
                                 }
                             }
                         }
@@ -1634,8 +1634,8 @@ namespace Torvonix.SECS.Driver
 
                 // The periodic link-test timer is created here but started only after the first
                 // successful link test response.
-                this.testlinkTestTimer = new SecsTimer();
-                this.testlinkTestTimer.timeout += new SecsTimer.TimeoutHandler(testlinkTestTimer_timeout);
+                this.periodicLinkTestTimer = new SecsTimer();
+                this.periodicLinkTestTimer.timeout += new SecsTimer.TimeoutHandler(periodicLinkTestTimer_timeout);
                 this.LogDebug("HSMS Open Port end.");
                 return true;
             }
