@@ -140,7 +140,7 @@ namespace Torvonix.SECS.Driver
         };
         private Int32 linktestReqRspSize = 14;
 
-        private byte[] SEPERATE_REQ = 
+        private byte[] SEPARATE_REQ = 
         { 
             0x00, 
             0x00, 
@@ -444,7 +444,7 @@ namespace Torvonix.SECS.Driver
                 driver.TransactionManager.clearTransactionList();
                 PortState = SecsPortState.ClosingPort;
 
-                #region SEPERATE_REQ
+                #region SEPARATE_REQ
 
                 if (newHsmsCarrier != null)
                 {
@@ -454,14 +454,14 @@ namespace Torvonix.SECS.Driver
                     // every control frame here.
                     for (int i = 0; i <= 3; i++)
                     {
-                        SEPERATE_REQ[selectReqRspSize - i - 1] = sysByte[i];
+                        SEPARATE_REQ[selectReqRspSize - i - 1] = sysByte[i];
                     }
                     try
                     {
                         this.LogDebug("HSMS send 'SEPERATE_REQ'.");
                         // Sent asynchronously, so the close does not wait for it to go out before
                         // the sockets are torn down below.
-                        newHsmsCarrier.SendAsync(SEPERATE_REQ, GenerateID(), null);
+                        newHsmsCarrier.SendAsync(SEPARATE_REQ, GenerateID(), null);
                     }
                     catch (Exception ex)
                     {
