@@ -1333,12 +1333,12 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         private String GenerateID()
         {
-            long i = 1;
+            long product = 1;
             foreach (byte b in Guid.NewGuid().ToByteArray())
             {
-                i *= (b + 1);
+                product *= (b + 1);
             }
-            return string.Format("{0:x}", i - DateTime.Now.Ticks);
+            return string.Format("{0:x}", product - DateTime.Now.Ticks);
 
         }
 
