@@ -140,7 +140,7 @@ namespace Torvonix.SECS.Driver
         };
         private Int32 linktestReqRspSize = 14;
 
-        private byte[] SEPERATE_REQ = 
+        private byte[] SEPARATE_REQ = 
         { 
             0x00, 
             0x00, 
@@ -245,7 +245,7 @@ namespace Torvonix.SECS.Driver
         /// outstanding, and response handlers ignore replies while it is null.
         /// </summary>
         private DateTime? selectLinkTestTimeStamp = null;
-        private SecsTimer testlinkTestTimer;
+        private SecsTimer periodicLinkTestTimer;
 
         /// <summary>
         /// Only the setter is synchronized. Reads are not locked.
@@ -444,7 +444,7 @@ namespace Torvonix.SECS.Driver
                 driver.TransactionManager.clearTransactionList();
                 PortState = SecsPortState.ClosingPort;
 
-                #region SEPERATE_REQ
+                #region SEPARATE_REQ
 
                 if (newHsmsCarrier != null)
                 {
@@ -454,14 +454,14 @@ namespace Torvonix.SECS.Driver
                     // every control frame here.
                     for (int i = 0; i <= 3; i++)
                     {
-                        SEPERATE_REQ[selectReqRspSize - i - 1] = sysByte[i];
+                        SEPARATE_REQ[selectReqRspSize - i - 1] = sysByte[i];
                     }
                     try
                     {
                         this.LogDebug("HSMS send 'SEPERATE_REQ'.");
                         // Sent asynchronously, so the close does not wait for it to go out before
                         // the sockets are torn down below.
-                        newHsmsCarrier.SendAsync(SEPERATE_REQ, GenerateID(), null);
+                        newHsmsCarrier.SendAsync(SEPARATE_REQ, GenerateID(), null);
                     }
                     catch (Exception ex)
                     {
@@ -525,10 +525,10 @@ namespace Torvonix.SECS.Driver
                     case SecsDriver.HSMSConnectionMode.ALTERNATIVE:
                         break;
                 }
-                if (testlinkTestTimer != null)
+                if (periodicLinkTestTimer != null)
                 {
-                    testlinkTestTimer.abortTimer();
-                    testlinkTestTimer = null;
+                    periodicLinkTestTimer.abortTimer();
+                    periodicLinkTestTimer = null;
                 }
 
                 if (newHsmsCarrier != null)
@@ -580,8 +580,8 @@ namespace Torvonix.SECS.Driver
             {
                 // The link test stops with the link, so that it cannot time out and abort the
                 // next listener. The timer object stays for the next select, which starts it.
-                if (testlinkTestTimer != null)
-                    testlinkTestTimer.resetTimer();
+                if (periodicLinkTestTimer != null)
+                    periodicLinkTestTimer.resetTimer();
                 lock (syncLinkTestTimer)
                 {
                     if (this.linkTestTimer != null)
@@ -680,7 +680,7 @@ namespace Torvonix.SECS.Driver
         /// arms a T6 response timer. That timer is cleared when a reply arrives or fires as a
         /// disconnect. It then restarts the periodic timer.
         /// </summary>
-        private void testlinkTestTimer_timeout()
+        private void periodicLinkTestTimer_timeout()
         {
             try
             {
@@ -726,7 +726,7 @@ namespace Torvonix.SECS.Driver
                 driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, LINKTEST_REQ);
 
                 this.LogDebug("Resetting looping LinkTest timer.");
-                testlinkTestTimer.resetTimer();
+                periodicLinkTestTimer.resetTimer();
                 this.LogDebug("Exit HSMS LinkTest Timer elapsed.");
             }
             catch { }
@@ -1062,7 +1062,7 @@ namespace Torvonix.SECS.Driver
                                     }
                                 }
                                 //loop link test timer
-                                testlinkTestTimer.resetTimer();
+                                periodicLinkTestTimer.resetTimer();
 
                                 TimeSpan elapsedtime = DateTime.Now.Subtract(selectLinkTestTimeStamp ?? DateTime.Now);
                                 if (elapsedtime.TotalSeconds > Convert.ToDouble(driver.T6)) //timeout after T6
@@ -1078,7 +1078,7 @@ namespace Torvonix.SECS.Driver
                                     this.LogDebug("HSMS local 'LINKTEST_REQ' success. " + DateTime.Now);
                                     // The interval is configured in seconds and converted to
                                     // milliseconds here.
-                                    testlinkTestTimer.startTimer("LinkTestTimer", driver.LinkTestInterval * 1000, 1000);
+                                    periodicLinkTestTimer.startTimer("LinkTestTimer", driver.LinkTestInterval * 1000, 1000);
                                 }
                             }
                         }
@@ -1333,12 +1333,12 @@ namespace Torvonix.SECS.Driver
         /// </summary>
         private String GenerateID()
         {
-            long i = 1;
+            long product = 1;
             foreach (byte b in Guid.NewGuid().ToByteArray())
             {
-                i *= (b + 1);
+                product *= (b + 1);
             }
-            return string.Format("{0:x}", i - DateTime.Now.Ticks);
+            return string.Format("{0:x}", product - DateTime.Now.Ticks);
 
         }
 
@@ -1634,8 +1634,8 @@ namespace Torvonix.SECS.Driver
 
                 // The periodic link-test timer is created here but started only after the first
                 // successful link test response.
-                this.testlinkTestTimer = new SecsTimer();
-                this.testlinkTestTimer.timeout += new SecsTimer.TimeoutHandler(testlinkTestTimer_timeout);
+                this.periodicLinkTestTimer = new SecsTimer();
+                this.periodicLinkTestTimer.timeout += new SecsTimer.TimeoutHandler(periodicLinkTestTimer_timeout);
                 this.LogDebug("HSMS Open Port end.");
                 return true;
             }

@@ -129,16 +129,16 @@ namespace Torvonix.SECS.Driver
         /// <summary>
         /// Convert a Secsitem to byte
         /// </summary>
-        /// <param name="s"></param>
+        /// <param name="item"></param>
         /// <returns></returns>
-        public static byte[] FromSecsItemToByte(SecsItem s)
+        public static byte[] FromSecsItemToByte(SecsItem item)
         {
             // A null item gives a null byte array, not an empty one.
-            if (s == null)
+            if (item == null)
             {
                 return null;
             }
-            return SecsItemHelper.convertSecsItemToByte(s);
+            return SecsItemHelper.convertSecsItemToByte(item);
         }
         #endregion
 
@@ -518,9 +518,9 @@ namespace Torvonix.SECS.Driver
                     // A list header stores the child count, not a byte size. Each child is then
                     // encoded by recursion and appended in order.
                     addItemHeader(memory, SecsItem.ItemType.List, childList.Length, 1);  // list = 0 item
-                    foreach (SecsItem s in childList)
+                    foreach (SecsItem child in childList)
                     {
-                        byte[] listByte = convertSecsItemToByte(s);
+                        byte[] listByte = convertSecsItemToByte(child);
                         memory.Write(listByte, 0, listByte.Length);
                     }
                     break;
@@ -584,7 +584,7 @@ namespace Torvonix.SECS.Driver
             byte[] byteArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
 
             // The first word (the type tag and anything before the first space) is skipped. For a
             // fragment with no space, IndexOf returns -1, so the whole string is kept. Example:
@@ -623,7 +623,7 @@ namespace Torvonix.SECS.Driver
             sbyte[] sbyteArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
 
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
@@ -656,7 +656,7 @@ namespace Torvonix.SECS.Driver
             Int32[] intArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
 
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
@@ -688,7 +688,7 @@ namespace Torvonix.SECS.Driver
             string[] strArray;
             Int16[] shortArray;
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -723,7 +723,7 @@ namespace Torvonix.SECS.Driver
             UInt32[] intArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
 
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
@@ -756,7 +756,7 @@ namespace Torvonix.SECS.Driver
             Int64[] longArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -788,7 +788,7 @@ namespace Torvonix.SECS.Driver
             UInt64[] longArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -821,7 +821,7 @@ namespace Torvonix.SECS.Driver
             UInt16[] shortArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -856,7 +856,7 @@ namespace Torvonix.SECS.Driver
             float[] floatArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -891,7 +891,7 @@ namespace Torvonix.SECS.Driver
             double[] doubleArray;
 
             string str = s.ToLower();
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -911,13 +911,13 @@ namespace Torvonix.SECS.Driver
         }
         #endregion
 
-        #region Helper - getQuote
+        #region Helper - getSplitChar
         /// <summary>
         /// Method to get the char include in the entire string (, or space)
         /// </summary>
         /// <param name="s">source string</param>
         /// <returns></returns>
-        private static char getQuote(string s)
+        private static char getSplitChar(string s)
         {
             // A comma anywhere in the fragment, including in a name, switches the separator to
             // comma for all the values. Otherwise values are separated by single spaces.
@@ -945,7 +945,7 @@ namespace Torvonix.SECS.Driver
             string str = s.ToLower();
 
             // split based on ',' or ' '
-            char splitChar = getQuote(s);
+            char splitChar = getSplitChar(s);
             strArray = str.Substring(str.IndexOf(' ') + 1).Split(splitChar);
 
             if (strArray.Length == 0)
@@ -982,9 +982,6 @@ namespace Torvonix.SECS.Driver
         #endregion
 
         #region SML Parser
-        /// <summary>
-        /// New implementation version
-        /// </summary>
         private static void processNamedTokenToSecsItem(string fragment, SecsItem sitem)
         {
             var i = 0;
@@ -1000,9 +997,9 @@ namespace Torvonix.SECS.Driver
                 return;
             }
 
-            string tstring = "";
+            string itemText = "";
 
-            tstring = tokens[0];
+            itemText = tokens[0];
 
             if (tokens.Length > 1)
             {
@@ -1021,7 +1018,7 @@ namespace Torvonix.SECS.Driver
                 }
                 // Tokens 1 and 2 may each be a name or a value. A token that looks like a quoted
                 // string, a number, or true/false counts as a value. The first token that is none
-                // of these becomes the Name and is left out of tstring, so "U1 count 5" gives Name
+                // of these becomes the Name and is left out of itemText, so "U1 count 5" gives Name
                 // "count" and value text "U1 5".
                 for (i = 1; i < tokens.Length; i++)
                 {
@@ -1033,18 +1030,18 @@ namespace Torvonix.SECS.Driver
                         }
                         else if (tokens[1].StartsWith("'") || tokens[1].StartsWith("\""))
                         {
-                            tstring = tstring + " " + tokens[1];
+                            itemText = itemText + " " + tokens[1];
                             first = false;
                         }
                         else if (IsNumber(tokens[1]))
                         {
-                            tstring = tstring + " " + tokens[1];
+                            itemText = itemText + " " + tokens[1];
                             first = false;
                         }
                         else if (tokens[1].ToUpper().StartsWith("TRUE") ||
                             tokens[1].ToUpper().StartsWith("FALSE"))
                         {
-                            tstring = tstring + " " + tokens[1];
+                            itemText = itemText + " " + tokens[1];
                             first = false;
                         }
                         else if (first)
@@ -1054,7 +1051,7 @@ namespace Torvonix.SECS.Driver
                         }
                         else
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                         }
                         continue;
                     }
@@ -1062,18 +1059,18 @@ namespace Torvonix.SECS.Driver
                     {
                         if (tokens[2].StartsWith("'") || tokens[2].StartsWith("\""))
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                             first = false;
                         }
                         else if (IsNumber(tokens[2]))
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                             first = false;
                         }
                         else if (tokens[2].ToUpper().StartsWith("TRUE") ||
                             tokens[2].ToUpper().StartsWith("FALSE"))
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                             first = false;
                         }
                         else if (first)
@@ -1083,112 +1080,112 @@ namespace Torvonix.SECS.Driver
                         }
                         else
                         {
-                            tstring = tstring + " " + tokens[2];
+                            itemText = itemText + " " + tokens[2];
                         }
                         continue;
                     }
                     // From the fourth token on, everything is taken as value text.
-                    tstring = tstring + " " + tokens[i].ToString();
+                    itemText = itemText + " " + tokens[i];
                 }
 
             }
 
-            if (tstring.StartsWith("U") || tstring.StartsWith("u"))
+            if (itemText.StartsWith("U") || itemText.StartsWith("u"))
             {
                 // The type is chosen from the second character. A single-character tag such as "U"
                 // throws IndexOutOfRangeException here. Unknown digits mark the item as an error
                 // instead of throwing.
-                if (tstring[1] == '1')
+                if (itemText[1] == '1')
                 {
-                    sitem.U1 = getByteArrayFromString(tstring);
+                    sitem.U1 = getByteArrayFromString(itemText);
                 }
-                else if (tstring[1] == '2')
+                else if (itemText[1] == '2')
                 {
-                    sitem.U2 = getUShortArrayFromString(tstring);
+                    sitem.U2 = getUShortArrayFromString(itemText);
                 }
-                else if (tstring[1] == '4')
+                else if (itemText[1] == '4')
                 {
-                    sitem.U4 = getUIntegerArrayFromString(tstring);
+                    sitem.U4 = getUIntegerArrayFromString(itemText);
                 }
-                else if (tstring[1] == '8')
+                else if (itemText[1] == '8')
                 {
-                    sitem.U8 = getULongArrayFromString(tstring);
-                }
-                else
-                {
-                    sitem.SetError();
-                }
-            }
-            else if (tstring.StartsWith("I") || tstring.StartsWith("i"))
-            {
-                if (tstring[1] == '1')
-                {
-                    sitem.I1 = getSByteArrayFromString(tstring);
-                }
-                else if (tstring[1] == '2')
-                {
-                    sitem.I2 = getShortArrayFromString(tstring);
-                }
-                else if (tstring[1] == '4')
-                {
-                    sitem.I4 = getIntegerArrayFromString(tstring);
-                }
-                else if (tstring[1] == '8')
-                {
-                    sitem.I8 = getLongArrayFromString(tstring);
+                    sitem.U8 = getULongArrayFromString(itemText);
                 }
                 else
                 {
                     sitem.SetError();
                 }
             }
-            else if (tstring.StartsWith("F") || tstring.StartsWith("f"))
+            else if (itemText.StartsWith("I") || itemText.StartsWith("i"))
             {
-                if (tstring[1] == '4')
+                if (itemText[1] == '1')
                 {
-                    sitem.F4 = getFloatArrayFromString(tstring);
+                    sitem.I1 = getSByteArrayFromString(itemText);
                 }
-                else if (tstring[1] == '8')
+                else if (itemText[1] == '2')
                 {
-                    sitem.F8 = getDoubleArrayFromString(tstring);
+                    sitem.I2 = getShortArrayFromString(itemText);
+                }
+                else if (itemText[1] == '4')
+                {
+                    sitem.I4 = getIntegerArrayFromString(itemText);
+                }
+                else if (itemText[1] == '8')
+                {
+                    sitem.I8 = getLongArrayFromString(itemText);
                 }
                 else
                 {
                     sitem.SetError();
                 }
             }
-            else if (tstring.StartsWith("B") || tstring.StartsWith("b"))
+            else if (itemText.StartsWith("F") || itemText.StartsWith("f"))
             {
-                string temp = tstring.ToLower();
+                if (itemText[1] == '4')
+                {
+                    sitem.F4 = getFloatArrayFromString(itemText);
+                }
+                else if (itemText[1] == '8')
+                {
+                    sitem.F8 = getDoubleArrayFromString(itemText);
+                }
+                else
+                {
+                    sitem.SetError();
+                }
+            }
+            else if (itemText.StartsWith("B") || itemText.StartsWith("b"))
+            {
+                string lowerText = itemText.ToLower();
                 // "bool" has to be tested before "b", because every tag in this branch starts with
                 // 'b' and would otherwise be read as Binary.
-                if (temp.StartsWith("bool"))
+                if (lowerText.StartsWith("bool"))
                 {
-                    sitem.Bool = getBooleanArrayFromString(tstring);
+                    sitem.Bool = getBooleanArrayFromString(itemText);
                 }
-                else if (temp.StartsWith("binary") || temp.StartsWith("b"))
+                else if (lowerText.StartsWith("binary") || lowerText.StartsWith("b"))
                 {
-                    sitem.Binary = getByteArrayFromString(tstring);
+                    sitem.Binary = getByteArrayFromString(itemText);
                 }
                 else
                 {
                     sitem.SetError();
                 }
             }
-            else if (tstring.StartsWith("A") || tstring.StartsWith("a"))
+            else if (itemText.StartsWith("A") || itemText.StartsWith("a"))
             {
                 char splitChar = '"';
                 // ASCII text is taken from the untokenized fragment so that spaces inside the
                 // quotes survive. Double quotes are used if any are present; otherwise single
                 // quotes are used.
-                tstring = fragment;
-                if (tstring.IndexOf(splitChar) < 0)
+                itemText = fragment;
+                if (itemText.IndexOf(splitChar) < 0)
                 {
                     splitChar = '\'';
                 }
 
-                var start = tstring.IndexOf(splitChar) + 1;
-                var end = tstring.LastIndexOf(splitChar);
+                var start = itemText.IndexOf(splitChar) + 1;
+                var end = itemText.LastIndexOf(splitChar);
                 if (end < 0)
                 {
                     sitem.ASCII = "";
@@ -1199,18 +1196,18 @@ namespace Torvonix.SECS.Driver
                     // quote is then kept as the value.
                     if (end >= start)
                     {
-                        sitem.ASCII = tstring.Substring(start, end - start);
+                        sitem.ASCII = itemText.Substring(start, end - start);
                     }
                     else
                     {
-                        sitem.ASCII = tstring.Substring(start);
+                        sitem.ASCII = itemText.Substring(start);
                     }
                 }
             }
-            else if (tstring.StartsWith("V") || tstring.StartsWith("v"))
+            else if (itemText.StartsWith("V") || itemText.StartsWith("v"))
             {
                 // A 'V' fragment sets only the item's Name. No value is stored.
-                string[] tok = tstring.Split(new char[] { ' ' });
+                string[] tok = itemText.Split(new char[] { ' ' });
                 if (tok.Length > 1)
                 {
                     sitem.Name = tok[1];
@@ -1292,15 +1289,15 @@ namespace Torvonix.SECS.Driver
             }
             else if (s.StartsWith("B") || s.StartsWith("b"))
             {
-                string temp = s.ToLower();
+                string lowerText = s.ToLower();
                 // Here "binary" or "b " is checked before "bool". A plain "b" followed by a space
                 // is read as Binary, and any other fragment that contains "bool" is read as
                 // Boolean.
-                if (temp.StartsWith("binary") || temp.StartsWith("b "))
+                if (lowerText.StartsWith("binary") || lowerText.StartsWith("b "))
                 {
                     sitem.Binary = getByteArrayFromString(s);
                 }
-                else if (temp.Contains("boolean") || temp.Contains("bool"))
+                else if (lowerText.Contains("boolean") || lowerText.Contains("bool"))
                 {
                     sitem.Bool = getBooleanArrayFromString(s);
                 }
@@ -1588,11 +1585,11 @@ namespace Torvonix.SECS.Driver
                 }
                 else if (s[1] == '8')
                 {
-                    double[] floatArray = getDoubleArrayFromString(s);
-                    addItemHeader(byteArrayStream, SecsItem.ItemType.F8, floatArray.Length, 8);
-                    for (int i = 0; i < floatArray.Length; i++)
+                    double[] doubleArray = getDoubleArrayFromString(s);
+                    addItemHeader(byteArrayStream, SecsItem.ItemType.F8, doubleArray.Length, 8);
+                    for (int i = 0; i < doubleArray.Length; i++)
                     {
-                        byte[] varArray = BitConverter.GetBytes(floatArray[i]);
+                        byte[] varArray = BitConverter.GetBytes(doubleArray[i]);
                         Array.Reverse(varArray);
                         byteArrayStream.Write(varArray, 0, varArray.Length);
                     }
@@ -1603,14 +1600,14 @@ namespace Torvonix.SECS.Driver
             }
             else if (s.StartsWith("B") || s.StartsWith("b"))
             {
-                string temp = s.ToLower();
-                if (temp.StartsWith("binary") || temp.StartsWith("b "))
+                string lowerText = s.ToLower();
+                if (lowerText.StartsWith("binary") || lowerText.StartsWith("b "))
                 {
                     byte[] byteArray = getByteArrayFromString(s);
                     addItemHeader(byteArrayStream, SecsItem.ItemType.Binary, byteArray.Length, 1);
                     byteArrayStream.Write(byteArray, 0, byteArray.Length);
                 }
-                else if (temp.Contains("boolean") || temp.Contains("bool"))
+                else if (lowerText.Contains("boolean") || lowerText.Contains("bool"))
                 {
                     bool[] boolArray = getBooleanArrayFromString(s);
                     addItemHeader(byteArrayStream, SecsItem.ItemType.Boolean, boolArray.Length, 1);
@@ -1832,24 +1829,24 @@ namespace Torvonix.SECS.Driver
         /// <summary>
         /// Get the item type from a int
         /// </summary>
-        /// <param name="i">input a int</param>
+        /// <param name="formatByte">input a int</param>
         /// <returns>a item type</returns>
-        private static SecsItem.ItemType getItemType(int i)
+        private static SecsItem.ItemType getItemType(int formatByte)
         {
             // Masking with 0xFC keeps the top six bits, and the shift drops the two length-size
             // bits. For example, 0x51 gives 0x14.
-            return (SecsItem.ItemType)((i & 0xFC) >> 2);
+            return (SecsItem.ItemType)((formatByte & 0xFC) >> 2);
         }
         /// <summary>
         /// Get the length type size from a int
         /// </summary>
-        /// <param name="i">input a int</param>
+        /// <param name="formatByte">input a int</param>
         /// <returns>a length size</returns>
-        private static int getLenSize(byte i)
+        private static int getLenSize(byte formatByte)
         {
             // The lower two bits give how many length bytes follow, from 0 to 3. A value of 0
             // makes getLenByte return length 0 without reading anything.
-            return i & 0x03;
+            return formatByte & 0x03;
         }
 
         /// <summary>

@@ -151,12 +151,12 @@ namespace Torvonix.SECS.Driver
 		public string parseSecsTransactionBlock(string input)
 		{
 			string transactionName="";
-			string[] str=new string[0];
+			string[] messageNames=new string[0];
 			string descStr="";
 			try
 			{
 				transactionName=input.Substring(0,input.IndexOf(" "));
-				str  = input.Substring(input.IndexOf("<")+1,input.IndexOf(">.")-input.IndexOf("<")-1).Split(new char[] {' ', '\t', '\n'}, StringSplitOptions.RemoveEmptyEntries);		
+				messageNames  = input.Substring(input.IndexOf("<")+1,input.IndexOf(">.")-input.IndexOf("<")-1).Split(new char[] {' ', '\t', '\n'}, StringSplitOptions.RemoveEmptyEntries);		
 					
 				int index = input.IndexOf("* ");
 				if (index >= 0)
@@ -166,11 +166,11 @@ namespace Torvonix.SECS.Driver
 
 				SecsTransaction trans=new SecsTransaction(driver);
 
-				trans.Primary=this.messageMap[str[0]];
+				trans.Primary=this.messageMap[messageNames[0]];
 				trans.NeedReply=trans.Primary.NeedReply;
-				if(str.Length>1)
+				if(messageNames.Length>1)
 				{
-					trans.Secondary=this.messageMap[str[1]];
+					trans.Secondary=this.messageMap[messageNames[1]];
 				}
 				trans.Name=transactionName;
 				trans.Description=descStr;
@@ -201,15 +201,15 @@ namespace Torvonix.SECS.Driver
 					headerStr=input;
 				}
 
-				string[] str = headerStr.Split(new Char[] {' ', ':', '<'}, StringSplitOptions.RemoveEmptyEntries);
-				name=str[0].Trim("\n".ToCharArray());
-				str[1]=str[1].Trim("\n".ToCharArray());
-				int index=str[1].ToLower().IndexOf("s");
-				int index_f=str[1].ToLower().IndexOf("f");
-				string stream=str[1].Substring(index+1,index_f-index-1);
-				string function=str[1].Substring(index_f+1);
+				string[] headerTokens = headerStr.Split(new Char[] {' ', ':', '<'}, StringSplitOptions.RemoveEmptyEntries);
+				name=headerTokens[0].Trim("\n".ToCharArray());
+				headerTokens[1]=headerTokens[1].Trim("\n".ToCharArray());
+				int index=headerTokens[1].ToLower().IndexOf("s");
+				int index_f=headerTokens[1].ToLower().IndexOf("f");
+				string stream=headerTokens[1].Substring(index+1,index_f-index-1);
+				string function=headerTokens[1].Substring(index_f+1);
 				bool needReply=false;
-				if(str.Length>2 && str[2][0]=='W')
+				if(headerTokens.Length>2 && headerTokens[2][0]=='W')
 				{
 					needReply=true;
 				}
@@ -331,18 +331,18 @@ namespace Torvonix.SECS.Driver
 				BinaryFormatter formatter=new BinaryFormatter();
 				formatter.Binder=new SerializeLibraryBinder();
 				ms.Position=0;
-				SerializeLibrary deserialize=(SerializeLibrary)formatter.Deserialize(ms);
+				SerializeLibrary library=(SerializeLibrary)formatter.Deserialize(ms);
 
 				transactionMap.Clear();
 				messageMap.Clear();
-				transblock=deserialize.transactionBlock;
+				transblock=library.transactionBlock;
 				
-				for(int i=0;i<deserialize.messageList.Length;i++)
+				for(int i=0;i<library.messageList.Length;i++)
 				{
-					messageMap.Add(deserialize.messageList[i].Name,deserialize.messageList[i]);
+					messageMap.Add(library.messageList[i].Name,library.messageList[i]);
 				}
 
-				string[] block=deserialize.transactionBlock.Split(new string[] {".\n"}, StringSplitOptions.None);
+				string[] block=library.transactionBlock.Split(new string[] {".\n"}, StringSplitOptions.None);
 				for(int i=0;i<block.Length;i++)
 				{
 					parseSecsTransactionBlock(block[i]);
@@ -362,24 +362,24 @@ namespace Torvonix.SECS.Driver
 
 		public void GenerateBinaryfile(string filename)
 		{
-			BinaryWriter br=null;
+			BinaryWriter writer=null;
 			try
 			{
-				SerializeLibrary ser=new SerializeLibrary();
-				ser.transactionBlock=transblock;
+				SerializeLibrary library=new SerializeLibrary();
+				library.transactionBlock=transblock;
 				
-				ser.messageList=messageMap.Values.ToArray();
+				library.messageList=messageMap.Values.ToArray();
 				
 				File.Delete(filename);
 				
 				BinaryFormatter formatter=new BinaryFormatter();
 				MemoryStream ms=new MemoryStream();
-				formatter.Serialize(ms,ser);
+				formatter.Serialize(ms,library);
 				ms.Position=0;
 				
-				br=new BinaryWriter(File.OpenWrite(filename));
-				br.Write(ms.ToArray());
-				br.Close();
+				writer=new BinaryWriter(File.OpenWrite(filename));
+				writer.Write(ms.ToArray());
+				writer.Close();
 			}
 			catch(Exception ex)
 			{
@@ -387,8 +387,8 @@ namespace Torvonix.SECS.Driver
 			}
 			finally
 			{
-				if(br!=null)
-					br.Close();
+				if(writer!=null)
+					writer.Close();
 			}
 		}
 
@@ -404,14 +404,14 @@ namespace Torvonix.SECS.Driver
 				{
 					KeyValuePair<string,SecsMessage> pair=messageMap.ElementAt(i);
 					SecsMessage message=pair.Value;
-					string mestr=message.ToString();
-					if(mestr.EndsWith("\r\n>"))
+					string messageText=message.ToString();
+					if(messageText.EndsWith("\r\n>"))
 					{
-						xsc.WriteLine(mestr+".\r\n");
+						xsc.WriteLine(messageText+".\r\n");
 					}
 					else
 					{
-						xsc.WriteLine(mestr+"\r\n.\r\n");
+						xsc.WriteLine(messageText+"\r\n.\r\n");
 					}
 				}
 				for(int i=0;i<transactionMap.Count;i++)
