@@ -751,10 +751,10 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 int selectionLength = theTextBox.SelectionLength;
                 // Keep the user's caret or selection when text is selected or the caret sits
                 // before the end of the text; otherwise follow new output by scrolling to the end.
-                bool needToScroll = selectionLength != 0 || selectionStart >= 0 && selectionStart < theTextBox.Text.Length;
+                bool keepSelection = selectionLength != 0 || selectionStart >= 0 && selectionStart < theTextBox.Text.Length;
 
                 theTextBox.AppendText(theString + "\r\n");
-                if (needToScroll)
+                if (keepSelection)
                 {
                     theTextBox.SelectionStart = selectionStart;
                     theTextBox.SelectionLength = selectionLength;
