@@ -586,14 +586,14 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             // retry sleep would otherwise freeze the UI.
             System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ConnectDisConnect), "Open Port");
         }
-        private void ConnectDisConnect(object context)
+        private void ConnectDisConnect(object command)
         {
             // A pass queued on the pool before Stop (the retry after a failed open, or the close
             // after an open that did not reach PortOpen) does nothing once the configuration is
             // stopped, so it neither reads the released configuration nor opens an unstarted one.
             if (!IsConfigStarted)
                 return;
-            if (context.ToString() == "Open Port")
+            if (command.ToString() == "Open Port")
             {
                 bool isPortOpen = false;
                 foreach (CommunicationParameters param in Configuration.CommunicationParams.ToList<CommunicationParameters>())
@@ -652,7 +652,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 // failure overwrites an earlier success.
                 IsPortOpen = isPortOpen;
             }
-            else if (context.ToString() == "Close Port" || context.ToString() == "Reset Port")
+            else if (command.ToString() == "Close Port" || command.ToString() == "Reset Port")
             {
                 bool needToReset = false;
                 foreach (CommunicationParameters param in Configuration.CommunicationParams)
@@ -695,7 +695,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 
                 // Reset Port reopens once any driver ends up closed; Close Port leaves them
                 // closed.
-                if (context.ToString() == "Reset Port")
+                if (command.ToString() == "Reset Port")
                 {
                     if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver.PortState == SecsPortState.PortClose) != null)
                         System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ConnectDisConnect), "Open Port");
