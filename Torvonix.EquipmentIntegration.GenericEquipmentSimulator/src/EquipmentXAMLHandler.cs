@@ -95,8 +95,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 }
 
                 ParserContext pc = new ParserContext();
-                XamlTypeMapper mapper = new XamlTypeMapper(new[] { GetType().Assembly.FullName.Split(new[] { ',' })[0] });
-                pc.XamlTypeMapper = mapper;
+                pc.XamlTypeMapper = new XamlTypeMapper(new[] { GetType().Assembly.FullName.Split(new[] { ',' })[0] });
                 pc.XmlnsDictionary[""] = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
                 pc.XmlnsDictionary["x"] = "http://schemas.microsoft.com/winfx/2006/xaml";
                 // The "my" prefix maps to this assembly, so the layout XAML can use

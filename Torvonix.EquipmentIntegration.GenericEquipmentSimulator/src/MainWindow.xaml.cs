@@ -828,8 +828,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     else
                     {
                         //config invalid
-                        XmlDocument doc = new XmlDocument();
-                        LoadConfiguration(doc);
+                        LoadConfiguration(new XmlDocument());
                     }
                 }
                 catch (Exception Er)
@@ -850,8 +849,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 {
                     // The current window geometry is written into the document, so every save
                     // updates WindowSize.
-                    WindowSize ws = new WindowSize(Width, Height, Top, Left);
-                    Configuration.WindowSize = ws;
+                    Configuration.WindowSize = new WindowSize(Width, Height, Top, Left);
                     // The directory is reset so a relative ConfigurationFileName is saved against
                     // the startup directory, the same base used to load it.
                     Environment.CurrentDirectory = _OriginalWorkingDirectory;
@@ -1343,8 +1341,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     ReplayFileName = oFD.FileName;
                     tbLoadLog.Text = oFD.FileName;
                     //load it
-                    XmlDocument doc = new XmlDocument();
-                    LoadReplay(doc);
+                    LoadReplay(new XmlDocument());
                     
                     
                 }
