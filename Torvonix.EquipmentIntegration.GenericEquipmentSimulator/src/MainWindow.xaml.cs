@@ -586,14 +586,14 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
             // retry sleep would otherwise freeze the UI.
             System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ConnectDisConnect), "Open Port");
         }
-        private void ConnectDisConnect(object context)
+        private void ConnectDisConnect(object command)
         {
             // A pass queued on the pool before Stop (the retry after a failed open, or the close
             // after an open that did not reach PortOpen) does nothing once the configuration is
             // stopped, so it neither reads the released configuration nor opens an unstarted one.
             if (!IsConfigStarted)
                 return;
-            if (context.ToString() == "Open Port")
+            if (command.ToString() == "Open Port")
             {
                 bool isPortOpen = false;
                 foreach (CommunicationParameters param in Configuration.CommunicationParams.ToList<CommunicationParameters>())
@@ -652,7 +652,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 // failure overwrites an earlier success.
                 IsPortOpen = isPortOpen;
             }
-            else if (context.ToString() == "Close Port" || context.ToString() == "Reset Port")
+            else if (command.ToString() == "Close Port" || command.ToString() == "Reset Port")
             {
                 bool needToReset = false;
                 foreach (CommunicationParameters param in Configuration.CommunicationParams)
@@ -695,7 +695,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
 
                 // Reset Port reopens once any driver ends up closed; Close Port leaves them
                 // closed.
-                if (context.ToString() == "Reset Port")
+                if (command.ToString() == "Reset Port")
                 {
                     if (Configuration.CommunicationParams.FirstOrDefault(c => c.Driver.PortState == SecsPortState.PortClose) != null)
                         System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ConnectDisConnect), "Open Port");
@@ -751,10 +751,10 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 int selectionLength = theTextBox.SelectionLength;
                 // Keep the user's caret or selection when text is selected or the caret sits
                 // before the end of the text; otherwise follow new output by scrolling to the end.
-                bool needToScroll = selectionLength != 0 || selectionStart >= 0 && selectionStart < theTextBox.Text.Length;
+                bool keepSelection = selectionLength != 0 || selectionStart >= 0 && selectionStart < theTextBox.Text.Length;
 
                 theTextBox.AppendText(theString + "\r\n");
-                if (needToScroll)
+                if (keepSelection)
                 {
                     theTextBox.SelectionStart = selectionStart;
                     theTextBox.SelectionLength = selectionLength;
@@ -828,8 +828,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     else
                     {
                         //config invalid
-                        XmlDocument doc = new XmlDocument();
-                        LoadConfiguration(doc);
+                        LoadConfiguration(new XmlDocument());
                     }
                 }
                 catch (Exception Er)
@@ -850,8 +849,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                 {
                     // The current window geometry is written into the document, so every save
                     // updates WindowSize.
-                    WindowSize ws = new WindowSize(Width, Height, Top, Left);
-                    Configuration.WindowSize = ws;
+                    Configuration.WindowSize = new WindowSize(Width, Height, Top, Left);
                     // The directory is reset so a relative ConfigurationFileName is saved against
                     // the startup directory, the same base used to load it.
                     Environment.CurrentDirectory = _OriginalWorkingDirectory;
@@ -1343,8 +1341,7 @@ namespace Torvonix.EquipmentIntegration.GenericEquipmentSimulator
                     ReplayFileName = oFD.FileName;
                     tbLoadLog.Text = oFD.FileName;
                     //load it
-                    XmlDocument doc = new XmlDocument();
-                    LoadReplay(doc);
+                    LoadReplay(new XmlDocument());
                     
                     
                 }
