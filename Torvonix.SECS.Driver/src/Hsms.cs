@@ -676,9 +676,9 @@ namespace Torvonix.SECS.Driver
         }
 
         /// <summary>
-        /// Runs each time the periodic link-test timer fires. It sends a new link test request and
-        /// arms a T6 response timer. That timer is cleared when a reply arrives or fires as a
-        /// disconnect. It then restarts the periodic timer.
+        /// Runs each time the periodic link-test timer fires. It arms a T6 response timer, which is
+        /// cleared when a reply arrives or fires as a disconnect, resets the periodic timer and only
+        /// then sends a new link test request, so the reply's restart of that timer is not undone.
         /// </summary>
         private void periodicLinkTestTimer_timeout()
         {
@@ -721,12 +721,12 @@ namespace Torvonix.SECS.Driver
                     }
                 }
 
+                this.LogDebug("Resetting looping LinkTest timer.");
+                periodicLinkTestTimer.resetTimer();
                 this.selectLinkTestTimeStamp = DateTime.Now;
                 newHsmsCarrier.SendSync(LINKTEST_REQ, GenerateID());
                 driver.addDataMonitorIn(false, (int)SecsDriver.dataType.DataTypeLinkTestReq, LINKTEST_REQ);
 
-                this.LogDebug("Resetting looping LinkTest timer.");
-                periodicLinkTestTimer.resetTimer();
                 this.LogDebug("Exit HSMS LinkTest Timer elapsed.");
             }
             catch { }
