@@ -453,7 +453,8 @@ namespace Torvonix.SECS.Driver
 
                         secsWarningThread = new Thread(new ThreadStart(processSecsWarning));
                         secsErrorThread = new Thread(new ThreadStart(processSecsError));
-                        // A monitor thread that MonitorEnabled started stays the only one.
+                        // A monitor thread that MonitorEnabled started stays the only one. None is
+                        // started while monitoring is off; MonitorEnabled = true starts it.
                         if (monitorThread == null || !monitorThread.IsAlive)
                             monitorThread = new Thread(new ThreadStart(processMonitor));
 
@@ -489,7 +490,7 @@ namespace Torvonix.SECS.Driver
                         connectThread.Start();
                         notifyDisconnect.Reset();
                         disconnectThread.Start();
-                        if (!monitorThread.IsAlive)
+                        if (monitorEnabled && !monitorThread.IsAlive)
                         {
                             notifyMonitorDataInOut.Reset();
                             monitorThread.Start();
